@@ -1,0 +1,1254 @@
+using ApiLibrary;
+using ICardServerCode.DataCard;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace SmartTerminal.Terminals
+{
+
+    public class CherryXX44Proxy : ITerminalObject
+    {
+        private Smart.CherryXX44 terminal;
+
+
+        public System.Collections.ObjectModel.ObservableCollection<string> Elemente()
+        {
+            return elemente;
+        }
+
+        private System.Collections.ObjectModel.ObservableCollection<string> elemente = new System.Collections.ObjectModel.ObservableCollection<string>();
+
+        public  CherryXX44Proxy()
+        {
+
+            terminal = new Smart.CherryXX44();
+			uint res = terminal.Connect();
+		}
+
+		public List<string> ReadDatenkarte()
+		{
+            // A failed length read leaves num at 0. The loop then reads nothing, and OUTPUT.txt is
+            // recreated empty.
+            int num = 0;
+            try
+            {
+                num = GetMaxPos();
+            }
+            catch
+            {
+                num = 0;
+            }
+            // The file is deleted first because File.AppendText would otherwise append to the
+            // previous dump.
+            if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
+            {
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
+            }
+            StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
+            int num2 = 0;
+            int num3 = 0;
+            int num4 = 32768;
+            // Reads 256-byte chunks until the stored length is covered, never beyond 32768. For
+            // example, a length of 48 needs a single chunk.
+            while (num2 < num4)
+            {
+                if (num2 >= num)
+                	break;
+                num3++;
+                string text = terminal.Read(1, num2, 256, ApiLibrary.Target.Controller);
+                streamWriter.Write(text);
+                num2 += 256;
+            }
+            streamWriter.Flush();
+            streamWriter.Close();
+            
+            return ProcessData();
+		}
+
+		public static void DoEvents()
+		{
+            if (Application.Current != null)
+                Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(delegate
+				{
+				}));
+		}
+
+		private List<string> ProcessData()
+		{
+            int num = 0;
+            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
+            {
+                MessageBox.Show("Keine Daten!", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                return new List<string>();
+            }
+            
+            // DoEvents lets the WPF dispatcher handle queued work at Background priority, so the
+            // window stays responsive during file work. Without Application.Current it does
+            // nothing.
+            DoEvents();
+            StreamReader streamReader = File.OpenText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
+            string text = streamReader.ReadToEnd();
+            streamReader.Close();
+            DoEvents();
+            int length = text.Length;
+            DataMatches dataMatches = new DataMatches();
+            Match match = dataMatches.Match(text);
+            // Matching starts one character after the first match, so that first match is never
+            // added.
+            MatchCollection matchCollection = dataMatches.Matches(text, match.Index + 1);
+            DoEvents();
+            DoEvents();
+            DoEvents();
+            // INDEX is opened for append, so entries accumulate across runs.
+            StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\INDEX");
+            int num2 = -1;
+            num = 0;
+            foreach (Match match2 in matchCollection)
+            {
+                num2++;
+                DoEvents();
+                try
+                {
+                    try
+                    {
+                        elemente.Add(match2.Value);
+                    }
+                    catch (Exception)
+                    {
+                        num++;
+                    }
+                }
+                catch (Exception)
+                {
+                    DataHeader dataHeader = new DataHeader();
+                    if (dataHeader.Matches(match2.Value).Count == 0)
+                    {
+                        streamWriter.WriteLine("Error: " + match2.Index.ToString() + "\t -- " + match2.Value);
+                        num++;
+                    }
+                    num2--;
+                }
+            }
+            DoEvents();
+            streamWriter.Close();
+            DoEvents();
+            // Always returns an empty list. The matched values are collected in elemente, which
+            // Elemente() exposes.
+            return new List<string>();
+        }
+
+        public decimal ReadBonus(out string cardNumber, out string kategorie, out bool error, out string gueltigkeit)
+        {
+            gueltigkeit = GetGueltigkeit();
+            cardNumber = GetCardNumber();
+            kategorie = GetCategory();
+            return GetBonus(out error);
+        }
+
+        public decimal ReadBonus(out string cardNumber, out string kategorie, out bool error, out string falseNumber, out string gueltigkeit)
+		{
+			falseNumber = string.Empty;
+            // This default is overwritten by the inner ReadBonus call, which always assigns
+            // gueltigkeit from the card.
+            gueltigkeit = 31 + " " + 12 + " " + 99;
+            return ReadBonus(out cardNumber, out kategorie, out error, out gueltigkeit);
+        }
+        
+        public decimal ReadBonusAboPlus(out string cardNumber, out string kategorie, out bool error)
+        {
+            cardNumber = GetCardNumber();
+            kategorie = "39";
+            if (!cardNumber.StartsWith("88"))
+            	return GetBonusAboPlus(out error);
+            return GetBoerseAboPlus(out error);
+        }
+        
+
+        public bool WriteBoerse(int boerse, int boerseValue)
+        {
+            return WriteValue(boerse, boerseValue.ToString().PadLeft(8, '0'));
+        }
+
+        public string ReadBlock(int block)
+        {
+            switch (block)
+            {
+            case 1:
+                string kartenkennung = GetKartenkennung();
+                // A card marker of "9" is reported as "KK". Only block 1 has content; every other
+                // block gives sixteen zeros.
+                if (kartenkennung == "9")
+                {
+                    kartenkennung = "KK";
+                }
+                string customerIdentification = GetCustomerIdentification();
+                return kartenkennung + "00" + customerIdentification;
+            }
+            return "0000000000000000";
+        }
+
+        public string ReadBlockBytes(int block)
+        {
+            return GetCustomerIdentification();
+        }
+
+        public bool WriteBlock(int block, int kategorie, DateTime gueltigkeit)
+        {
+            return WriteKartenBlock(block, kategorie, gueltigkeit);
+        }
+
+        public void WriteKundenkarte(string cc, string acceptance)
+        {
+            RestoreKundenkarte(cc, acceptance);
+        }
+
+        public void WriteDatumKarte(DateTime date, string zeit)
+        {
+            string text = "00";
+            switch(date.DayOfWeek)
+            {
+                case DayOfWeek.Monday:
+                    text = "00";
+                    break;
+                case DayOfWeek.Tuesday:
+                    text = "01";
+                    break;
+                case DayOfWeek.Wednesday:
+                    text = "02";
+                    break;
+                case DayOfWeek.Thursday:
+                    text = "03";
+                    break;
+                case DayOfWeek.Friday:
+                    text = "04";
+                    break;
+                case DayOfWeek.Saturday:
+                    text = "05";
+                    break;
+                case DayOfWeek.Sunday:
+                    text = "06";
+                    break;
+            }
+            // The layout is YY MM DD weekday HH mm, 6 bytes in total, with Monday as 00. zeit must
+            // look like "HH:mm", because index 2 is skipped as the separator. For example, Friday
+            // 2024-03-15 at "14:30" gives "240315041430". The year is taken minus 2000, so years
+            // before 2000 give a negative field.
+            string timestmp = string.Format("{0}{1:MM}{2:dd}{3}{4}{5}", new object[]
+			{
+				date.Year - 2000,
+				date,
+				date,
+				text,
+				zeit.Substring(0, 2),
+				zeit.Substring(3, 2)
+			});
+			WriteDatum(timestmp);
+		}
+
+		public void WriteInitKarte(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
+		{
+			WriteInitKarteProxy(datenSpeicher, leserNr, dgvnr, cc, acc, firstBetrag, min, secondBetrag, thirdBetrag, fourthBetrag, isTuerleser, seconds);
+		}
+
+		public void WriteInitKarteTuerleser(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
+		{
+		}
+
+		public bool WriteDatenkarte(int block, string cc, string acceptance, string cardNumber)
+		{
+			WriteBlockData(cc, acceptance);
+			return true;
+		}
+
+		public bool WriteLastEntry()
+		{
+            string text = terminal.Read(0, 54, 4, ApiLibrary.Target.Controller);
+            // Only a card whose byte 54 starts with "31" or "FF" gets the entry written. The 4
+            // bytes become "FF" followed by the current HHmmss.
+            if (text.Substring(0, 2) != "31" && text.Substring(0, 2) != "FF")
+            {
+                return false; 
+            }
+            
+			terminal.Write(0, 54, 4, 1, string.Format("{0}{1:00}{2:00}{3:00}", new object[]
+			{
+				"FF",
+				DateTime.Now.Hour,
+				DateTime.Now.Minute,
+				DateTime.Now.Second
+			}), Target.Controller);
+			return true;
+		}
+
+		public void ResetLastEntry()
+		{
+            // Writing all "FF" puts byte 54 back into a state that WriteLastEntry accepts.
+            terminal.Write(0, 54, 4, 1, string.Format("{0}{1}{2}{3}", new object[]
+			{
+				"FF",
+				"FF",
+				"FF",
+				"FF"
+			}), Target.Controller);
+		}
+
+		public bool HasAccess()
+		{
+			return false;
+		}
+
+		public bool WriteHasAccess(bool hasAccess)
+		{
+			return true;
+		}
+
+		public void WriteDataBlock(int block, string blockbytes)
+		{
+		}
+        public string ControlValue { get; set; }
+
+        public bool Error { get; set; }
+
+
+        public void SetDGV(int dgv)
+        {
+            // dgv is padded to 4 decimal digits, which fill the 2 bytes at 128.
+            terminal.Write(0, 128, 2, 0, dgv.ToString().PadLeft(4, '0'), Target.Controller);
+        }
+
+        public bool WriteBoerseAboPlus(int newVal)
+        {
+            // Writes 6 decimal digits into bytes 121..123, the area GetBonusAboPlus reads. Values
+            // above 999999 do not fit.
+            return terminal.Write(0, 121, 3, 0, newVal.ToString().PadLeft(6, '0'), Target.Controller) == 0;
+        }
+        
+        public string ReadBonusData(int index)
+        {
+            return terminal.Read(0, index, 4, ApiLibrary.Target.Controller);
+        }
+
+        public string ReadByte(int index)
+        {
+            return terminal.Read(0, index, 1, ApiLibrary.Target.Controller);
+        }
+
+        public string ReadBytes(int index, int count)
+        {
+            return terminal.Read(0, index, count, ApiLibrary.Target.Controller);
+        }
+
+        public void WriteFF(int index)
+        {
+            terminal.Write(0, index, 4, 1, "F".PadRight(8, 'F'), ApiLibrary.Target.Controller);
+        }
+
+        public void Write00(int index)
+        {
+            terminal.Write(0, index, 4, 1, "0".PadRight(8, '0'), ApiLibrary.Target.Controller);
+        }
+        
+		private string GetKartenkennung()
+		{
+			string text = terminal.Read(0, 51, 1, ApiLibrary.Target.File);
+			return text;
+		}
+
+        public string GetCustomerIdentification()
+        {
+            string text = GetKartenkennung();
+            // "IP" at offset 8 takes priority over the card marker. The result is the 12 bytes
+            // read from 27 followed by the marker and "00".
+            if (text == "9")
+            	text = "KK";
+            string text2 = GetIPKennung();
+            if (text2 == "IP")
+            	text = "IP";
+            string read = terminal.Read(0, 27, 12, ApiLibrary.Target.File);
+            return read + text + "00";
+        }
+
+        private string GetIPKennung()
+		{
+			string text = terminal.Read(0, 8, 2, ApiLibrary.Target.File);
+			return text;
+		}
+
+        private string GetCardNumber()
+        {
+            return terminal.Read(0, 39, 8, ApiLibrary.Target.File);
+        }
+
+        private string GetCategory()
+		{
+			string text = terminal.Read(0, 65, 1, ApiLibrary.Target.Controller);
+			return text;
+		}
+
+		private decimal GetBonusAboPlus(out bool error)
+        {
+            error = false;
+            string text = terminal.Read(0, 121, 3, ApiLibrary.Target.Controller);
+            if (text == "FFFFFFFF")
+            {
+                text = "00000000";
+            }
+            StringBuilder stringBuilder = new StringBuilder();
+            if (TestOnChar(text))
+            {
+                int num = 0;
+
+                for (int i = 0; i < text.Length; i = i + 2)
+                {
+                    string value = text.Substring(i, 2);
+                    for (int j = 0; j < 2; j++)
+                    {
+                        switch (value[j].ToString().ToUpper())
+                        {
+                        case "0":
+                        case "1":
+                        case "2":
+                        case "3":
+                        case "4":
+                        case "5":
+                        case "6":
+                        case "7":
+                        case "8":
+                        case "9":
+                            if (j == 0)
+                            {
+                                num = int.Parse(value[j].ToString()) * 16;
+                            }
+                            else
+                            {
+                                num += int.Parse(value[j].ToString());
+                            }
+                            break;
+                        case "A":
+                            if (j == 0)
+                            {
+                                num = 160;
+                            }
+                            else
+                            {
+                                num += 10;
+                            }
+                            break;
+                        case "B":
+                            if (j == 0)
+                            {
+                                num = 176;
+                            }
+                            else
+                            {
+                                num += 11;
+                            }
+                            break;
+                        case "C":
+                            if (j == 0)
+                            {
+                                num = 192;
+                            }
+                            else
+                            {
+                                num += 12;
+                            }
+                            break;
+                        case "D":
+                            if (j == 0)
+                            {
+                                num = 208;
+                            }
+                            else
+                            {
+                                num += 13;
+                            }
+                            break;
+                        case "E":
+                            if (j == 0)
+                            {
+                                num = 224;
+                            }
+                            else
+                            {
+                                num += 14;
+                            }
+                            break;
+                        case "F":
+                            if (j == 0)
+                            {
+                                num = 240;
+                            }
+                            else
+                            {
+                                num += 15;
+                            }
+                            break;
+                        default:
+                            num = 0;
+                            break;
+                        }
+                    }
+                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                }
+                text = stringBuilder.ToString();
+            }
+            decimal bruttoZahlen = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+            return bruttoZahlen;
+        }
+
+        private decimal GetBonus(out bool error)
+		{
+			error = false;
+			string text = terminal.Read(0, 90, 4, ApiLibrary.Target.Controller);
+			if (text == "FFFFFFFF")
+            {
+                text = "00000000";
+            }
+			// TestControlBits compares this value with the copy held in bytes 78, 56, 112 and 55,
+			// the same positions WriteValue case 2 writes alongside 90..93. A mismatch sets error
+			// and returns the smaller of the two copies when both are numeric, otherwise whichever
+			// one is numeric.
+			if (!TestControlBits(text))
+			{
+				error = true;
+				if (IsNumber(ControlValue) && IsNumber(text))
+                {
+                    if (decimal.Parse(ControlValue) < decimal.Parse(text))
+                        return decimal.Parse(ControlValue) / new decimal(10000, 0, 0, false, 2);
+                    else
+                        return decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+                }
+				if (IsNumber(ControlValue))
+                {
+                    return decimal.Parse(ControlValue) / new decimal(10000, 0, 0, false, 2);
+                }
+				if (IsNumber(text))
+                {
+                    return decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+                }
+                // new decimal(100, 0, 0, true, 2) is -1.00. It is returned only when neither copy
+                // is all digits, so callers can tell it apart from any real balance.
+                return new decimal(100, 0, 0, true, 2);
+			}
+			else
+			{
+				StringBuilder stringBuilder = new StringBuilder();
+				// This branch runs only when the 8 characters do not parse as an int, which means
+				// at least one hex letter is present. Each two-character pair is turned into its
+				// byte value and written as decimal text. For example, "00000A0B" gives "00",
+				// "00", "10", "11", which is "00001011" and is returned as 10.11.
+				if (TestOnChar(text))
+				{
+					int num = 0;
+					for (int i = 0; i < text.Length; i += 2)
+					{
+						string value = text.Substring(i, 2);
+						for (int j = 0; j < 2; j++)
+						{
+							switch (value[j].ToString().ToUpper())
+							{
+							case "0":
+							case "1":
+							case "2":
+							case "3":
+							case "4":
+							case "5":
+							case "6":
+							case "7":
+							case "8":
+							case "9":
+								if (j == 0)
+								{
+									num = int.Parse(value[j].ToString()) * 16;
+								}
+								else
+								{
+									num += int.Parse(value[j].ToString());
+								}
+								break;
+							case "A":
+								if (j == 0)
+								{
+									num = 160;
+								}
+								else
+								{
+									num += 10;
+								}
+								break;
+							case "B":
+								if (j == 0)
+								{
+									num = 176;
+								}
+								else
+								{
+									num += 11;
+								}
+								break;
+							case "C":
+								if (j == 0)
+								{
+									num = 192;
+								}
+								else
+								{
+									num += 12;
+								}
+								break;
+							case "D":
+								if (j == 0)
+								{
+									num = 208;
+								}
+								else
+								{
+									num += 13;
+								}
+								break;
+							case "E":
+								if (j == 0)
+								{
+									num = 224;
+								}
+								else
+								{
+									num += 14;
+								}
+								break;
+							case "F":
+								if (j == 0)
+								{
+									num = 240;
+								}
+								else
+								{
+									num += 15;
+								}
+								break;
+							default:
+								num = 0;
+								break;
+							}
+						}
+						// Byte values above 99 produce three digits here, so the rebuilt string
+						// can be longer than 8 characters.
+						stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+					}
+					text = stringBuilder.ToString();
+					WriteBoerse(int.Parse(text), 2);
+				}
+				decimal result = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+				return result;
+			}
+		}
+
+        private bool IsNumber(string controlValue)
+        {
+            foreach(var i in controlValue)
+            {
+                if (!Char.IsNumber(i))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private static bool TestOnChar(string realData)
+        {
+            int result = -1;
+            if (int.TryParse(realData, out result))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        private bool TestControlBitsAboPlus(string realwert)
+        {
+            ControlValue = string.Empty;
+            if (terminal != null)
+            {
+                string a = terminal.Read(0, 78, 1, Target.Controller);
+                ControlValue = a;
+                string a2 = terminal.Read(0, 56, 1, Target.Controller);
+                ControlValue += a2;
+                string a3 = terminal.Read(0, 112, 1, Target.Controller);
+                ControlValue += a3;
+                string a4 = terminal.Read(0, 55, 1, Target.Controller);
+                ControlValue += a4;
+                if (a == realwert.Substring(0, 2))
+                {
+                    if (a2 == realwert.Substring(2, 2))
+                    {
+                        if (a3 == realwert.Substring(4, 2))
+                        {
+                            if (a4 == realwert.Substring(6, 2))
+                            {
+                                return true;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            
+			return false;
+        }
+
+        private bool TestControlBits(string realwert)
+        {
+            ControlValue = string.Empty;
+            if (terminal != null)
+            {
+                string a = terminal.Read(0, 78, 1, Target.Controller);
+                ControlValue = a;
+                string a2 = terminal.Read(0, 56, 1, Target.Controller);
+                ControlValue += a2;
+                string a3 = terminal.Read(0, 112, 1, Target.Controller);
+                ControlValue += a3;
+                string a4 = terminal.Read(0, 55, 1, Target.Controller);
+                ControlValue += a4;
+                if (a == realwert.Substring(0, 2))
+                {
+                    if (a2 == realwert.Substring(2, 2))
+                    {
+                        if (a3 == realwert.Substring(4, 2))
+                        {
+                            if (a4 == realwert.Substring(6, 2))
+                            {
+                                return true;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+
+        public int WriteX(int position, int laenge, string ergebnisT, Target ziel)
+        {
+            return Write(0, position, laenge, 1, ergebnisT, ApiLibrary.Target.Controller);
+        }
+        
+        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target targe)
+        {
+            return terminal.Write(p, position, laenge, p_2, ergebnisT, targe);
+        }
+
+        private bool WriteValue(int boerse, string ew)
+        {
+            switch (boerse)
+            {
+                case 1:
+                    string text = ew.Substring(0, 2);
+                    WriteX(60, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(110, 1, text.PadLeft(2, '0'), Target.Controller);
+                    text = ew.Substring(2, 2);
+                    WriteX(61, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(89, 1, text.PadLeft(2, '0'), Target.Controller);
+                    text = ew.Substring(4, 2);
+                    WriteX(62, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(76, 1, text.PadLeft(2, '0'), Target.Controller);
+                    text = ew.Substring(6, 2);
+                    WriteX(63, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(59, 1, text.PadLeft(2, '0'), Target.Controller);
+                    break;
+                case 2:
+                    text = ew.PadLeft(8, '0').Substring(0, 2);
+                    WriteX(78, 1, text, Target.Controller);
+                    WriteX(90, 1, text, Target.Controller);
+                    text = ew.PadLeft(8, '0').Substring(2, 2);
+                    WriteX(56, 1, text, Target.Controller);
+                    WriteX(91, 1, text, Target.Controller);
+                    text = ew.PadLeft(8, '0').Substring(4, 2);
+                    WriteX(112, 1, text, Target.Controller);
+                    WriteX(92, 1, text, Target.Controller);
+                    text = ew.PadLeft(8, '0').Substring(6, 2);
+                    WriteX(55, 1, text, Target.Controller);
+                    WriteX(93, 1, text, Target.Controller);
+                    break;
+                case 3:
+                    break;
+                case 4:
+                    break;
+            }
+            return true;
+        }
+
+        private bool WriteKartenBlock(int block, int kategorie, DateTime gueltigkeit)
+        {
+            if (block == 2)
+			{
+				WriteX(47, 4, string.Format("{0:yyyyMMdd}", gueltigkeit), Target.Controller);
+			}
+            // Returns true only when the category write reports 0. The expiry at 47 is written
+            // only for block 2, and its result is not checked.
+            int a = Write(0,65,1,1, kategorie.ToString().PadLeft(2, '0'), ApiLibrary.Target.Controller) != 0 ? 0 : 1;
+            
+            return a != 0;
+        }
+
+        private void RestoreKundenkarte(string cc, string acceptance)
+        {
+            // These are the fixed values for a customer card: "FFFF" at offset 8 marks the card
+            // type, and the expiry is set to 2099-12-31. Purse 2 is zeroed last, so its two copies
+            // agree.
+            Write(0, 8, 2, 1, "FFFF", Target.Controller);
+			Write(0, 47, 4, 1, "20991231", Target.Controller);
+			Write(0, 51, 1, 1, "39", Target.Controller);
+			Write(0, 52, 2, 1, "2643", Target.Controller);
+			Write(0, 54, 1, 1, "FF", Target.Controller);
+			Write(0, 64, 1, 1, "96", Target.Controller);
+			Write(0, 65, 1, 1, "31", Target.Controller);
+			Write(0, 78, 1, 1, "00", Target.Controller);
+			Write(0, 80, 3, 1, "FFFFFF", Target.Controller);
+			Write(0, 89, 1, 1, "00", Target.Controller);
+			Write(0, 114, 1, 1, "FF", Target.Controller);
+			Write(0, 115, 1, 1, "31", Target.Controller);
+			Write(0, 120, 4, 1, "00000000", Target.Controller);
+			Write(0, 128, 2, 1, "0000", Target.Controller);
+			Write(0, 134, 2, 1, "0000", Target.Controller);
+			Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", DateTime.Now.Date), Target.Controller);
+			Write(0, 192, 1, 1, "FF", Target.Controller);
+			Write(0, 193, 15, 1, "FF".PadLeft(30, 'F'), Target.Controller);
+			WriteBoerse(2, 0);
+        }
+
+        private void WriteDatum(string mm)
+		{
+			// The stamp is written first. Bytes 51 and 52 are then set to the markers that follow
+			// it.
+			Write(0, 55, 6, 1, mm, Target.Controller);
+			Write(0, 51, 1, 1, "55", Target.Controller);
+			Write(0, 52, 1, 1, "44", Target.Controller);
+		}
+
+        private int GetMaxPos()
+        {
+            // The data-card length is stored as 2 hex bytes at bank 1 offset 6. WriteBlockData
+            // sets it to "0030", which is 48.
+            return (int)Convert.ToUInt32(Read(1, 6, 2, Target.Controller), 16);
+        }
+
+        private string Read(int i, int i1, int i2, Target hex)
+		{
+			return terminal.Read(1, i1, i2, hex);
+		}
+
+        private void WriteBlockData(string cc, string acceptance)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            StringBuilder stringBuilder2 = new StringBuilder();
+            // Each digit is stored as its hex character code ("0" becomes "30"). Non-digit
+            // characters are dropped, which shortens the result.
+            foreach (char c in cc)
+            {
+                switch (c)
+                {
+                case '0':
+                    stringBuilder.Append("30");
+                    break;
+                case '1':
+                    stringBuilder.Append("31");
+                    break;
+                case '2':
+                    stringBuilder.Append("32");
+                    break;
+                case '3':
+                    stringBuilder.Append("33");
+                    break;
+                case '4':
+                    stringBuilder.Append("34");
+                    break;
+                case '5':
+                    stringBuilder.Append("35");
+                    break;
+                case '6':
+                    stringBuilder.Append("36");
+                    break;
+                case '7':
+                    stringBuilder.Append("37");
+                    break;
+                case '8':
+                    stringBuilder.Append("38");
+                    break;
+                case '9':
+                    stringBuilder.Append("39");
+                    break;
+                }
+            }
+            foreach (char c2 in acceptance)
+            {
+                switch (c2)
+                {
+                case '0':
+                    stringBuilder2.Append("30");
+                    break;
+                case '1':
+                    stringBuilder2.Append("31");
+                    break;
+                case '2':
+                    stringBuilder2.Append("32");
+                    break;
+                case '3':
+                    stringBuilder2.Append("33");
+                    break;
+                case '4':
+                    stringBuilder2.Append("34");
+                    break;
+                case '5':
+                    stringBuilder2.Append("35");
+                    break;
+                case '6':
+                    stringBuilder2.Append("36");
+                    break;
+                case '7':
+                    stringBuilder2.Append("37");
+                    break;
+                case '8':
+                    stringBuilder2.Append("38");
+                    break;
+                case '9':
+                    stringBuilder2.Append("39");
+                    break;
+                }
+            }
+            Write(1, 0, 4, 1, "64617461", Target.Controller);
+			Write(1, 6, 2, 1, "0030", Target.Controller);
+			Write(1, 8, 1, 1, "00", Target.Controller);
+			Write(1, 27, 4, 1, stringBuilder.ToString(), Target.Controller);
+			Write(1, 31, 8, 1, stringBuilder2.ToString(), Target.Controller);
+			Write(1, 47, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
+			Write(1, 147, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
+			// The remaining space up to 32704 is filled with FF in 100-byte steps. Failed chunks
+			// are ignored so the fill continues.
+			for (int i = 247; i < 32704; i += 100)
+			{
+				try
+				{
+					Write(1, i, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+        private void WriteInitKarteProxy(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
+		{
+			Write(0, 8, 2, 1, "4950", Target.Controller);
+			Write(0, 47, 4, 1, "20991231", Target.Controller);
+			Write(0, 52, 2, 1, "2643", Target.Controller);
+			Write(0, 64, 3, 1, "616161", Target.Controller);
+			Write(0, 67, 2, 1, "0368", Target.Controller);
+			Write(0, 69, 1, 1, "50", Target.Controller);
+			Write(0, 73, 1, 1, leserNr.PadLeft(2, '0'), Target.Controller);
+			Write(0, 74, 3, 1, "FFFFFF", Target.Controller);
+			// Both branches write the same three bytes from seconds, which must hold at least 6
+			// characters.
+			if (isTuerleser)
+			{
+				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Controller);
+				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Controller);
+				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Controller);
+			}
+			else
+			{
+				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Controller);
+				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Controller);
+				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Controller);
+			}
+            StringBuilder stringBuilder = new StringBuilder();
+            StringBuilder stringBuilder2 = new StringBuilder();
+            foreach (char c in cc)
+            {
+                switch (c)
+                {
+                case '0':
+                    stringBuilder.Append("30");
+                    break;
+                case '1':
+                    stringBuilder.Append("31");
+                    break;
+                case '2':
+                    stringBuilder.Append("32");
+                    break;
+                case '3':
+                    stringBuilder.Append("33");
+                    break;
+                case '4':
+                    stringBuilder.Append("34");
+                    break;
+                case '5':
+                    stringBuilder.Append("35");
+                    break;
+                case '6':
+                    stringBuilder.Append("36");
+                    break;
+                case '7':
+                    stringBuilder.Append("37");
+                    break;
+                case '8':
+                    stringBuilder.Append("38");
+                    break;
+                case '9':
+                    stringBuilder.Append("39");
+                    break;
+                }
+            }
+            foreach (char c2 in acc)
+            {
+                switch (c2)
+                {
+                case '0':
+                    stringBuilder2.Append("30");
+                    break;
+                case '1':
+                    stringBuilder2.Append("31");
+                    break;
+                case '2':
+                    stringBuilder2.Append("32");
+                    break;
+                case '3':
+                    stringBuilder2.Append("33");
+                    break;
+                case '4':
+                    stringBuilder2.Append("34");
+                    break;
+                case '5':
+                    stringBuilder2.Append("35");
+                    break;
+                case '6':
+                    stringBuilder2.Append("36");
+                    break;
+                case '7':
+                    stringBuilder2.Append("37");
+                    break;
+                case '8':
+                    stringBuilder2.Append("38");
+                    break;
+                case '9':
+                    stringBuilder2.Append("39");
+                    break;
+                }
+            }
+            // cc and acc are encoded the same way as in WriteBlockData, so any non-digit
+            // characters are dropped.
+            Write(0, 80, 4, 1, stringBuilder.ToString().Replace(" ", ""), Target.Controller);
+			Write(0, 84, 8, 1, stringBuilder2.ToString().Replace(" ", ""), Target.Controller);
+			Write(0, 100, 2, 1, "0000", Target.Controller);
+			Write(0, 102, 2, 1, "0368", Target.Controller);
+			Write(0, 105, 2, 1, firstBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
+			Write(0, 107, 1, 1, "01", Target.Controller);
+			Write(0, 108, 2, 1, secondBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
+			Write(0, 110, 2, 1, thirdBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
+			Write(0, 112, 2, 1, fourthBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
+			Write(0, 114, 2, 1, dgvnr.Replace(" ", ""), Target.Controller);
+			// When datenSpeicher is true, byte 116 holds "FF"; otherwise it holds "30".
+			Write(0, 116, 1, 1, datenSpeicher ? "FF" : "30", Target.Controller);
+			Write(0, 117, 12, 1, "FFFFFFFFFFFFFFFFFFFFFFFF", Target.Controller);
+		}
+
+
+        public bool TestWrite(int index, int bytes)
+        {
+            return false;
+        }
+
+        public bool IsNotKundenkarte()
+        {
+            string uS = terminal.Read(0, 8, 2, Target.Controller);
+            // "FFFF" at offset 8 is what RestoreKundenkarte writes. WriteInitKarteProxy writes
+            // "4950" there instead, so an initialised card counts as not a customer card.
+            if (uS != "FFFF")
+                return true;
+            return false;
+        }
+
+        public bool GetCustomerIdentification(string countryCode, string acceptance)
+        {
+            string customerIdentification = GetCustomerIdentification();
+            // Compares only the first 4 and the next 8 characters of the identification string.
+            if (countryCode != customerIdentification.Substring(0, 4))
+            	return false;
+            if (acceptance != customerIdentification.Substring(4, 8))
+            	return false;
+            return true;
+        }
+
+        public string Leser { get; set; }
+
+        public bool WriteBlacklist(int kategorie, IEnumerable<string> take, int lfd)
+        {
+            // The header at 51..54 depends on whether lfd is 1 or less. Entries follow from offset
+            // 55 in 9-byte slots, and the first failed write stops the list and returns false.
+            terminal.Write(0, 51, 4, 0, lfd <= 1 ? "4C31FF31" : "4C32FF31", Target.Controller);
+            int num = 0;
+            foreach (string i in take)
+            {
+                // Each of the first 8 digits d becomes d+30 as text, which is the two-character
+                // hex code of that digit. "2A" is appended as a terminator. For example,
+                // "12345678" is written as "31323334353637382A", which is 9 bytes. Every entry
+                // needs at least 8 decimal digits, or int.Parse or Substring throws.
+                string text = (int.Parse(i.Substring(0, 1)) + 30).ToString() + (int.Parse(i.Substring(1, 1)) + 30).ToString() + (int.Parse(i.Substring(2, 1)) + 30).ToString() + (int.Parse(i.Substring(3, 1)) + 30).ToString() + (int.Parse(i.Substring(4, 1)) + 30).ToString() + (int.Parse(i.Substring(5, 1)) + 30).ToString() + (int.Parse(i.Substring(6, 1)) + 30).ToString() + (int.Parse(i.Substring(7, 1)) + 30).ToString();
+                if (terminal.Write(0, 55 + num * 9, 9, 0, text + "2A", Target.Controller) != 0)
+                    return false;
+                num += 1;
+            }
+            return true;
+        }
+
+        public void ResetPosition80()
+        {
+            terminal.Write(0, 80, 3, 1, "FFFFFF", Target.Controller);
+        }
+
+        public bool ResetSperrung(string cardNumber)
+        {
+            // The cardNumber argument is not used; only byte 54 is set to "31".
+            int result = WriteX(54, 1, "31", Target.Controller);
+            if (result == 0) return true;
+            return false;
+        }
+        
+	
+        private string GetGueltigkeit()
+        {
+            // Reads the three bytes 48..50, which skip the century byte of the yyyyMMdd expiry
+            // written at 47. For example, "20991231" stored at 47 reads back as "991231" and is
+            // returned as "31 12 99".
+            string source = terminal.Read(0, 48, 3, Target.Controller);
+            // A read shorter than 6 characters makes Substring throw.
+            return source.Substring(4, 2) + " " + source.Substring(2, 2) + " " + source.Substring(0, 2);
+        }
+        
+        public decimal GetBoerseAboPlus(out bool error)
+        {
+            error = false;
+            string text = terminal.Read(0, 60, 4, ApiLibrary.Target.Controller);
+            if (text == "FFFFFFFF")
+            {
+                text = "00000000";
+            }
+            StringBuilder stringBuilder = new StringBuilder();
+            if (TestOnChar(text))
+            {
+                int num = 0;
+                for (int i = 0; i < text.Length; i = i + 2)
+                {
+                    string value = text.Substring(i, 2);
+                    for (int j = 0; j < 2; j++)
+                    {
+                        switch (value[j].ToString().ToUpper())
+                        {
+                            case "0":
+                            case "1":
+                            case "2":
+                            case "3":
+                            case "4":
+                            case "5":
+                            case "6":
+                            case "7":
+                            case "8":
+                            case "9":
+                                if (j == 0)
+                                {
+                                    num = int.Parse(value[j].ToString()) * 16;
+                                }
+                                else
+                                {
+                                    num += int.Parse(value[j].ToString());
+                                }
+                                break;
+                            case "A":
+                                if (j == 0)
+                                {
+                                    num = 160;
+                                }
+                                else
+                                {
+                                    num += 10;
+                                }
+                                break;
+                            case "B":
+                                if (j == 0)
+                                {
+                                    num = 176;
+                                }
+                                else
+                                {
+                                    num += 11;
+                                }
+                                break;
+                            case "C":
+                                if (j == 0)
+                                {
+                                    num = 192;
+                                }
+                                else
+                                {
+                                    num += 12;
+                                }
+                                break;
+                            case "D":
+                                if (j == 0)
+                                {
+                                    num = 208;
+                                }
+                                else
+                                {
+                                    num += 13;
+                                }
+                                break;
+                            case "E":
+                                if (j == 0)
+                                {
+                                    num = 224;
+                                }
+                                else
+                                {
+                                    num += 14;
+                                }
+                                break;
+                            case "F":
+                                if (j == 0)
+                                {
+                                    num = 240;
+                                }
+                                else
+                                {
+                                    num += 15;
+                                }
+                                break;
+                            default:
+                                num = 0;
+                                break;
+                        }
+                    }
+                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                }
+                text = stringBuilder.ToString();
+            }
+            decimal bruttoZahlen = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+            return bruttoZahlen;
+        }
+        
+    }
+}
