@@ -2175,6 +2175,22 @@ namespace SmartTerminal.Terminals
             this.WriteDataCardBlock(block.ToString(), blockbytes);
         }
 
+        public string ReadBlockN(int block)
+        {
+            string sectorTrailer = Conversion.Hex(11).PadLeft(4, '0');
+            string rb = Conversion.Hex(block).PadLeft(4, '0');
+            this.Authenticate(sectorTrailer);
+            string result;
+            this.ReadBlockBytes(rb, out result);
+            return result;
+        }
+
+        public string WriteBlockN(int block, string data)
+        {
+            this.WriteBlock8(data);
+            return this.ReadBlockN(block);
+        }
+
         public string Leser { get; set; }
 
         #region STSEdge

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text;
 using SpringPCSCAPI;
 using Microsoft.VisualBasic;
-using SmartTerminal.Controller;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using SmartTerminal.Categorys;
 
 namespace SmartTerminal.Terminals
 {

@@ -1,5 +1,4 @@
 using ApiLibrary;
-using Mireno.Common;
 using ICardServerCode.DataCard;
 using SmartTerminal.Terminals.Smart;
 using System;
@@ -1048,6 +1047,22 @@ namespace SmartTerminal.Terminals
             if (this.terminal.Read(0, 8, 2, Target.Hex) != "FFFF")
                 return true;
             return false;
+        }
+
+        public bool IsKundenkarte()
+        {
+            return !IsNotKundenkarte();
+        }
+
+        public string ReadBlockN(int block)
+        {
+            return ReadBlockBytes(block);
+        }
+
+        public string WriteBlockN(int block, string data)
+        {
+            WriteDataBlock(block, data);
+            return ReadBlockN(block);
         }
 
         public bool GetCustomerIdentification(string countryCode, string acceptance)

@@ -1082,6 +1082,22 @@ namespace SmartTerminal.Terminals
             return false;
         }
 
+        public bool IsKundenkarte()
+        {
+            return !IsNotKundenkarte();
+        }
+
+        public string ReadBlockN(int block)
+        {
+            return ReadBlockBytes(block);
+        }
+
+        public string WriteBlockN(int block, string data)
+        {
+            WriteDataBlock(block, data);
+            return ReadBlockN(block);
+        }
+
         public bool GetCustomerIdentification(string countryCode, string acceptance)
         {
             string customerIdentification = GetCustomerIdentification();

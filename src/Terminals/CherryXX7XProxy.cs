@@ -931,6 +931,22 @@ namespace SmartTerminal.Terminals
             else return false;
         }
 
+        public bool IsKundenkarte()
+        {
+            return !IsNotKundenkarte();
+        }
+
+        public string ReadBlockN(int block)
+        {
+            return ReadBlockBytes(block);
+        }
+
+        public string WriteBlockN(int block, string data)
+        {
+            WriteDataBlock(block, data);
+            return ReadBlockN(block);
+        }
+
         /// <summary>
         /// The customer identification starts with the 12 characters at 27. Its first 4 must equal
         /// countryCode and the next 8 must equal acceptance.

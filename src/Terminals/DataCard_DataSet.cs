@@ -1,6 +1,5 @@
 using ApiLibrary;
 using System;
-using DataMatches;
 using Terminal.Tools;
 using System.Windows;
 
