@@ -39,8 +39,8 @@ namespace SmartTerminal
 		bool disposed = false;
 
 		
-		readonly List<string> availableReaders;
-		readonly BackgroundWorker worker;
+		List<string> availableReaders;
+		BackgroundWorker worker;
 
 		bool interrupt;
 		BackgroundWorker backgroundWorker;
@@ -108,7 +108,8 @@ namespace SmartTerminal
 				backgroundWorker.DoWork += WaitChangeStatus;
 				backgroundWorker.RunWorkerAsync();
 			}
-			new SmartCardManager(readers, backgroundWorker);
+			this.availableReaders = readers;
+			this.worker = backgroundWorker;
 		}
 		
 		private void OnCardInserted(EventArgs e)
