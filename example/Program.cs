@@ -32,7 +32,7 @@ namespace Example
                 string cardNumber, kategorie, gueltigkeit;
                 bool error;
                 decimal balance = terminal.ReadBonus(out cardNumber, out kategorie, out error, out gueltigkeit);
-                Console.WriteLine("Wrote 12.50, read back " + balance + (error ? " (control copy differs)" : ""));
+                Console.WriteLine("Wrote 12.50, read back " + balance.ToString("0.00") + (error ? " (control copy differs)" : ""));
             }
 
             if (args.Length > 0)

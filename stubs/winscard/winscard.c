@@ -48,7 +48,7 @@
 
 #define MAX_NAME 256
 #define MAX_READERS 64
-#define MAX_CONNECTIONS 64
+#define MAX_CONNECTIONS 1024
 
 typedef struct {
     const uint16_t *reader;
