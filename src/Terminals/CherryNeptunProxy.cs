@@ -446,7 +446,7 @@ namespace SmartTerminal.Terminals
         {
             error = false;
             string realData = this.terminal.Read(0, 121, 3, ApiLibrary.Target.Hex);
-            if (realData == "FFFFFFFF")
+            if (realData == "FFFFFF")
                 realData = "00000000";
             StringBuilder stringBuilder = new StringBuilder();
             if (TestOnChar(realData))
@@ -576,7 +576,7 @@ namespace SmartTerminal.Terminals
                     stringBuilder.Append(num.ToString().PadLeft(2, '0'));
                 }
                 realData = stringBuilder.ToString();
-                this.WriteBoerse(int.Parse(realData), 2);
+                this.WriteBoerse(2, int.Parse(realData));
             }
             return decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2);
         }

@@ -396,7 +396,7 @@ namespace SmartTerminal.Terminals
         {
             error = false;
             string text = terminal.Read(0, 121, 3, ApiLibrary.Target.Controller);
-            if (text == "FFFFFFFF")
+            if (text == "FFFFFF")
             {
                 text = "00000000";
             }
@@ -644,7 +644,7 @@ namespace SmartTerminal.Terminals
 						stringBuilder.Append(num.ToString().PadLeft(2, '0'));
 					}
 					text = stringBuilder.ToString();
-					WriteBoerse(int.Parse(text), 2);
+					WriteBoerse(2, int.Parse(text));
 				}
 				decimal result = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
 				return result;

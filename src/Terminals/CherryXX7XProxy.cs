@@ -220,7 +220,7 @@ namespace SmartTerminal.Terminals
             error = false;
             string bonus = terminal.Read(0, 121, 3, Target.Hex);
 
-            if (bonus == "FFFFFFFF")
+            if (bonus == "FFFFFF")
             {
                 bonus = "00000000";
             }
@@ -422,7 +422,7 @@ namespace SmartTerminal.Terminals
                     // After decoding, the hex form is written back to purse 2 and its mirrors as
                     // the decimal digits, so the next read takes the int.TryParse path. int.Parse
                     // throws if a byte above 99 made the string longer than int allows.
-                    WriteBoerse(int.Parse(bonus), 2);
+                    WriteBoerse(2, int.Parse(bonus));
                 }
 
                 return decimal.Parse(bonus) / 100.00M;
