@@ -469,7 +469,7 @@ namespace SmartTerminal.Terminals
 
                 if (rt.SW1 != 0x90 || rt.SW2 != 0)
                 {
-                    ApduIn = new APDUCmd("FF 86 00 00 05 01 " + block.Substring(2, 2) + " " + block.Substring(2, 2) + " 60 02");
+                    ApduIn = new APDUCmd("FF 86 00 00 05 01 " + block.Substring(0, 2) + " " + block.Substring(2, 2) + " 60 02");
                     rt = Transmit(ApduIn);
 
                     Debug.Assert((rt.SW1 == 0x90 && rt.SW2 == 0x00), "Authentication KEY 2 BLOCK " + block + " failed");
@@ -1622,7 +1622,7 @@ namespace SmartTerminal.Terminals
 
                     if (rt.SW1 == 0x90 && rt.SW2 == 0)
                     {
-                        ApduIn = new APDUCmd("FF B0 00 " + block.ToString().PadLeft(2, '0') + " 10");
+                        ApduIn = new APDUCmd("FF B0 00 " + block.ToString("X2") + " 10");
                         rt = Transmit(ApduIn);
 
                         if (rt.APDUArray.Length > 2)
@@ -2187,7 +2187,7 @@ namespace SmartTerminal.Terminals
 
         public string WriteBlockN(int block, string data)
         {
-            this.WriteBlock8(data);
+            this.WriteBlock8("FF D6 00 08 10 " + data);
             return this.ReadBlockN(block);
         }
 

@@ -453,7 +453,7 @@ namespace SmartTerminal.Terminals
 
                 if (rspBlock.SW1 != 0x90 || rspBlock.SW2 != 0x00)
                 {
-                    send = new APDUCmd("FF 86 00 00 05 01 " + block.Substring(2, 2) + " " + block.Substring(2, 2) +
+                    send = new APDUCmd("FF 86 00 00 05 01 " + block.Substring(0, 2) + " " + block.Substring(2, 2) +
                                        " 60 02");
                     rspBlock = Transmit(send);
                     Debug.Assert(rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00,
@@ -1760,7 +1760,7 @@ namespace SmartTerminal.Terminals
 
                     //mit Betrag
                     string temp_datum = "61 61 61 04 80 50 " + leserNr + 
-                                        " "+ fourthBetrag +" AA BB 31 FF " +
+                                        " "+ fourthBetrag +" "+ dgvnr +" 31 FF " +
                                         String.Format("{0} {1} {2}",seconds.Substring(0,2),
                                         seconds.Substring(2,2),seconds.Substring(4,2));
                     var input = temp_datum.Split(' ');
