@@ -720,9 +720,8 @@ namespace SmartTerminal.Terminals
             this.Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", (object)System.DateTime.Now.Date), Target.Hex);
             this.Write(0, 192, 1, 1, "FF", Target.Hex);
             this.Write(0, 193, 15, 1, "FF".PadLeft(30, 'F'), Target.Hex);
-            // The restore ends with WriteBoerse(2, 0), which writes "00000000" through WriteValue.
-            // The value 0 is passed as the purse number and matches no case, so nothing is written
-            // to the purse bytes.
+            // The restore ends with WriteBoerse(2, 0), which writes "00000000" through WriteValue
+            // to purse 2 and its control copy.
             this.WriteBoerse(2, 0);
         }
 
