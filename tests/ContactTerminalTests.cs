@@ -31,6 +31,16 @@ namespace SmartTerminal.Tests
         }
 
         /// <summary>Purse 2 at 90 and its control copy in bytes 78, 56, 112 and 55.</summary>
+        static byte[] Card(string purse2, string copy)
+        {
+            byte[] card = Card();
+            Cards.Put(card, 90, purse2);
+            int[] copyAt = { 78, 56, 112, 55 };
+            for (int i = 0; i < 4; i++)
+                Cards.Put(card, copyAt[i], copy.Substring(2 * i, 2));
+            return card;
+        }
+
         static string[] Purse2(byte[] card)
         {
             return new[] { Cards.Hex(card, 90, 4), Cards.Hex(card, 78, 1) + Cards.Hex(card, 56, 1) + Cards.Hex(card, 112, 1) + Cards.Hex(card, 55, 1) };
@@ -65,30 +75,18 @@ namespace SmartTerminal.Tests
         [Theory, MemberData(nameof(Readers))]
         public void ReadBonus_WhenTheControlCopyDiffers_SetsErrorAndReturnsTheSmallerValue(string reader)
         {
-            byte[] card = Card();
-            Cards.Put(card, 90, "00002000");
-            Cards.Put(card, 78, "00");
-            Cards.Put(card, 56, "00");
-            Cards.Put(card, 112, "15");
-            Cards.Put(card, 55, "00");
             bool error;
 
-            Assert.Equal(15.00m, ReadBonus(Cards.Open(reader, card), out error));
+            Assert.Equal(15.00m, ReadBonus(Cards.Open(reader, Card("00002000", "00001500")), out error));
             Assert.True(error);
         }
 
         [Theory, MemberData(nameof(Readers))]
         public void ReadBonus_HexCodedPurse_IsReadByteByByteAndWrittenBackAsDigits(string reader)
         {
-            byte[] card = Card();
-            Cards.Put(card, 90, "00000A0B");
-            Cards.Put(card, 78, "00");
-            Cards.Put(card, 56, "00");
-            Cards.Put(card, 112, "0A");
-            Cards.Put(card, 55, "0B");
             bool error;
 
-            Assert.Equal(10.11m, ReadBonus(Cards.Open(reader, card), out error));
+            Assert.Equal(10.11m, ReadBonus(Cards.Open(reader, Card("00000A0B", "00000A0B")), out error));
             Assert.False(error);
             Assert.Equal(new[] { "00001011", "00001011" }, Purse2(Cards.Card(reader)));
         }
