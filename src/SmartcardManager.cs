@@ -100,11 +100,11 @@ namespace SmartTerminal
 				this.states[i].Reader = readers[i];
 
 			backgroundWorker = new BackgroundWorker();
+			backgroundWorker.WorkerSupportsCancellation = true;
 			// With no readers the worker is never started, so no events are raised until Interrupt
 			// is cycled.
 			if (readers.Count > 0)
 			{
-				backgroundWorker.WorkerSupportsCancellation = true;
 				backgroundWorker.DoWork += WaitChangeStatus;
 				backgroundWorker.RunWorkerAsync();
 			}

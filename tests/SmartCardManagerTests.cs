@@ -31,10 +31,13 @@ namespace SmartTerminal.Tests
             foreach (string reader in new[] { Cards.XX44, Cards.XX7X, Cards.XX7XRF, Cards.NeptunCL })
                 Cards.Reader(reader);
             Cards.Eject(Cards.XX7X);
-            SmartCardManager manager = null;
+            return Restart(SmartCardManager.GetManager());
+        }
+
+        static SmartCardManager Restart(SmartCardManager manager)
+        {
             OutsideTestContext(() =>
             {
-                manager = SmartCardManager.GetManager();
                 manager.Interrupt = true;
                 // The stopped watch ends once its pending status call returns.
                 Thread.Sleep(1100);
@@ -156,13 +159,22 @@ namespace SmartTerminal.Tests
             }
         }
 
+        /// <summary>Dispose works once per process, so the one case that calls it also takes the start with no reader.</summary>
         [Fact]
-        public void ReleaseReadersListAndDispose_EmptyTheListAndStopTheWatch()
+        public void InterruptCycledAfterAStartWithNoReader_ListsTheReaderAdded_ThenReleaseAndDisposeStopTheWatch()
         {
             SmartCardManager manager = Contact();
+            foreach (string reader in Directory.GetDirectories(Environment.GetEnvironmentVariable("SCARD_READERS")))
+                Directory.Delete(reader, true);
+            Restart(manager);
+            Assert.Empty((List<string>)manager.MonitorLock);
+
+            Cards.Reader(Cards.XX7X);
+            Restart(manager);
+            Assert.Equal(new[] { Cards.XX7X }, (List<string>)manager.MonitorLock);
+
             ManualResetEventSlim inserted = new ManualResetEventSlim();
             EventHandler onInserted = (sender, e) => inserted.Set();
-
             manager.ReleaseReadersList();
             Assert.Empty((List<string>)manager.MonitorLock);
 
