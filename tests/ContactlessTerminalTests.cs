@@ -229,11 +229,24 @@ namespace SmartTerminal.Tests
         {
             ITerminalObject terminal = Cards.Open(reader, Cards.Mifare(1024));
 
-            Assert.Equal(Data, terminal.WriteBlockN(8, Data));
-            terminal.WriteDataBlock(9, "FF D6 00 09 10 " + Data);
-
-            Assert.Equal(new[] { Data, Data }, new[] { Block(reader, 8), Block(reader, 9) });
+            foreach (int block in new[] { 8, 9, 10 })
+                terminal.WriteDataBlock(block, string.Format("FF D6 00 {0:X2} 10 {1}", block, Data));
+            Assert.Equal(new[] { Data, Data, Data }, new[] { Block(reader, 8), Block(reader, 9), Block(reader, 10) });
             Assert.Equal(Data, terminal.ReadBlockN(9));
+
+            Assert.Equal(Empty, terminal.WriteBlockN(8, Empty));
+            Assert.Equal(Empty, Block(reader, 8));
+        }
+
+        [Fact]
+        public void WriteBlockN_OnNeptun_WritesBlock8WithKeyBWhenKeyADiffers()
+        {
+            byte[] card = Cards.Mifare(1024);
+            Cards.Put(card, 11 * 16, "11 22 33 44 55 66 78 77 88 69 2A 63 5A 3C 21 72");
+
+            Cards.Open(Cards.NeptunCL, card).WriteBlockN(8, Data);
+
+            Assert.Equal(Data, Block(Cards.NeptunCL, 8));
         }
 
         [Theory, MemberData(nameof(Readers))]

@@ -2172,7 +2172,7 @@ namespace SmartTerminal.Terminals
         }
         public void WriteDataBlock(int block, string blockbytes)
         {
-            this.WriteDataCardBlock(block.ToString(), blockbytes);
+            this.WriteDataCardBlock(Conversion.Hex(block), blockbytes);
         }
 
         public string ReadBlockN(int block)

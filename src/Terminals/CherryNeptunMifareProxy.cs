@@ -861,7 +861,7 @@ namespace SmartTerminal.Terminals
                 {//write to the card
                     if (rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
                     {
-                        send = new APDUCmd("FF D6 00 08 10 " + blockbytes);
+                        send = new APDUCmd(blockbytes);
                         rspBlock = Transmit(send);
                         SPCSC.Disconnect();
                     }
@@ -2176,7 +2176,7 @@ namespace SmartTerminal.Terminals
 
         public void WriteDataBlock(int block, string blockbytes)
         {
-            WriteDataCardBlock(block.ToString(), blockbytes);
+            WriteDataCardBlock(Conversion.Hex(block), blockbytes);
         }
 
         public string ReadBlockN(int block)
@@ -2210,7 +2210,7 @@ namespace SmartTerminal.Terminals
         /// <returns></returns>
         public string WriteBlockN(int block, string data)
         {
-            bool success = WriteBlock8(data);
+            bool success = WriteBlock8("FF D6 00 08 10 " + data);
             string result = ReadBlockN(block);
             return result;
         }
