@@ -66,24 +66,29 @@ namespace SmartTerminal.Tests
             string cardNumber, kategorie, gueltigkeit;
             bool error;
 
-            terminal.WriteBoerse(1, 1250);
+            Assert.False(terminal.WriteBoerse(1, 1250));
 
             Assert.Equal(Zeros, Block(reader, 5));
             Assert.Equal(0m, terminal.ReadBonus(out cardNumber, out kategorie, out error, out gueltigkeit));
         }
 
         [Theory, MemberData(nameof(Readers))]
-        public void ReadBonus_RepairsAReversedCardNumber(string reader)
+        public void ReadBonus_RepairsAReversedCardNumber_AndKeepsCategoryAndValidity(string reader)
         {
             byte[] card = Customer();
-            Cards.Put(card, 2 * 16 + 8, "37 36 35 34 33 32 31 30");
+            Cards.Put(card, 2 * 16, "49 96 FF 39 30 06 25 20 37 36 35 34 33 32 31 30");
+            ITerminalObject terminal = Cards.Open(reader, card);
             string cardNumber, kategorie, gueltigkeit, falseNumber;
             bool error;
 
-            Cards.Open(reader, card).ReadBonus(out cardNumber, out kategorie, out error, out falseNumber, out gueltigkeit);
+            terminal.ReadBonus(out cardNumber, out kategorie, out error, out falseNumber, out gueltigkeit);
 
-            Assert.Equal(new[] { "01234567", "76543210" }, new[] { falseNumber, cardNumber });
-            Assert.Equal("31 96 FF 39 31 12 99 20 30 31 32 33 34 35 36 37", Block(reader, 2));
+            Assert.Equal(new[] { "01234567", "76543210", "49", "30 06 25" }, new[] { falseNumber, cardNumber, kategorie, gueltigkeit });
+            Assert.Equal("49 96 FF 39 30 06 25 20 30 31 32 33 34 35 36 37", Block(reader, 2));
+
+            // The repaired number is read in order now, and block 2 stays as it is.
+            terminal.ReadBonus(out cardNumber, out kategorie, out error, out falseNumber, out gueltigkeit);
+            Assert.Equal("49 96 FF 39 30 06 25 20 30 31 32 33 34 35 36 37", Block(reader, 2));
         }
 
         [Theory, MemberData(nameof(Readers))]
@@ -141,12 +146,15 @@ namespace SmartTerminal.Tests
         }
 
         [Theory, MemberData(nameof(Readers))]
-        public void WriteBlock_WritesCategoryAndValidityIntoBlock2(string reader)
+        public void WriteBlock_WritesCategoryAndValidityIntoBlock2_AndTheCategoryIntoAnotherBlock(string reader)
         {
             ITerminalObject terminal = Cards.Open(reader, Customer());
 
             Assert.True(terminal.WriteBlock(2, 49, new DateTime(2025, 6, 30)));
+            Assert.Equal("49 96 FF 39 30 06 25 20 38 37 36 35 34 33 32 31", Block(reader, 2));
 
+            Assert.True(terminal.WriteBlock(1, 39, new DateTime(2025, 6, 30)));
+            Assert.Equal("39 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00", Block(reader, 1));
             Assert.Equal("49 96 FF 39 30 06 25 20 38 37 36 35 34 33 32 31", Block(reader, 2));
         }
 
@@ -185,6 +193,10 @@ namespace SmartTerminal.Tests
 
             Assert.True(terminal.WriteHasAccess(false));
             Assert.False(terminal.HasAccess());
+
+            Cards.Eject(reader);
+            Assert.False(terminal.HasAccess());
+            Assert.False(terminal.WriteHasAccess(true));
         }
 
         [Theory, MemberData(nameof(Readers))]
@@ -235,7 +247,8 @@ namespace SmartTerminal.Tests
             Assert.Equal(Data, terminal.ReadBlockN(9));
 
             Assert.Equal(Empty, terminal.WriteBlockN(8, Empty));
-            Assert.Equal(Empty, Block(reader, 8));
+            Assert.Equal(Zeros, terminal.WriteBlockN(9, Zeros));
+            Assert.Equal(new[] { Empty, Zeros }, new[] { Block(reader, 8), Block(reader, 9) });
         }
 
         [Fact]

@@ -111,10 +111,12 @@ namespace SmartTerminal.Terminals
                     }
 
                 }
-
+            }
+            catch { }
+            finally
+            {
                 SPCSC.Disconnect();
             }
-            catch { };
 
             return temp;
 
@@ -162,11 +164,11 @@ namespace SmartTerminal.Terminals
                     {
                         falseNumber = cardNumber;
 
-                        cardNumber = this.WriteBlock2(cardNumber);
+                        cardNumber = this.WriteBlock2(cardNumber, rt.DataOutStr.Substring(0, 23));
                     }
                     else
                     {
-                        cardNumber = this.WriteBlock2(cardNumber, true);
+                        cardNumber = this.WriteBlock2(cardNumber, true, rt.DataOutStr.Substring(0, 23));
                     }
                 }
             }
@@ -196,7 +198,7 @@ namespace SmartTerminal.Terminals
             return borse;
         }
 
-        private string WriteBlock2(string cardNumber)
+        private string WriteBlock2(string cardNumber, string head = "31 96 FF 39 31 12 99 20")
         {
             string cod = string.Empty;
             for (int i = 7; i >= 0; i--)
@@ -204,7 +206,7 @@ namespace SmartTerminal.Terminals
                 cod += cardNumber[i].ToString();
             }
 
-            string block = string.Format("FF D6 00 02 10 31 96 FF 39 31 12 99 20 {0} {1} {2} {3} {4} {5} {6} {7}",
+            string block = string.Format("FF D6 00 02 10 {8} {0} {1} {2} {3} {4} {5} {6} {7}",
                                                             int.Parse(cod.Substring(7, 1)) + 30,
                                                             int.Parse(cod.Substring(6, 1)) + 30,
                                                             int.Parse(cod.Substring(5, 1)) + 30,
@@ -212,7 +214,7 @@ namespace SmartTerminal.Terminals
                                                             int.Parse(cod.Substring(3, 1)) + 30,
                                                             int.Parse(cod.Substring(2, 1)) + 30,
                                                             int.Parse(cod.Substring(1, 1)) + 30,
-                                                            int.Parse(cod.Substring(0, 1)) + 30);
+                                                            int.Parse(cod.Substring(0, 1)) + 30, head);
 
             SPCSC.Disconnect();
 
@@ -240,7 +242,7 @@ namespace SmartTerminal.Terminals
             return cod;
         }
 
-        private string WriteBlock2(string cardNumber, bool ngueltigkeit)
+        private string WriteBlock2(string cardNumber, bool ngueltigkeit, string head)
         {
             string cod = string.Empty;
             for (int i = 0; i <= 7; i++)
@@ -248,7 +250,7 @@ namespace SmartTerminal.Terminals
                 cod += cardNumber[i].ToString();
             }
 
-            string block = string.Format("FF D6 00 02 10 31 96 FF 39 31 12 99 20 {0} {1} {2} {3} {4} {5} {6} {7}",
+            string block = string.Format("FF D6 00 02 10 {8} {0} {1} {2} {3} {4} {5} {6} {7}",
                                                             int.Parse(cod.Substring(7, 1)) + 30,
                                                             int.Parse(cod.Substring(6, 1)) + 30,
                                                             int.Parse(cod.Substring(5, 1)) + 30,
@@ -256,7 +258,7 @@ namespace SmartTerminal.Terminals
                                                             int.Parse(cod.Substring(3, 1)) + 30,
                                                             int.Parse(cod.Substring(2, 1)) + 30,
                                                             int.Parse(cod.Substring(1, 1)) + 30,
-                                                            int.Parse(cod.Substring(0, 1)) + 30);
+                                                            int.Parse(cod.Substring(0, 1)) + 30, head);
 
             SPCSC.Disconnect();
 
@@ -442,7 +444,7 @@ namespace SmartTerminal.Terminals
                 }
             }
 
-            return true;
+            return false;
         }
 
 
@@ -830,35 +832,35 @@ namespace SmartTerminal.Terminals
 
                         SPCSC.Disconnect();
                     }
-                    else
+                }
+                else
+                {
+                    //evtl. hat die Sektorkarte einen anderen Schlüssel
+                    //Kartenschlüssel auf 2A 63 5A 3C 21 72
+                    SPCSC.Disconnect();
+                    SPCSC.SetReader("Cherry SmartTerminal XX7X-RF 0");
+                    ApduIn = new APDUCmd("FF 82 00 10 06 2A 63 5A 3C 21 72");
+                    ReturnCode = SPCSC.ConnectCard();
+
+                    rt = Transmit(ApduIn);
+
+
+                    if (rt.SW1 == 0x90 && rt.SW2 == 0)
                     {
-                        //evtl. hat die Sektorkarte einen anderen Schlüssel
-                        //Kartenschlüssel auf 2A 63 5A 3C 21 72
-                        SPCSC.Disconnect();
-                        SPCSC.SetReader("Cherry SmartTerminal XX7X-RF 0");
-                        ApduIn = new APDUCmd("FF 82 00 10 06 2A 63 5A 3C 21 72");
-                        ReturnCode = SPCSC.ConnectCard();
 
+                        ApduIn = new APDUCmd("FF 86 00 00 05 01 00 0F 61 10");
                         rt = Transmit(ApduIn);
-
 
                         if (rt.SW1 == 0x90 && rt.SW2 == 0)
                         {
-
-                            ApduIn = new APDUCmd("FF 86 00 00 05 01 00 0F 61 10");
-                            rt = Transmit(ApduIn);
-
                             if (rt.SW1 == 0x90 && rt.SW2 == 0)
                             {
-                                if (rt.SW1 == 0x90 && rt.SW2 == 0)
-                                {
-                                    ApduIn = new APDUCmd(blockbytes);
+                                ApduIn = new APDUCmd(blockbytes);
 
 
-                                    rt = Transmit(ApduIn);
+                                rt = Transmit(ApduIn);
 
-                                    SPCSC.Disconnect();
-                                }
+                                SPCSC.Disconnect();
                             }
                         }
                     }
@@ -1129,41 +1131,41 @@ namespace SmartTerminal.Terminals
 
                         SPCSC.Disconnect();
                     }
-                    else
+                }
+                else
+                {
+                    //evtl. hat die Sektorkarte einen anderen Schlüssel
+                    //Kartenschlüssel auf 2A 63 5A 3C 21 72
+                    SPCSC.Disconnect();
+                    SPCSC.SetReader("Cherry SmartTerminal XX7X-RF 0");
+                    ApduIn = new APDUCmd("FF 82 00 10 06 2A 63 5A 3C 21 72");
+                    ReturnCode = SPCSC.ConnectCard();
+
+                    rt = Transmit(ApduIn);
+
+
+                    if (rt.SW1 == 0x90 && rt.SW2 == 0)
                     {
-                        //evtl. hat die Sektorkarte einen anderen Schlüssel
-                        //Kartenschlüssel auf 2A 63 5A 3C 21 72
+
                         SPCSC.Disconnect();
-                        SPCSC.SetReader("Cherry SmartTerminal XX7X-RF 0");
-                        ApduIn = new APDUCmd("FF 82 00 10 06 2A 63 5A 3C 21 72");
+
                         ReturnCode = SPCSC.ConnectCard();
 
                         rt = Transmit(ApduIn);
 
+                        ApduIn = new APDUCmd("FF 86 00 00 05 01 00 0A 61 10");
+                        rt = Transmit(ApduIn);
 
                         if (rt.SW1 == 0x90 && rt.SW2 == 0)
                         {
-
-                            SPCSC.Disconnect();
-
-                            ReturnCode = SPCSC.ConnectCard();
-
-                            rt = Transmit(ApduIn);
-
-                            ApduIn = new APDUCmd("FF 86 00 00 05 01 00 0A 61 10");
-                            rt = Transmit(ApduIn);
-
                             if (rt.SW1 == 0x90 && rt.SW2 == 0)
                             {
-                                if (rt.SW1 == 0x90 && rt.SW2 == 0)
-                                {
-                                    ApduIn = new APDUCmd(blockbytes);
+                                ApduIn = new APDUCmd(blockbytes);
 
 
-                                    rt = Transmit(ApduIn);
+                                rt = Transmit(ApduIn);
 
-                                    SPCSC.Disconnect();
-                                }
+                                SPCSC.Disconnect();
                             }
                         }
                     }
@@ -1679,12 +1681,12 @@ namespace SmartTerminal.Terminals
 
             if (rt.SW1 == 0x90 && rt.SW2 == 0)
             {
-                ApduIn = new APDUCmd("FF 86 00 00 05 01 00 02 60 01");
+                ApduIn = new APDUCmd(string.Format("FF 86 00 00 05 01 00 {0:X2} 60 01", block));
                 rt = Transmit(ApduIn);
 
                 if (rt.SW1 == 0x90 && rt.SW2 == 0)
                 {
-                    ApduIn = new APDUCmd(string.Format("FF D6 00 02 10 {0}", dataValue));
+                    ApduIn = new APDUCmd(string.Format("FF D6 00 {0:X2} 10 {1}", block, dataValue));
                     rt = Transmit(ApduIn);
 
                     SPCSC.Disconnect();
@@ -2091,6 +2093,8 @@ namespace SmartTerminal.Terminals
         {
 
             string bytes0 = this.ReadBlockBytes(6);
+            if (bytes0 == string.Empty)
+                return false;
             string bytes1 = this.ReadBlockBytes(3);
             string behav = bytes0.Substring(27, 2);
             if (behav == "33") return true;
@@ -2100,6 +2104,8 @@ namespace SmartTerminal.Terminals
         public bool WriteHasAccess(bool hasAccess)
         {
             string data = this.ReadBlockBytes(6);
+            if (data == string.Empty)
+                return false;
 
             string acc = string.Empty;
             if (hasAccess == true)
@@ -2187,7 +2193,7 @@ namespace SmartTerminal.Terminals
 
         public string WriteBlockN(int block, string data)
         {
-            this.WriteBlock8("FF D6 00 08 10 " + data);
+            this.WriteBlock8(string.Format("FF D6 00 {0:X2} 10 {1}", block, data));
             return this.ReadBlockN(block);
         }
 

@@ -112,9 +112,12 @@ namespace SmartTerminal.Terminals
                         }
                     }
                 }
-                SPCSC.Disconnect();
             }
             catch { }
+            finally
+            {
+                SPCSC.Disconnect();
+            }
             return values;
             #endregion
         }
@@ -169,11 +172,11 @@ namespace SmartTerminal.Terminals
                 if (int.Parse(cardNumber.Substring(0, 2)) < 11)
                 {
                     falseNumber = cardNumber;
-                    cardNumber = WriteBlock2(cardNumber);
+                    cardNumber = WriteBlock2(cardNumber, rspBlock.DataOutStr.Substring(0, 23));
                 }
                 else
                 {
-                    cardNumber = WriteBlock2(cardNumber, true);
+                    cardNumber = WriteBlock2(cardNumber, true, rspBlock.DataOutStr.Substring(0, 23));
                 }
             }
             SPCSC.Disconnect();
@@ -197,7 +200,7 @@ namespace SmartTerminal.Terminals
             return value;
         }
 
-        private string WriteBlock2(string cardNumber)
+        private string WriteBlock2(string cardNumber, string head = "31 96 FF 39 31 12 99 20")
         {
 
             string card = string.Empty;
@@ -206,10 +209,10 @@ namespace SmartTerminal.Terminals
                 card += cardNumber[i].ToString();
 
             }
-            string tempSend = String.Format("FF D6 00 02 10 31 96 FF 39 31 12 99 20 {0} {1} {2} {3} {4} {5} {6} {7}",
+            string tempSend = String.Format("FF D6 00 02 10 {8} {0} {1} {2} {3} {4} {5} {6} {7}",
                 int.Parse(card.Substring(7, 1)) + 30, int.Parse(card.Substring(6, 1)) + 30,int.Parse(card.Substring(5, 1)) + 30,int.Parse(card.Substring(4, 1)) + 30,
                 int.Parse(card.Substring(3, 1)) + 30,int.Parse(card.Substring(2, 1)) + 30,int.Parse(card.Substring(1, 1)) + 30,
-                int.Parse(card.Substring(0, 1)) + 30);
+                int.Parse(card.Substring(0, 1)) + 30, head);
             SPCSC.Disconnect();
             SPCSC.SetReader("Cherry Smartcard Terminal TC 13xx-CL 0");
             //Datenkarte
@@ -230,7 +233,7 @@ namespace SmartTerminal.Terminals
             return card;
         }
 
-        private string WriteBlock2(string cardNumber, bool ngueltigkeit)
+        private string WriteBlock2(string cardNumber, bool ngueltigkeit, string head)
         {
 
             string card = string.Empty;
@@ -239,7 +242,7 @@ namespace SmartTerminal.Terminals
                 card += cardNumber[i].ToString();
 
             }
-            string tempSend = String.Format("FF D6 00 02 10 31 96 FF 39 31 12 99 20 {0} {1} {2} {3} {4} {5} {6} {7}",
+            string tempSend = String.Format("FF D6 00 02 10 {8} {0} {1} {2} {3} {4} {5} {6} {7}",
                 int.Parse(card.Substring(7, 1)) + 30,
                 int.Parse(card.Substring(6, 1)) + 30,
                 int.Parse(card.Substring(5, 1)) + 30,
@@ -247,7 +250,7 @@ namespace SmartTerminal.Terminals
                 int.Parse(card.Substring(3, 1)) + 30,
                 int.Parse(card.Substring(2, 1)) + 30,
                 int.Parse(card.Substring(1, 1)) + 30,
-                int.Parse(card.Substring(0, 1)) + 30);
+                int.Parse(card.Substring(0, 1)) + 30, head);
             SPCSC.Disconnect();
             SPCSC.SetReader("Cherry Smartcard Terminal TC 13xx-CL 0");
             //Datenkarte
@@ -415,7 +418,7 @@ namespace SmartTerminal.Terminals
                     }
                 }
 
-                return true;
+                return rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00;
             
         }
 
@@ -1592,11 +1595,11 @@ namespace SmartTerminal.Terminals
             APDURsp rspBlock = Transmit(send);
             if (rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
             {
-                send = new APDUCmd("FF 86 00 00 05 01 00 02 60 01");
+                send = new APDUCmd(string.Format("FF 86 00 00 05 01 00 {0:X2} 60 01", block));
                 rspBlock = Transmit(send);
                 if (rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
                 {
-                    send = new APDUCmd(string.Format("FF D6 00 02 10 {0}", blockBytes));
+                    send = new APDUCmd(string.Format("FF D6 00 {0:X2} 10 {1}", block, blockBytes));
                     rspBlock = Transmit(send);
                     SPCSC.Disconnect();
                 }
@@ -2101,6 +2104,8 @@ namespace SmartTerminal.Terminals
         public bool HasAccess()
         {
             string tempSchreibSperre = ReadBlockBytes(6);
+            if (tempSchreibSperre == string.Empty)
+                return false;
             string tempBlock = ReadBlockBytes(3);
             string tempBytes = tempSchreibSperre.Substring((6 * 3) + 9, 2);
             if (tempBytes == "33")
@@ -2111,6 +2116,8 @@ namespace SmartTerminal.Terminals
         public bool WriteHasAccess(bool hasAccess)
         {
             string tempSchreibSperre = ReadBlockBytes(6);
+            if (tempSchreibSperre == string.Empty)
+                return false;
             string tempSchreibSperreNeu = hasAccess ? "33" : "FF";
 
             string Block6 = tempSchreibSperre.Substring(0, (6 * 3) + 9) + tempSchreibSperreNeu +
@@ -2210,7 +2217,7 @@ namespace SmartTerminal.Terminals
         /// <returns></returns>
         public string WriteBlockN(int block, string data)
         {
-            bool success = WriteBlock8("FF D6 00 08 10 " + data);
+            bool success = WriteBlock8(string.Format("FF D6 00 {0:X2} 10 {1}", block, data));
             string result = ReadBlockN(block);
             return result;
         }
@@ -2702,7 +2709,7 @@ namespace SmartTerminal.Terminals
                             if (rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
                             {
 
-                                return 2;
+                                return 3;
                             }
                             return -1;
                         }
