@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using ICardServerCode.DataCard;
 using SmartTerminal.Terminals;
@@ -264,6 +265,9 @@ namespace SmartTerminal.Tests
             Assert.Equal(identification, terminal.ReadBlockN(1));
             Assert.Equal(identification, terminal.WriteBlockN(1, "00"));
             Assert.Equal(card, Cards.Card(reader));
+
+            Cards.Eject(reader);
+            Assert.Equal("", terminal.ReadBytes(39, 8));
         }
 
         [Theory, MemberData(nameof(Readers))]
@@ -290,6 +294,26 @@ namespace SmartTerminal.Tests
             Assert.Equal(0, reader.Write(1, 32000, 2, 1, "4950", ApiLibrary.Target.Hex));
 
             Assert.Equal(new[] { "IP", "IP" }, new[] { reader.Read(0, 100, 2, ApiLibrary.Target.Byte), reader.Read(1, 32000, 2, ApiLibrary.Target.File) });
+        }
+
+        [Fact]
+        public void SmartReaders_ReleaseTheFormerContextWhenTheyConnectAgain()
+        {
+            foreach (string name in new[] { Cards.XX44, Cards.XX7X, Cards.Neptun })
+                Cards.Insert(name, Cards.Memory());
+            Terminals.Smart.CherryXX44 xx44 = new Terminals.Smart.CherryXX44();
+            Terminals.Smart.CherryXX7X xx7x = new Terminals.Smart.CherryXX7X();
+            Terminals.Smart.CherryNeptun neptun = new Terminals.Smart.CherryNeptun();
+            Func<uint>[] connects = { xx44.Connect, xx7x.Connect, neptun.Connect };
+
+            foreach (Func<uint> connect in connects)
+            {
+                Assert.Equal(0u, connect());
+                IntPtr former = (IntPtr)connect.Target.GetType().GetField("scardcontext", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connect.Target);
+                Assert.Equal(0u, connect());
+                // Released already: the PC/SC answer for an invalid handle.
+                Assert.Equal(0x80100003u, UnsafeNativeMethods.ReleaseContext(former));
+            }
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace SmartTerminal.Terminals
         public string GetEnumDescription(Enum value)
         {
             // Uses the DescriptionAttribute text when one is present and the enum name otherwise.
-            DescriptionAttribute[] descriptionAttributeArray = (DescriptionAttribute[])value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false);
+            DescriptionAttribute[] descriptionAttributeArray = (DescriptionAttribute[])value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (descriptionAttributeArray != null && descriptionAttributeArray.Length != 0)
                 return descriptionAttributeArray[0].Description;
             return value.ToString();

@@ -27,8 +27,9 @@ namespace SmartTerminal.Terminals.Smart
         {
             /// Disconnect Reader
             uint result = DisConnect();
-            // Cleared so that SCardEstablishContext writes a fresh context. The disconnect status
-            // in result is not used.
+            // Released and cleared so that SCardEstablishContext writes a fresh context. The
+            // disconnect status in result is not used.
+            UnsafeNativeMethods.ReleaseContext(scardcontext);
             scardcontext = IntPtr.Zero;
 
             ///Greife erneut auf den Reader zu.
@@ -71,7 +72,7 @@ namespace SmartTerminal.Terminals.Smart
         /// <returns></returns>
         internal string Read(int cardType, int pos, int length, Target target)
         {
-            uint result;
+            uint result = 1;
             // length must be at least 1, because the native calls get ref buff[0] and that throws
             // IndexOutOfRangeException on an empty array.
             byte[] buff = new byte[length];
@@ -90,13 +91,14 @@ namespace SmartTerminal.Terminals.Smart
             }
             else
             {
-                // The I2C read runs only if bus init succeeds. Otherwise buff stays all zero.
+                // The I2C read runs only if bus init succeeds. Otherwise result stays non-zero.
                 if (SCI2C_Init())
                     result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
             }
 
-            // The read status is not checked here, so bytes a failed read did not fill are
-            // converted as 0. An unknown target gives an empty string.
+            // A failed read gives an empty string, and so does an unknown target.
+            if (result != 0)
+                return string.Empty;
             ConvertBytes convert = new ConvertBytes();
             switch (target)
             {

@@ -35,8 +35,9 @@ namespace SmartTerminal.Terminals.Smart
 
             /// Disconnect Reader
             result = DisConnect();
-            // Zeroed so that SCardEstablishContext writes a new context into it. The disconnect
-            // result is not used.
+            // Released and zeroed so that SCardEstablishContext writes a new context into it. The
+            // disconnect result is not used.
+            UnsafeNativeMethods.ReleaseContext(scardcontext);
             scardcontext = IntPtr.Zero;
 
             ///Greife erneut auf den Reader zu.
@@ -94,7 +95,7 @@ namespace SmartTerminal.Terminals.Smart
         /// <returns></returns>
         internal string Read(int cardType, int pos, int length, Target target)
         {
-            uint result;
+            uint result = 1;
             // length must be 1 or more, since ref buff[0] on an empty array throws
             // IndexOutOfRangeException.
             byte[] buff = new byte[length];
@@ -114,13 +115,14 @@ namespace SmartTerminal.Terminals.Smart
             }
             else
             {
-                // The I2C read is skipped when bus init fails, leaving buff all zero.
+                // The I2C read is skipped when bus init fails, leaving result non-zero.
                 if (SCI2C_Init())
                     result = (uint)CherryClassicApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
             }
 
-            // The conversion runs regardless of the read status, so unread bytes appear as 0.
-            // Targets outside the three cases return an empty string.
+            // A failed read returns an empty string, as do targets outside the three cases.
+            if (result != 0)
+                return string.Empty;
             ConvertBytes convert = new ConvertBytes();
             switch (target)
             {

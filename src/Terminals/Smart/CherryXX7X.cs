@@ -34,8 +34,9 @@ namespace SmartTerminal.Terminals.Smart
 
             /// Disconnect Reader
             result = DisConnect();
-            // Reset so that SCardEstablishContext stores a new context. The disconnect status is
-            // dropped.
+            // Released and reset so that SCardEstablishContext stores a new context. The
+            // disconnect status is dropped.
+            UnsafeNativeMethods.ReleaseContext(scardcontext);
             scardcontext = IntPtr.Zero;
 
             ///Greife erneut auf den Reader zu.
@@ -78,7 +79,7 @@ namespace SmartTerminal.Terminals.Smart
         /// <returns></returns>
         internal string Read(int cardType, int pos, int length, Target target)
         {
-            uint result;
+            uint result = 1;
             // A length of 0 makes ref buff[0] throw IndexOutOfRangeException, so at least 1 is
             // required.
             byte[] buff = new byte[length];
@@ -98,13 +99,14 @@ namespace SmartTerminal.Terminals.Smart
             }
             else
             {
-                // If bus init fails the I2C read does not run, and buff keeps its zero bytes.
+                // If bus init fails the I2C read does not run, and result stays non-zero.
                 if (SCI2C_Init())
                     result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
             }
 
-            // The read status is ignored, so bytes a failed read left alone are converted as 0.
-            // Any other target returns an empty string.
+            // A failed read returns an empty string, and so does any other target.
+            if (result != 0)
+                return string.Empty;
             ConvertBytes convert = new ConvertBytes();
             switch (target)
             {
