@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace SmartTerminal
@@ -200,12 +201,12 @@ namespace SmartTerminal
 		
 		#region Background worker
 		/// <summary>
-		/// Each status call blocks for up to 1000 ms, so a cleared states array or invalid context
-		/// is seen within about a second.
+		/// Each status call blocks for up to 1000 ms, so a cancellation, a cleared states array or
+		/// an invalid context is seen within about a second.
 		/// </summary>
 		void WaitChangeStatus(object sender, DoWorkEventArgs e)
 		{
-			 while (!e.Cancel && this.states != null)
+			 while (!((BackgroundWorker)sender).CancellationPending && this.states != null)
 			 {
 				 try 
 				 {
@@ -223,9 +224,14 @@ namespace SmartTerminal
 					 }
 
 					 // A timeout means no reader changed, so the stored states are left as they
-					 // are.
-					 if (status == SmartcardErrorCode.Timeout)
+					 // are. Any other error leaves them too, after a wait as long as the status
+					 // call's.
+					 if (status != SmartcardErrorCode.None)
+					 {
+						 if (status != SmartcardErrorCode.Timeout)
+							 Thread.Sleep(1000);
 						 continue;
+					 }
 
 					 for (int i = 0; i < states.Length; i++)
 					 {

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -63,6 +66,11 @@ namespace SmartTerminal.Tests
         static SmartCardManager Contact()
         {
             return Manager("", "kontaktierte Karten");
+        }
+
+        static T Field<T>(SmartCardManager manager, string name)
+        {
+            return (T)typeof(SmartCardManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
         }
 
         [Theory]
@@ -157,6 +165,38 @@ namespace SmartTerminal.Tests
                 manager.CardInserted -= onInserted;
                 Directory.Delete(added, true);
             }
+        }
+
+        [Fact]
+        public void Interrupt_SetTrueThenAtOnceFalse_EndsTheFormerWatch()
+        {
+            SmartCardManager manager = Contact();
+            BackgroundWorker former = Field<BackgroundWorker>(manager, "backgroundWorker");
+
+            OutsideTestContext(() =>
+            {
+                manager.Interrupt = true;
+                manager.Interrupt = false;
+            });
+            Thread.Sleep(2500);
+
+            Assert.False(former.IsBusy);
+            Assert.True(Field<BackgroundWorker>(manager, "backgroundWorker").IsBusy);
+        }
+
+        [Fact]
+        public void Watch_WhenTheStatusCallFails_WaitsInsteadOfSpinning()
+        {
+            SmartCardManager manager = Contact();
+            // The context turns invalid, as when the card service stops: every status call fails at once.
+            UnsafeNativeMethods.ReleaseContext(Field<SmartcardContextSafeHandle>(manager, "context").DangerousGetHandle());
+
+            TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(1000);
+            TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime - before;
+            Restart(manager);
+
+            Assert.True(used < TimeSpan.FromMilliseconds(300), "CPU time while waiting: " + used);
         }
 
         /// <summary>Dispose works once per process, so the one case that calls it also takes the start with no reader.</summary>
