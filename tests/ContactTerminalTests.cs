@@ -293,7 +293,7 @@ namespace SmartTerminal.Tests
             Assert.Equal(0, reader.Write(0, 100, 2, 1, "4950", ApiLibrary.Target.Hex));
             Assert.Equal(0, reader.Write(1, 32000, 2, 1, "4950", ApiLibrary.Target.Hex));
 
-            Assert.Equal(new[] { "IP", "IP" }, new[] { reader.Read(0, 100, 2, ApiLibrary.Target.Byte), reader.Read(1, 32000, 2, ApiLibrary.Target.File) });
+            Assert.Equal(new[] { "IP", "IP" }, new[] { reader.Read(0, 100, 2, ApiLibrary.Target.ASCII), reader.Read(1, 32000, 2, ApiLibrary.Target.ASCII) });
         }
 
         [Fact]

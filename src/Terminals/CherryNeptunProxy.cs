@@ -343,7 +343,7 @@ namespace SmartTerminal.Terminals
 
         private string GetKartenkennung()
         {
-            return this.terminal.Read(0, 51, 1, Target.Byte);
+            return this.terminal.Read(0, 51, 1, Target.ASCII);
         }
 
         private string GetCustomerIdentification()
@@ -356,17 +356,17 @@ namespace SmartTerminal.Terminals
                 str = "IP";
             // Result layout: 12 bytes from 27 as text, then the marker, then "00".
             // GetCustomerIdentification(string, string) relies on characters 0 to 3 and 4 to 11.
-            return this.terminal.Read(0, 27, 12, Target.Byte) + str + "00";
+            return this.terminal.Read(0, 27, 12, Target.ASCII) + str + "00";
         }
 
         private string GetIPKennung()
         {
-            return this.terminal.Read(0, 8, 2, Target.Byte);
+            return this.terminal.Read(0, 8, 2, Target.ASCII);
         }
 
         private string GetCardNumber()
         {
-            return this.terminal.Read(0, 39, 8, Target.Byte);
+            return this.terminal.Read(0, 39, 8, Target.ASCII);
         }
 
         private string GetCategory()
@@ -377,7 +377,7 @@ namespace SmartTerminal.Terminals
         private decimal GetBoerseAboPlus(out bool error)
         {
             error = false;
-            string realData = this.terminal.Read(0, 60, 4, ApiLibrary.Target.Hex);
+            string realData = this.terminal.Read(0, 60, 4, Target.Hex);
             if (realData == "FFFFFFFF")
                 realData = "00000000";
             StringBuilder stringBuilder = new StringBuilder();
@@ -445,7 +445,7 @@ namespace SmartTerminal.Terminals
         private decimal GetBonusAboPlus(out bool error)
         {
             error = false;
-            string realData = this.terminal.Read(0, 121, 3, ApiLibrary.Target.Hex);
+            string realData = this.terminal.Read(0, 121, 3, Target.Hex);
             if (realData == "FFFFFF")
                 realData = "00000000";
             StringBuilder stringBuilder = new StringBuilder();
@@ -504,7 +504,7 @@ namespace SmartTerminal.Terminals
         private decimal GetBonus(out bool error)
         {
             error = false;
-            string realData = this.terminal.Read(0, 90, 4, ApiLibrary.Target.Hex);
+            string realData = this.terminal.Read(0, 90, 4, Target.Hex);
             if (realData == "FFFFFFFF")
                 realData = "00000000";
             if (!this.TestControlBits(realData))
@@ -633,13 +633,13 @@ namespace SmartTerminal.Terminals
             return str4 == realwert.Substring(6, 2);
         }
 
-        public int WriteX(int position, int laenge, string ergebnisT, ApiLibrary.Target ziel)
+        public int WriteX(int position, int laenge, string ergebnisT, Target ziel)
         {
             // Always writes file 0 with mode 1 and Hex, whatever ziel is.
             return this.Write(0, position, laenge, 1, ergebnisT, Target.Hex);
         }
 
-        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, ApiLibrary.Target target)
+        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target target)
         {
             return this.terminal.Write(p, position, laenge, p_2, ergebnisT, target);
         }
@@ -738,10 +738,10 @@ namespace SmartTerminal.Terminals
         {
             // The used length is read from bytes 6 and 7 of file 1 as a big-endian hex number.
             // WriteBlockData stores "0030" there, which gives 48.
-            return (int)Convert.ToUInt32(this.Read(1, 6, 2, ApiLibrary.Target.Hex), 16);
+            return (int)Convert.ToUInt32(this.Read(1, 6, 2, Target.Hex), 16);
         }
 
-        private string Read(int i, int i1, int i2, ApiLibrary.Target hex)
+        private string Read(int i, int i1, int i2, Target hex)
         {
             // Always reads file 1, whatever i is.
             return this.terminal.Read(1, i1, i2, hex);
@@ -982,17 +982,17 @@ namespace SmartTerminal.Terminals
 
         public string ReadBonusData(int index)
         {
-            return this.terminal.Read(0, index, 4, ApiLibrary.Target.Hex);
+            return this.terminal.Read(0, index, 4, Target.Hex);
         }
 
         public string ReadByte(int index)
         {
-            return this.terminal.Read(0, index, 1, ApiLibrary.Target.Hex);
+            return this.terminal.Read(0, index, 1, Target.Hex);
         }
 
         public string ReadBytes(int index, int count)
         {
-            return this.terminal.Read(0, index, count, ApiLibrary.Target.Hex);
+            return this.terminal.Read(0, index, count, Target.Hex);
         }
 
         public void WriteFF(int index)

@@ -62,7 +62,7 @@ namespace SmartTerminal.Terminals
                 if (num2 >= num)
                 	break;
                 num3++;
-                string text = terminal.Read(1, num2, 256, ApiLibrary.Target.Controller);
+                string text = terminal.Read(1, num2, 256, Target.Hex);
                 streamWriter.Write(text);
                 num2 += 256;
             }
@@ -269,7 +269,7 @@ namespace SmartTerminal.Terminals
 
 		public bool WriteLastEntry()
 		{
-            string text = terminal.Read(0, 54, 4, ApiLibrary.Target.Controller);
+            string text = terminal.Read(0, 54, 4, Target.Hex);
             // Only a card whose byte 54 starts with "31" or "FF" gets the entry written. The 4
             // bytes become "FF" followed by the current HHmmss.
             if (text.Substring(0, 2) != "31" && text.Substring(0, 2) != "FF")
@@ -283,7 +283,7 @@ namespace SmartTerminal.Terminals
 				DateTime.Now.Hour,
 				DateTime.Now.Minute,
 				DateTime.Now.Second
-			}), Target.Controller);
+			}), Target.Hex);
 			return true;
 		}
 
@@ -296,7 +296,7 @@ namespace SmartTerminal.Terminals
 				"FF",
 				"FF",
 				"FF"
-			}), Target.Controller);
+			}), Target.Hex);
 		}
 
 		public bool HasAccess()
@@ -320,44 +320,44 @@ namespace SmartTerminal.Terminals
         public void SetDGV(int dgv)
         {
             // dgv is padded to 4 decimal digits, which fill the 2 bytes at 128.
-            terminal.Write(0, 128, 2, 0, dgv.ToString().PadLeft(4, '0'), Target.Controller);
+            terminal.Write(0, 128, 2, 0, dgv.ToString().PadLeft(4, '0'), Target.Hex);
         }
 
         public bool WriteBoerseAboPlus(int newVal)
         {
             // Writes 6 decimal digits into bytes 121..123, the area GetBonusAboPlus reads. Values
             // above 999999 do not fit.
-            return terminal.Write(0, 121, 3, 0, newVal.ToString().PadLeft(6, '0'), Target.Controller) == 0;
+            return terminal.Write(0, 121, 3, 0, newVal.ToString().PadLeft(6, '0'), Target.Hex) == 0;
         }
         
         public string ReadBonusData(int index)
         {
-            return terminal.Read(0, index, 4, ApiLibrary.Target.Controller);
+            return terminal.Read(0, index, 4, Target.Hex);
         }
 
         public string ReadByte(int index)
         {
-            return terminal.Read(0, index, 1, ApiLibrary.Target.Controller);
+            return terminal.Read(0, index, 1, Target.Hex);
         }
 
         public string ReadBytes(int index, int count)
         {
-            return terminal.Read(0, index, count, ApiLibrary.Target.Controller);
+            return terminal.Read(0, index, count, Target.Hex);
         }
 
         public void WriteFF(int index)
         {
-            terminal.Write(0, index, 4, 1, "F".PadRight(8, 'F'), ApiLibrary.Target.Controller);
+            terminal.Write(0, index, 4, 1, "F".PadRight(8, 'F'), Target.Hex);
         }
 
         public void Write00(int index)
         {
-            terminal.Write(0, index, 4, 1, "0".PadRight(8, '0'), ApiLibrary.Target.Controller);
+            terminal.Write(0, index, 4, 1, "0".PadRight(8, '0'), Target.Hex);
         }
         
 		private string GetKartenkennung()
 		{
-			string text = terminal.Read(0, 51, 1, ApiLibrary.Target.File);
+			string text = terminal.Read(0, 51, 1, Target.ASCII);
 			return text;
 		}
 
@@ -371,31 +371,31 @@ namespace SmartTerminal.Terminals
             string text2 = GetIPKennung();
             if (text2 == "IP")
             	text = "IP";
-            string read = terminal.Read(0, 27, 12, ApiLibrary.Target.File);
+            string read = terminal.Read(0, 27, 12, Target.ASCII);
             return read + text + "00";
         }
 
         private string GetIPKennung()
 		{
-			string text = terminal.Read(0, 8, 2, ApiLibrary.Target.File);
+			string text = terminal.Read(0, 8, 2, Target.ASCII);
 			return text;
 		}
 
         private string GetCardNumber()
         {
-            return terminal.Read(0, 39, 8, ApiLibrary.Target.File);
+            return terminal.Read(0, 39, 8, Target.ASCII);
         }
 
         private string GetCategory()
 		{
-			string text = terminal.Read(0, 65, 1, ApiLibrary.Target.Controller);
+			string text = terminal.Read(0, 65, 1, Target.Hex);
 			return text;
 		}
 
 		private decimal GetBonusAboPlus(out bool error)
         {
             error = false;
-            string text = terminal.Read(0, 121, 3, ApiLibrary.Target.Controller);
+            string text = terminal.Read(0, 121, 3, Target.Hex);
             if (text == "FFFFFF")
             {
                 text = "00000000";
@@ -507,7 +507,7 @@ namespace SmartTerminal.Terminals
         private decimal GetBonus(out bool error)
 		{
 			error = false;
-			string text = terminal.Read(0, 90, 4, ApiLibrary.Target.Controller);
+			string text = terminal.Read(0, 90, 4, Target.Hex);
 			if (text == "FFFFFFFF")
             {
                 text = "00000000";
@@ -678,13 +678,13 @@ namespace SmartTerminal.Terminals
             ControlValue = string.Empty;
             if (terminal != null)
             {
-                string a = terminal.Read(0, 78, 1, Target.Controller);
+                string a = terminal.Read(0, 78, 1, Target.Hex);
                 ControlValue = a;
-                string a2 = terminal.Read(0, 56, 1, Target.Controller);
+                string a2 = terminal.Read(0, 56, 1, Target.Hex);
                 ControlValue += a2;
-                string a3 = terminal.Read(0, 112, 1, Target.Controller);
+                string a3 = terminal.Read(0, 112, 1, Target.Hex);
                 ControlValue += a3;
-                string a4 = terminal.Read(0, 55, 1, Target.Controller);
+                string a4 = terminal.Read(0, 55, 1, Target.Hex);
                 ControlValue += a4;
                 if (a == realwert.Substring(0, 2))
                 {
@@ -713,13 +713,13 @@ namespace SmartTerminal.Terminals
             ControlValue = string.Empty;
             if (terminal != null)
             {
-                string a = terminal.Read(0, 78, 1, Target.Controller);
+                string a = terminal.Read(0, 78, 1, Target.Hex);
                 ControlValue = a;
-                string a2 = terminal.Read(0, 56, 1, Target.Controller);
+                string a2 = terminal.Read(0, 56, 1, Target.Hex);
                 ControlValue += a2;
-                string a3 = terminal.Read(0, 112, 1, Target.Controller);
+                string a3 = terminal.Read(0, 112, 1, Target.Hex);
                 ControlValue += a3;
-                string a4 = terminal.Read(0, 55, 1, Target.Controller);
+                string a4 = terminal.Read(0, 55, 1, Target.Hex);
                 ControlValue += a4;
                 if (a == realwert.Substring(0, 2))
                 {
@@ -744,7 +744,7 @@ namespace SmartTerminal.Terminals
 
         public int WriteX(int position, int laenge, string ergebnisT, Target ziel)
         {
-            return Write(0, position, laenge, 1, ergebnisT, ApiLibrary.Target.Controller);
+            return Write(0, position, laenge, 1, ergebnisT, Target.Hex);
         }
         
         private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target targe)
@@ -758,31 +758,31 @@ namespace SmartTerminal.Terminals
             {
                 case 1:
                     string text = ew.Substring(0, 2);
-                    WriteX(60, 1, text.PadLeft(2, '0'), Target.Controller);
-                    WriteX(110, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(60, 1, text.PadLeft(2, '0'), Target.Hex);
+                    WriteX(110, 1, text.PadLeft(2, '0'), Target.Hex);
                     text = ew.Substring(2, 2);
-                    WriteX(61, 1, text.PadLeft(2, '0'), Target.Controller);
-                    WriteX(89, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(61, 1, text.PadLeft(2, '0'), Target.Hex);
+                    WriteX(89, 1, text.PadLeft(2, '0'), Target.Hex);
                     text = ew.Substring(4, 2);
-                    WriteX(62, 1, text.PadLeft(2, '0'), Target.Controller);
-                    WriteX(76, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(62, 1, text.PadLeft(2, '0'), Target.Hex);
+                    WriteX(76, 1, text.PadLeft(2, '0'), Target.Hex);
                     text = ew.Substring(6, 2);
-                    WriteX(63, 1, text.PadLeft(2, '0'), Target.Controller);
-                    WriteX(59, 1, text.PadLeft(2, '0'), Target.Controller);
+                    WriteX(63, 1, text.PadLeft(2, '0'), Target.Hex);
+                    WriteX(59, 1, text.PadLeft(2, '0'), Target.Hex);
                     break;
                 case 2:
                     text = ew.PadLeft(8, '0').Substring(0, 2);
-                    WriteX(78, 1, text, Target.Controller);
-                    WriteX(90, 1, text, Target.Controller);
+                    WriteX(78, 1, text, Target.Hex);
+                    WriteX(90, 1, text, Target.Hex);
                     text = ew.PadLeft(8, '0').Substring(2, 2);
-                    WriteX(56, 1, text, Target.Controller);
-                    WriteX(91, 1, text, Target.Controller);
+                    WriteX(56, 1, text, Target.Hex);
+                    WriteX(91, 1, text, Target.Hex);
                     text = ew.PadLeft(8, '0').Substring(4, 2);
-                    WriteX(112, 1, text, Target.Controller);
-                    WriteX(92, 1, text, Target.Controller);
+                    WriteX(112, 1, text, Target.Hex);
+                    WriteX(92, 1, text, Target.Hex);
                     text = ew.PadLeft(8, '0').Substring(6, 2);
-                    WriteX(55, 1, text, Target.Controller);
-                    WriteX(93, 1, text, Target.Controller);
+                    WriteX(55, 1, text, Target.Hex);
+                    WriteX(93, 1, text, Target.Hex);
                     break;
                 case 3:
                     break;
@@ -796,11 +796,11 @@ namespace SmartTerminal.Terminals
         {
             if (block == 2)
 			{
-				WriteX(47, 4, string.Format("{0:yyyyMMdd}", gueltigkeit), Target.Controller);
+				WriteX(47, 4, string.Format("{0:yyyyMMdd}", gueltigkeit), Target.Hex);
 			}
             // Returns true only when the category write reports 0. The expiry at 47 is written
             // only for block 2, and its result is not checked.
-            int a = Write(0,65,1,1, kategorie.ToString().PadLeft(2, '0'), ApiLibrary.Target.Controller) != 0 ? 0 : 1;
+            int a = Write(0,65,1,1, kategorie.ToString().PadLeft(2, '0'), Target.Hex) != 0 ? 0 : 1;
             
             return a != 0;
         }
@@ -810,24 +810,24 @@ namespace SmartTerminal.Terminals
             // These are the fixed values for a customer card: "FFFF" at offset 8 marks the card
             // type, and the expiry is set to 2099-12-31. Purse 2 is zeroed last, so its two copies
             // agree.
-            Write(0, 8, 2, 1, "FFFF", Target.Controller);
-			Write(0, 47, 4, 1, "20991231", Target.Controller);
-			Write(0, 51, 1, 1, "39", Target.Controller);
-			Write(0, 52, 2, 1, "2643", Target.Controller);
-			Write(0, 54, 1, 1, "FF", Target.Controller);
-			Write(0, 64, 1, 1, "96", Target.Controller);
-			Write(0, 65, 1, 1, "31", Target.Controller);
-			Write(0, 78, 1, 1, "00", Target.Controller);
-			Write(0, 80, 3, 1, "FFFFFF", Target.Controller);
-			Write(0, 89, 1, 1, "00", Target.Controller);
-			Write(0, 114, 1, 1, "FF", Target.Controller);
-			Write(0, 115, 1, 1, "31", Target.Controller);
-			Write(0, 120, 4, 1, "00000000", Target.Controller);
-			Write(0, 128, 2, 1, "0000", Target.Controller);
-			Write(0, 134, 2, 1, "0000", Target.Controller);
-			Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", DateTime.Now.Date), Target.Controller);
-			Write(0, 192, 1, 1, "FF", Target.Controller);
-			Write(0, 193, 15, 1, "FF".PadLeft(30, 'F'), Target.Controller);
+            Write(0, 8, 2, 1, "FFFF", Target.Hex);
+			Write(0, 47, 4, 1, "20991231", Target.Hex);
+			Write(0, 51, 1, 1, "39", Target.Hex);
+			Write(0, 52, 2, 1, "2643", Target.Hex);
+			Write(0, 54, 1, 1, "FF", Target.Hex);
+			Write(0, 64, 1, 1, "96", Target.Hex);
+			Write(0, 65, 1, 1, "31", Target.Hex);
+			Write(0, 78, 1, 1, "00", Target.Hex);
+			Write(0, 80, 3, 1, "FFFFFF", Target.Hex);
+			Write(0, 89, 1, 1, "00", Target.Hex);
+			Write(0, 114, 1, 1, "FF", Target.Hex);
+			Write(0, 115, 1, 1, "31", Target.Hex);
+			Write(0, 120, 4, 1, "00000000", Target.Hex);
+			Write(0, 128, 2, 1, "0000", Target.Hex);
+			Write(0, 134, 2, 1, "0000", Target.Hex);
+			Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", DateTime.Now.Date), Target.Hex);
+			Write(0, 192, 1, 1, "FF", Target.Hex);
+			Write(0, 193, 15, 1, "FF".PadLeft(30, 'F'), Target.Hex);
 			WriteBoerse(2, 0);
         }
 
@@ -835,16 +835,16 @@ namespace SmartTerminal.Terminals
 		{
 			// The stamp is written first. Bytes 51 and 52 are then set to the markers that follow
 			// it.
-			Write(0, 55, 6, 1, mm, Target.Controller);
-			Write(0, 51, 1, 1, "55", Target.Controller);
-			Write(0, 52, 1, 1, "44", Target.Controller);
+			Write(0, 55, 6, 1, mm, Target.Hex);
+			Write(0, 51, 1, 1, "55", Target.Hex);
+			Write(0, 52, 1, 1, "44", Target.Hex);
 		}
 
         private int GetMaxPos()
         {
             // The data-card length is stored as 2 hex bytes at bank 1 offset 6. WriteBlockData
             // sets it to "0030", which is 48.
-            return (int)Convert.ToUInt32(Read(1, 6, 2, Target.Controller), 16);
+            return (int)Convert.ToUInt32(Read(1, 6, 2, Target.Hex), 16);
         }
 
         private string Read(int i, int i1, int i2, Target hex)
@@ -930,20 +930,20 @@ namespace SmartTerminal.Terminals
                     break;
                 }
             }
-            Write(1, 0, 4, 1, "64617461", Target.Controller);
-			Write(1, 6, 2, 1, "0030", Target.Controller);
-			Write(1, 8, 1, 1, "00", Target.Controller);
-			Write(1, 27, 4, 1, stringBuilder.ToString(), Target.Controller);
-			Write(1, 31, 8, 1, stringBuilder2.ToString(), Target.Controller);
-			Write(1, 47, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
-			Write(1, 147, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
+            Write(1, 0, 4, 1, "64617461", Target.Hex);
+			Write(1, 6, 2, 1, "0030", Target.Hex);
+			Write(1, 8, 1, 1, "00", Target.Hex);
+			Write(1, 27, 4, 1, stringBuilder.ToString(), Target.Hex);
+			Write(1, 31, 8, 1, stringBuilder2.ToString(), Target.Hex);
+			Write(1, 47, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
+			Write(1, 147, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
 			// The remaining space up to 32704 is filled with FF in 100-byte steps. Failed chunks
 			// are ignored so the fill continues.
 			for (int i = 247; i < 32704; i += 100)
 			{
 				try
 				{
-					Write(1, i, 100, 1, "F".PadLeft(200, 'F'), Target.Controller);
+					Write(1, i, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
 				}
 				catch
 				{
@@ -953,27 +953,27 @@ namespace SmartTerminal.Terminals
 
         private void WriteInitKarteProxy(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
 		{
-			Write(0, 8, 2, 1, "4950", Target.Controller);
-			Write(0, 47, 4, 1, "20991231", Target.Controller);
-			Write(0, 52, 2, 1, "2643", Target.Controller);
-			Write(0, 64, 3, 1, "616161", Target.Controller);
-			Write(0, 67, 2, 1, "0368", Target.Controller);
-			Write(0, 69, 1, 1, "50", Target.Controller);
-			Write(0, 73, 1, 1, leserNr.PadLeft(2, '0'), Target.Controller);
-			Write(0, 74, 3, 1, "FFFFFF", Target.Controller);
+			Write(0, 8, 2, 1, "4950", Target.Hex);
+			Write(0, 47, 4, 1, "20991231", Target.Hex);
+			Write(0, 52, 2, 1, "2643", Target.Hex);
+			Write(0, 64, 3, 1, "616161", Target.Hex);
+			Write(0, 67, 2, 1, "0368", Target.Hex);
+			Write(0, 69, 1, 1, "50", Target.Hex);
+			Write(0, 73, 1, 1, leserNr.PadLeft(2, '0'), Target.Hex);
+			Write(0, 74, 3, 1, "FFFFFF", Target.Hex);
 			// Both branches write the same three bytes from seconds, which must hold at least 6
 			// characters.
 			if (isTuerleser)
 			{
-				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Controller);
-				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Controller);
-				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Controller);
+				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Hex);
+				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Hex);
+				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Hex);
 			}
 			else
 			{
-				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Controller);
-				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Controller);
-				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Controller);
+				Write(0, 77, 1, 1, seconds.Substring(0, 2), Target.Hex);
+				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Hex);
+				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Hex);
 			}
             StringBuilder stringBuilder = new StringBuilder();
             StringBuilder stringBuilder2 = new StringBuilder();
@@ -1051,19 +1051,19 @@ namespace SmartTerminal.Terminals
             }
             // cc and acc are encoded the same way as in WriteBlockData, so any non-digit
             // characters are dropped.
-            Write(0, 80, 4, 1, stringBuilder.ToString().Replace(" ", ""), Target.Controller);
-			Write(0, 84, 8, 1, stringBuilder2.ToString().Replace(" ", ""), Target.Controller);
-			Write(0, 100, 2, 1, "0000", Target.Controller);
-			Write(0, 102, 2, 1, "0368", Target.Controller);
-			Write(0, 105, 2, 1, firstBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
-			Write(0, 107, 1, 1, "01", Target.Controller);
-			Write(0, 108, 2, 1, secondBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
-			Write(0, 110, 2, 1, thirdBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
-			Write(0, 112, 2, 1, fourthBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Controller);
-			Write(0, 114, 2, 1, dgvnr.Replace(" ", ""), Target.Controller);
+            Write(0, 80, 4, 1, stringBuilder.ToString().Replace(" ", ""), Target.Hex);
+			Write(0, 84, 8, 1, stringBuilder2.ToString().Replace(" ", ""), Target.Hex);
+			Write(0, 100, 2, 1, "0000", Target.Hex);
+			Write(0, 102, 2, 1, "0368", Target.Hex);
+			Write(0, 105, 2, 1, firstBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Hex);
+			Write(0, 107, 1, 1, "01", Target.Hex);
+			Write(0, 108, 2, 1, secondBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Hex);
+			Write(0, 110, 2, 1, thirdBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Hex);
+			Write(0, 112, 2, 1, fourthBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Hex);
+			Write(0, 114, 2, 1, dgvnr.Replace(" ", ""), Target.Hex);
 			// When datenSpeicher is true, byte 116 holds "FF"; otherwise it holds "30".
-			Write(0, 116, 1, 1, datenSpeicher ? "FF" : "30", Target.Controller);
-			Write(0, 117, 12, 1, "FFFFFFFFFFFFFFFFFFFFFFFF", Target.Controller);
+			Write(0, 116, 1, 1, datenSpeicher ? "FF" : "30", Target.Hex);
+			Write(0, 117, 12, 1, "FFFFFFFFFFFFFFFFFFFFFFFF", Target.Hex);
 		}
 
 
@@ -1074,7 +1074,7 @@ namespace SmartTerminal.Terminals
 
         public bool IsNotKundenkarte()
         {
-            string uS = terminal.Read(0, 8, 2, Target.Controller);
+            string uS = terminal.Read(0, 8, 2, Target.Hex);
             // "FFFF" at offset 8 is what RestoreKundenkarte writes. WriteInitKarteProxy writes
             // "4950" there instead, so an initialised card counts as not a customer card.
             if (uS != "FFFF")
@@ -1115,7 +1115,7 @@ namespace SmartTerminal.Terminals
         {
             // The header at 51..54 depends on whether lfd is 1 or less. Entries follow from offset
             // 55 in 9-byte slots, and the first failed write stops the list and returns false.
-            terminal.Write(0, 51, 4, 0, lfd <= 1 ? "4C31FF31" : "4C32FF31", Target.Controller);
+            terminal.Write(0, 51, 4, 0, lfd <= 1 ? "4C31FF31" : "4C32FF31", Target.Hex);
             int num = 0;
             foreach (string i in take)
             {
@@ -1124,7 +1124,7 @@ namespace SmartTerminal.Terminals
                 // "12345678" is written as "31323334353637382A", which is 9 bytes. Every entry
                 // needs at least 8 decimal digits, or int.Parse or Substring throws.
                 string text = (int.Parse(i.Substring(0, 1)) + 30).ToString() + (int.Parse(i.Substring(1, 1)) + 30).ToString() + (int.Parse(i.Substring(2, 1)) + 30).ToString() + (int.Parse(i.Substring(3, 1)) + 30).ToString() + (int.Parse(i.Substring(4, 1)) + 30).ToString() + (int.Parse(i.Substring(5, 1)) + 30).ToString() + (int.Parse(i.Substring(6, 1)) + 30).ToString() + (int.Parse(i.Substring(7, 1)) + 30).ToString();
-                if (terminal.Write(0, 55 + num * 9, 9, 0, text + "2A", Target.Controller) != 0)
+                if (terminal.Write(0, 55 + num * 9, 9, 0, text + "2A", Target.Hex) != 0)
                     return false;
                 num += 1;
             }
@@ -1133,13 +1133,13 @@ namespace SmartTerminal.Terminals
 
         public void ResetPosition80()
         {
-            terminal.Write(0, 80, 3, 1, "FFFFFF", Target.Controller);
+            terminal.Write(0, 80, 3, 1, "FFFFFF", Target.Hex);
         }
 
         public bool ResetSperrung(string cardNumber)
         {
             // The cardNumber argument is not used; only byte 54 is set to "31".
-            int result = WriteX(54, 1, "31", Target.Controller);
+            int result = WriteX(54, 1, "31", Target.Hex);
             if (result == 0) return true;
             return false;
         }
@@ -1150,7 +1150,7 @@ namespace SmartTerminal.Terminals
             // Reads the three bytes 48..50, which skip the century byte of the yyyyMMdd expiry
             // written at 47. For example, "20991231" stored at 47 reads back as "991231" and is
             // returned as "31 12 99".
-            string source = terminal.Read(0, 48, 3, Target.Controller);
+            string source = terminal.Read(0, 48, 3, Target.Hex);
             // A read shorter than 6 characters makes Substring throw.
             return source.Substring(4, 2) + " " + source.Substring(2, 2) + " " + source.Substring(0, 2);
         }
@@ -1158,7 +1158,7 @@ namespace SmartTerminal.Terminals
         public decimal GetBoerseAboPlus(out bool error)
         {
             error = false;
-            string text = terminal.Read(0, 60, 4, ApiLibrary.Target.Controller);
+            string text = terminal.Read(0, 60, 4, Target.Hex);
             if (text == "FFFFFFFF")
             {
                 text = "00000000";

@@ -70,7 +70,7 @@ namespace SmartTerminal.Terminals
 
         private string GetKartenkennung()
         {
-            string cardIdentifier = terminal.Read(0, 51, 1, Target.Character);
+            string cardIdentifier = terminal.Read(0, 51, 1, Target.ASCII);
             return cardIdentifier;
         }
 
@@ -92,20 +92,20 @@ namespace SmartTerminal.Terminals
             {
                 cardIdentifier = "IP";
             }
-            string customerNumberStart = terminal.Read(0, 27, 12, Target.Character);
+            string customerNumberStart = terminal.Read(0, 27, 12, Target.ASCII);
 
             return customerNumberStart + cardIdentifier + "00";
         }
 
         private string GetIPKennung()
         {
-            string cardIdentifier = terminal.Read(0, 8, 2, Target.Character);
+            string cardIdentifier = terminal.Read(0, 8, 2, Target.ASCII);
             return cardIdentifier;
         }
 
         private string GetCardNumber()
         {
-            string cardNumber = terminal.Read(0, 39, 8, Target.Character);
+            string cardNumber = terminal.Read(0, 39, 8, Target.ASCII);
             return cardNumber;
         }
 

@@ -130,7 +130,7 @@ namespace SmartTerminal.Terminals.Smart
                     return convert.ConvertToASC(buff);
                 case Target.Decimal:
                     return convert.ConvertToDEC(buff);
-                case Target.Hexadecimal:
+                case Target.Hex:
                     return convert.ConvertToHEX(buff);
                 default:
                     return string.Empty;
