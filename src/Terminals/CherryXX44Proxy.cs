@@ -29,21 +29,21 @@ namespace SmartTerminal.Terminals
         {
 
             terminal = new Smart.CherryXX44();
-			uint res = terminal.Connect();
+			terminal.Connect();
 		}
 
 		public List<string> ReadDatenkarte()
 		{
-            // A failed length read leaves num at 0. The loop then reads nothing, and OUTPUT.txt is
-            // recreated empty.
-            int num = 0;
+            // A failed length read leaves length at 0. The loop then reads nothing, and
+            // OUTPUT.txt is recreated empty.
+            int length = 0;
             try
             {
-                num = GetMaxPos();
+                length = GetMaxPos();
             }
             catch
             {
-                num = 0;
+                length = 0;
             }
             // The file is deleted first because File.AppendText would otherwise append to the
             // previous dump.
@@ -52,19 +52,18 @@ namespace SmartTerminal.Terminals
                 File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
             }
             StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 32768;
+            int startIndex = 0;
+            int chunks = 0;
             // Reads 256-byte chunks until the stored length is covered, never beyond 32768. For
             // example, a length of 48 needs a single chunk.
-            while (num2 < num4)
+            while (startIndex < 32768)
             {
-                if (num2 >= num)
+                if (startIndex >= length)
                 	break;
-                num3++;
-                string text = terminal.Read(1, num2, 256, Target.Hex);
-                streamWriter.Write(text);
-                num2 += 256;
+                chunks++;
+                string chunk = terminal.Read(1, startIndex, 256, Target.Hex);
+                streamWriter.Write(chunk);
+                startIndex += 256;
             }
             streamWriter.Flush();
             streamWriter.Close();
@@ -82,7 +81,7 @@ namespace SmartTerminal.Terminals
 
 		private List<string> ProcessData()
 		{
-            int num = 0;
+            int errors = 0;
             if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
             {
                 MessageBox.Show("Keine Daten!", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -94,46 +93,46 @@ namespace SmartTerminal.Terminals
             // nothing.
             DoEvents();
             StreamReader streamReader = File.OpenText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
-            string text = streamReader.ReadToEnd();
+            string input = streamReader.ReadToEnd();
             streamReader.Close();
             DoEvents();
-            int length = text.Length;
+            int length = input.Length;
             DataMatches dataMatches = new DataMatches();
-            Match match = dataMatches.Match(text);
+            Match match = dataMatches.Match(input);
             // Matching starts one character after the first match, so that first match is never
             // added.
-            MatchCollection matchCollection = dataMatches.Matches(text, match.Index + 1);
+            MatchCollection matchCollection = dataMatches.Matches(input, match.Index + 1);
             DoEvents();
             DoEvents();
             DoEvents();
             // INDEX is opened for append, so entries accumulate across runs.
             StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\INDEX");
-            int num2 = -1;
-            num = 0;
-            foreach (Match match2 in matchCollection)
+            int index = -1;
+            errors = 0;
+            foreach (Match current in matchCollection)
             {
-                num2++;
+                index++;
                 DoEvents();
                 try
                 {
                     try
                     {
-                        elemente.Add(match2.Value);
+                        elemente.Add(current.Value);
                     }
                     catch (Exception)
                     {
-                        num++;
+                        errors++;
                     }
                 }
                 catch (Exception)
                 {
                     DataHeader dataHeader = new DataHeader();
-                    if (dataHeader.Matches(match2.Value).Count == 0)
+                    if (dataHeader.Matches(current.Value).Count == 0)
                     {
-                        streamWriter.WriteLine("Error: " + match2.Index.ToString() + "\t -- " + match2.Value);
-                        num++;
+                        streamWriter.WriteLine("Error: " + current.Index.ToString() + "\t -- " + current.Value);
+                        errors++;
                     }
-                    num2--;
+                    index--;
                 }
             }
             DoEvents();
@@ -211,45 +210,37 @@ namespace SmartTerminal.Terminals
 
         public void WriteDatumKarte(DateTime date, string zeit)
         {
-            string text = "00";
+            string day = "00";
             switch(date.DayOfWeek)
             {
                 case DayOfWeek.Monday:
-                    text = "00";
+                    day = "00";
                     break;
                 case DayOfWeek.Tuesday:
-                    text = "01";
+                    day = "01";
                     break;
                 case DayOfWeek.Wednesday:
-                    text = "02";
+                    day = "02";
                     break;
                 case DayOfWeek.Thursday:
-                    text = "03";
+                    day = "03";
                     break;
                 case DayOfWeek.Friday:
-                    text = "04";
+                    day = "04";
                     break;
                 case DayOfWeek.Saturday:
-                    text = "05";
+                    day = "05";
                     break;
                 case DayOfWeek.Sunday:
-                    text = "06";
+                    day = "06";
                     break;
             }
             // The layout is YY MM DD weekday HH mm, 6 bytes in total, with Monday as 00. zeit must
             // look like "HH:mm", because index 2 is skipped as the separator. For example, Friday
             // 2024-03-15 at "14:30" gives "240315041430". The year is taken minus 2000, so years
             // before 2000 give a negative field.
-            string timestmp = string.Format("{0}{1:MM}{2:dd}{3}{4}{5}", new object[]
-			{
-				date.Year - 2000,
-				date,
-				date,
-				text,
-				zeit.Substring(0, 2),
-				zeit.Substring(3, 2)
-			});
-			WriteDatum(timestmp);
+            string datum = string.Format("{0}{1:MM}{2:dd}{3}{4}{5}", date.Year - 2000, date, date, day, zeit.Substring(0, 2), zeit.Substring(3, 2));
+			WriteDatum(datum);
 		}
 
 		public void WriteInitKarte(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
@@ -269,34 +260,22 @@ namespace SmartTerminal.Terminals
 
 		public bool WriteLastEntry()
 		{
-            string text = terminal.Read(0, 54, 4, Target.Hex);
+            string entry = terminal.Read(0, 54, 4, Target.Hex);
             // Only a card whose byte 54 starts with "31" or "FF" gets the entry written. The 4
             // bytes become "FF" followed by the current HHmmss.
-            if (text.Substring(0, 2) != "31" && text.Substring(0, 2) != "FF")
+            if (entry.Substring(0, 2) != "31" && entry.Substring(0, 2) != "FF")
             {
                 return false; 
             }
             
-			terminal.Write(0, 54, 4, 1, string.Format("{0}{1:00}{2:00}{3:00}", new object[]
-			{
-				"FF",
-				DateTime.Now.Hour,
-				DateTime.Now.Minute,
-				DateTime.Now.Second
-			}), Target.Hex);
+			terminal.Write(0, 54, 4, 1, string.Format("{0}{1:00}{2:00}{3:00}", "FF", DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second), Target.Hex);
 			return true;
 		}
 
 		public void ResetLastEntry()
 		{
             // Writing all "FF" puts byte 54 back into a state that WriteLastEntry accepts.
-            terminal.Write(0, 54, 4, 1, string.Format("{0}{1}{2}{3}", new object[]
-			{
-				"FF",
-				"FF",
-				"FF",
-				"FF"
-			}), Target.Hex);
+            terminal.Write(0, 54, 4, 1, string.Format("{0}{1}{2}{3}", "FF", "FF", "FF", "FF"), Target.Hex);
 		}
 
 		public bool HasAccess()
@@ -357,28 +336,26 @@ namespace SmartTerminal.Terminals
         
 		private string GetKartenkennung()
 		{
-			string text = terminal.Read(0, 51, 1, Target.ASCII);
-			return text;
+			return terminal.Read(0, 51, 1, Target.ASCII);
 		}
 
         public string GetCustomerIdentification()
         {
-            string text = GetKartenkennung();
+            string cardIdentifier = GetKartenkennung();
             // "IP" at offset 8 takes priority over the card marker. The result is the 12 bytes
             // read from 27 followed by the marker and "00".
-            if (text == "9")
-            	text = "KK";
-            string text2 = GetIPKennung();
-            if (text2 == "IP")
-            	text = "IP";
-            string read = terminal.Read(0, 27, 12, Target.ASCII);
-            return read + text + "00";
+            if (cardIdentifier == "9")
+            	cardIdentifier = "KK";
+            string ip = GetIPKennung();
+            if (ip == "IP")
+            	cardIdentifier = "IP";
+            string customerNumberStart = terminal.Read(0, 27, 12, Target.ASCII);
+            return customerNumberStart + cardIdentifier + "00";
         }
 
         private string GetIPKennung()
 		{
-			string text = terminal.Read(0, 8, 2, Target.ASCII);
-			return text;
+			return terminal.Read(0, 8, 2, Target.ASCII);
 		}
 
         private string GetCardNumber()
@@ -388,29 +365,28 @@ namespace SmartTerminal.Terminals
 
         private string GetCategory()
 		{
-			string text = terminal.Read(0, 65, 1, Target.Hex);
-			return text;
+			return terminal.Read(0, 65, 1, Target.Hex);
 		}
 
 		private decimal GetBonusAboPlus(out bool error)
         {
             error = false;
-            string text = terminal.Read(0, 121, 3, Target.Hex);
-            if (text == "FFFFFF")
+            string bonus = terminal.Read(0, 121, 3, Target.Hex);
+            if (bonus == "FFFFFF")
             {
-                text = "00000000";
+                bonus = "00000000";
             }
             StringBuilder stringBuilder = new StringBuilder();
-            if (TestOnChar(text))
+            if (TestOnChar(bonus))
             {
-                int num = 0;
+                int byteValue = 0;
 
-                for (int i = 0; i < text.Length; i = i + 2)
+                for (int i = 0; i < bonus.Length; i = i + 2)
                 {
-                    string value = text.Substring(i, 2);
+                    string pair = bonus.Substring(i, 2);
                     for (int j = 0; j < 2; j++)
                     {
-                        switch (value[j].ToString().ToUpper())
+                        switch (pair[j].ToString().ToUpper())
                         {
                         case "0":
                         case "1":
@@ -424,119 +400,118 @@ namespace SmartTerminal.Terminals
                         case "9":
                             if (j == 0)
                             {
-                                num = int.Parse(value[j].ToString()) * 16;
+                                byteValue = int.Parse(pair[j].ToString()) * 16;
                             }
                             else
                             {
-                                num += int.Parse(value[j].ToString());
+                                byteValue += int.Parse(pair[j].ToString());
                             }
                             break;
                         case "A":
                             if (j == 0)
                             {
-                                num = 160;
+                                byteValue = 160;
                             }
                             else
                             {
-                                num += 10;
+                                byteValue += 10;
                             }
                             break;
                         case "B":
                             if (j == 0)
                             {
-                                num = 176;
+                                byteValue = 176;
                             }
                             else
                             {
-                                num += 11;
+                                byteValue += 11;
                             }
                             break;
                         case "C":
                             if (j == 0)
                             {
-                                num = 192;
+                                byteValue = 192;
                             }
                             else
                             {
-                                num += 12;
+                                byteValue += 12;
                             }
                             break;
                         case "D":
                             if (j == 0)
                             {
-                                num = 208;
+                                byteValue = 208;
                             }
                             else
                             {
-                                num += 13;
+                                byteValue += 13;
                             }
                             break;
                         case "E":
                             if (j == 0)
                             {
-                                num = 224;
+                                byteValue = 224;
                             }
                             else
                             {
-                                num += 14;
+                                byteValue += 14;
                             }
                             break;
                         case "F":
                             if (j == 0)
                             {
-                                num = 240;
+                                byteValue = 240;
                             }
                             else
                             {
-                                num += 15;
+                                byteValue += 15;
                             }
                             break;
                         default:
-                            num = 0;
+                            byteValue = 0;
                             break;
                         }
                     }
-                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                    stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
                 }
-                text = stringBuilder.ToString();
+                bonus = stringBuilder.ToString();
             }
-            decimal bruttoZahlen = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
-            return bruttoZahlen;
+            return decimal.Parse(bonus) / 100.00M;
         }
 
         private decimal GetBonus(out bool error)
 		{
 			error = false;
-			string text = terminal.Read(0, 90, 4, Target.Hex);
-			if (text == "FFFFFFFF")
+			string bonus = terminal.Read(0, 90, 4, Target.Hex);
+			if (bonus == "FFFFFFFF")
             {
-                text = "00000000";
+                bonus = "00000000";
             }
 			// TestControlBits compares this value with the copy held in bytes 78, 56, 112 and 55,
 			// the same positions WriteValue case 2 writes alongside 90..93. A mismatch sets error
 			// and returns the smaller of the two copies when both are numeric, otherwise whichever
 			// one is numeric.
-			if (!TestControlBits(text))
+			if (!TestControlBits(bonus))
 			{
 				error = true;
-				if (IsNumber(ControlValue) && IsNumber(text))
+				if (IsNumber(ControlValue) && IsNumber(bonus))
                 {
-                    if (decimal.Parse(ControlValue) < decimal.Parse(text))
-                        return decimal.Parse(ControlValue) / new decimal(10000, 0, 0, false, 2);
+                    if (decimal.Parse(ControlValue) < decimal.Parse(bonus))
+                        return decimal.Parse(ControlValue) / 100.00M;
                     else
-                        return decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+                        return decimal.Parse(bonus) / 100.00M;
                 }
 				if (IsNumber(ControlValue))
                 {
-                    return decimal.Parse(ControlValue) / new decimal(10000, 0, 0, false, 2);
+                    return decimal.Parse(ControlValue) / 100.00M;
                 }
-				if (IsNumber(text))
+				if (IsNumber(bonus))
                 {
-                    return decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
+                    return decimal.Parse(bonus) / 100.00M;
                 }
-                // new decimal(100, 0, 0, true, 2) is -1.00. It is returned only when neither copy
-                // is all digits, so callers can tell it apart from any real balance.
-                return new decimal(100, 0, 0, true, 2);
+                // -1.00 is returned only when neither copy is all digits, so callers can tell it
+                // apart from any real balance.
+                return -1.00M;
 			}
 			else
 			{
@@ -545,15 +520,15 @@ namespace SmartTerminal.Terminals
 				// at least one hex letter is present. Each two-character pair is turned into its
 				// byte value and written as decimal text. For example, "00000A0B" gives "00",
 				// "00", "10", "11", which is "00001011" and is returned as 10.11.
-				if (TestOnChar(text))
+				if (TestOnChar(bonus))
 				{
-					int num = 0;
-					for (int i = 0; i < text.Length; i += 2)
+					int byteValue = 0;
+					for (int i = 0; i < bonus.Length; i += 2)
 					{
-						string value = text.Substring(i, 2);
+						string pair = bonus.Substring(i, 2);
 						for (int j = 0; j < 2; j++)
 						{
-							switch (value[j].ToString().ToUpper())
+							switch (pair[j].ToString().ToUpper())
 							{
 							case "0":
 							case "1":
@@ -567,87 +542,86 @@ namespace SmartTerminal.Terminals
 							case "9":
 								if (j == 0)
 								{
-									num = int.Parse(value[j].ToString()) * 16;
+									byteValue = int.Parse(pair[j].ToString()) * 16;
 								}
 								else
 								{
-									num += int.Parse(value[j].ToString());
+									byteValue += int.Parse(pair[j].ToString());
 								}
 								break;
 							case "A":
 								if (j == 0)
 								{
-									num = 160;
+									byteValue = 160;
 								}
 								else
 								{
-									num += 10;
+									byteValue += 10;
 								}
 								break;
 							case "B":
 								if (j == 0)
 								{
-									num = 176;
+									byteValue = 176;
 								}
 								else
 								{
-									num += 11;
+									byteValue += 11;
 								}
 								break;
 							case "C":
 								if (j == 0)
 								{
-									num = 192;
+									byteValue = 192;
 								}
 								else
 								{
-									num += 12;
+									byteValue += 12;
 								}
 								break;
 							case "D":
 								if (j == 0)
 								{
-									num = 208;
+									byteValue = 208;
 								}
 								else
 								{
-									num += 13;
+									byteValue += 13;
 								}
 								break;
 							case "E":
 								if (j == 0)
 								{
-									num = 224;
+									byteValue = 224;
 								}
 								else
 								{
-									num += 14;
+									byteValue += 14;
 								}
 								break;
 							case "F":
 								if (j == 0)
 								{
-									num = 240;
+									byteValue = 240;
 								}
 								else
 								{
-									num += 15;
+									byteValue += 15;
 								}
 								break;
 							default:
-								num = 0;
+								byteValue = 0;
 								break;
 							}
 						}
 						// Byte values above 99 produce three digits here, so the rebuilt string
 						// can be longer than 8 characters.
-						stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+						stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
 					}
-					text = stringBuilder.ToString();
-					WriteBoerse(2, int.Parse(text));
+					bonus = stringBuilder.ToString();
+					WriteBoerse(2, int.Parse(bonus));
 				}
-				decimal result = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
-				return result;
+				return decimal.Parse(bonus) / 100.00M;
 			}
 		}
 
@@ -678,21 +652,21 @@ namespace SmartTerminal.Terminals
             ControlValue = string.Empty;
             if (terminal != null)
             {
-                string a = terminal.Read(0, 78, 1, Target.Hex);
-                ControlValue = a;
-                string a2 = terminal.Read(0, 56, 1, Target.Hex);
-                ControlValue += a2;
-                string a3 = terminal.Read(0, 112, 1, Target.Hex);
-                ControlValue += a3;
-                string a4 = terminal.Read(0, 55, 1, Target.Hex);
-                ControlValue += a4;
-                if (a == realwert.Substring(0, 2))
+                string controlBits1 = terminal.Read(0, 78, 1, Target.Hex);
+                ControlValue = controlBits1;
+                string controlBits2 = terminal.Read(0, 56, 1, Target.Hex);
+                ControlValue += controlBits2;
+                string controlBits3 = terminal.Read(0, 112, 1, Target.Hex);
+                ControlValue += controlBits3;
+                string controlBits4 = terminal.Read(0, 55, 1, Target.Hex);
+                ControlValue += controlBits4;
+                if (controlBits1 == realwert.Substring(0, 2))
                 {
-                    if (a2 == realwert.Substring(2, 2))
+                    if (controlBits2 == realwert.Substring(2, 2))
                     {
-                        if (a3 == realwert.Substring(4, 2))
+                        if (controlBits3 == realwert.Substring(4, 2))
                         {
-                            if (a4 == realwert.Substring(6, 2))
+                            if (controlBits4 == realwert.Substring(6, 2))
                             {
                                 return true;
                             }
@@ -713,21 +687,21 @@ namespace SmartTerminal.Terminals
             ControlValue = string.Empty;
             if (terminal != null)
             {
-                string a = terminal.Read(0, 78, 1, Target.Hex);
-                ControlValue = a;
-                string a2 = terminal.Read(0, 56, 1, Target.Hex);
-                ControlValue += a2;
-                string a3 = terminal.Read(0, 112, 1, Target.Hex);
-                ControlValue += a3;
-                string a4 = terminal.Read(0, 55, 1, Target.Hex);
-                ControlValue += a4;
-                if (a == realwert.Substring(0, 2))
+                string controlBits1 = terminal.Read(0, 78, 1, Target.Hex);
+                ControlValue = controlBits1;
+                string controlBits2 = terminal.Read(0, 56, 1, Target.Hex);
+                ControlValue += controlBits2;
+                string controlBits3 = terminal.Read(0, 112, 1, Target.Hex);
+                ControlValue += controlBits3;
+                string controlBits4 = terminal.Read(0, 55, 1, Target.Hex);
+                ControlValue += controlBits4;
+                if (controlBits1 == realwert.Substring(0, 2))
                 {
-                    if (a2 == realwert.Substring(2, 2))
+                    if (controlBits2 == realwert.Substring(2, 2))
                     {
-                        if (a3 == realwert.Substring(4, 2))
+                        if (controlBits3 == realwert.Substring(4, 2))
                         {
-                            if (a4 == realwert.Substring(6, 2))
+                            if (controlBits4 == realwert.Substring(6, 2))
                             {
                                 return true;
                             }
@@ -747,9 +721,9 @@ namespace SmartTerminal.Terminals
             return Write(0, position, laenge, 1, ergebnisT, Target.Hex);
         }
         
-        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target targe)
+        private int Write(int card, int position, int laenge, int p_2, string ergebnisT, Target target)
         {
-            return terminal.Write(p, position, laenge, p_2, ergebnisT, targe);
+            return terminal.Write(card, position, laenge, p_2, ergebnisT, target);
         }
 
         private bool WriteValue(int boerse, string ew)
@@ -757,32 +731,32 @@ namespace SmartTerminal.Terminals
             switch (boerse)
             {
                 case 1:
-                    string text = ew.Substring(0, 2);
-                    WriteX(60, 1, text.PadLeft(2, '0'), Target.Hex);
-                    WriteX(110, 1, text.PadLeft(2, '0'), Target.Hex);
-                    text = ew.Substring(2, 2);
-                    WriteX(61, 1, text.PadLeft(2, '0'), Target.Hex);
-                    WriteX(89, 1, text.PadLeft(2, '0'), Target.Hex);
-                    text = ew.Substring(4, 2);
-                    WriteX(62, 1, text.PadLeft(2, '0'), Target.Hex);
-                    WriteX(76, 1, text.PadLeft(2, '0'), Target.Hex);
-                    text = ew.Substring(6, 2);
-                    WriteX(63, 1, text.PadLeft(2, '0'), Target.Hex);
-                    WriteX(59, 1, text.PadLeft(2, '0'), Target.Hex);
+                    string pair = ew.Substring(0, 2);
+                    WriteX(60, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    WriteX(110, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    pair = ew.Substring(2, 2);
+                    WriteX(61, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    WriteX(89, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    pair = ew.Substring(4, 2);
+                    WriteX(62, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    WriteX(76, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    pair = ew.Substring(6, 2);
+                    WriteX(63, 1, pair.PadLeft(2, '0'), Target.Hex);
+                    WriteX(59, 1, pair.PadLeft(2, '0'), Target.Hex);
                     break;
                 case 2:
-                    text = ew.PadLeft(8, '0').Substring(0, 2);
-                    WriteX(78, 1, text, Target.Hex);
-                    WriteX(90, 1, text, Target.Hex);
-                    text = ew.PadLeft(8, '0').Substring(2, 2);
-                    WriteX(56, 1, text, Target.Hex);
-                    WriteX(91, 1, text, Target.Hex);
-                    text = ew.PadLeft(8, '0').Substring(4, 2);
-                    WriteX(112, 1, text, Target.Hex);
-                    WriteX(92, 1, text, Target.Hex);
-                    text = ew.PadLeft(8, '0').Substring(6, 2);
-                    WriteX(55, 1, text, Target.Hex);
-                    WriteX(93, 1, text, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(0, 2);
+                    WriteX(78, 1, pair, Target.Hex);
+                    WriteX(90, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(2, 2);
+                    WriteX(56, 1, pair, Target.Hex);
+                    WriteX(91, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(4, 2);
+                    WriteX(112, 1, pair, Target.Hex);
+                    WriteX(92, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(6, 2);
+                    WriteX(55, 1, pair, Target.Hex);
+                    WriteX(93, 1, pair, Target.Hex);
                     break;
                 case 3:
                     break;
@@ -800,9 +774,7 @@ namespace SmartTerminal.Terminals
 			}
             // Returns true only when the category write reports 0. The expiry at 47 is written
             // only for block 2, and its result is not checked.
-            int a = Write(0,65,1,1, kategorie.ToString().PadLeft(2, '0'), Target.Hex) != 0 ? 0 : 1;
-            
-            return a != 0;
+            return Write(0,65,1,1, kategorie.ToString().PadLeft(2, '0'), Target.Hex) == 0;
         }
 
         private void RestoreKundenkarte(string cc, string acceptance)
@@ -847,9 +819,9 @@ namespace SmartTerminal.Terminals
             return (int)Convert.ToUInt32(Read(1, 6, 2, Target.Hex), 16);
         }
 
-        private string Read(int i, int i1, int i2, Target hex)
+        private string Read(int card, int position, int length, Target target)
 		{
-			return terminal.Read(1, i1, i2, hex);
+			return terminal.Read(1, position, length, target);
 		}
 
         private void WriteBlockData(string cc, string acceptance)
@@ -1074,10 +1046,10 @@ namespace SmartTerminal.Terminals
 
         public bool IsNotKundenkarte()
         {
-            string uS = terminal.Read(0, 8, 2, Target.Hex);
+            string cardIdentifier = terminal.Read(0, 8, 2, Target.Hex);
             // "FFFF" at offset 8 is what RestoreKundenkarte writes. WriteInitKarteProxy writes
             // "4950" there instead, so an initialised card counts as not a customer card.
-            if (uS != "FFFF")
+            if (cardIdentifier != "FFFF")
                 return true;
             return false;
         }
@@ -1116,17 +1088,17 @@ namespace SmartTerminal.Terminals
             // The header at 51..54 depends on whether lfd is 1 or less. Entries follow from offset
             // 55 in 9-byte slots, and the first failed write stops the list and returns false.
             terminal.Write(0, 51, 4, 0, lfd <= 1 ? "4C31FF31" : "4C32FF31", Target.Hex);
-            int num = 0;
+            int index = 0;
             foreach (string i in take)
             {
                 // Each of the first 8 digits d becomes d+30 as text, which is the two-character
                 // hex code of that digit. "2A" is appended as a terminator. For example,
                 // "12345678" is written as "31323334353637382A", which is 9 bytes. Every entry
                 // needs at least 8 decimal digits, or int.Parse or Substring throws.
-                string text = (int.Parse(i.Substring(0, 1)) + 30).ToString() + (int.Parse(i.Substring(1, 1)) + 30).ToString() + (int.Parse(i.Substring(2, 1)) + 30).ToString() + (int.Parse(i.Substring(3, 1)) + 30).ToString() + (int.Parse(i.Substring(4, 1)) + 30).ToString() + (int.Parse(i.Substring(5, 1)) + 30).ToString() + (int.Parse(i.Substring(6, 1)) + 30).ToString() + (int.Parse(i.Substring(7, 1)) + 30).ToString();
-                if (terminal.Write(0, 55 + num * 9, 9, 0, text + "2A", Target.Hex) != 0)
+                string entry = (int.Parse(i.Substring(0, 1)) + 30).ToString() + (int.Parse(i.Substring(1, 1)) + 30).ToString() + (int.Parse(i.Substring(2, 1)) + 30).ToString() + (int.Parse(i.Substring(3, 1)) + 30).ToString() + (int.Parse(i.Substring(4, 1)) + 30).ToString() + (int.Parse(i.Substring(5, 1)) + 30).ToString() + (int.Parse(i.Substring(6, 1)) + 30).ToString() + (int.Parse(i.Substring(7, 1)) + 30).ToString();
+                if (terminal.Write(0, 55 + index * 9, 9, 0, entry + "2A", Target.Hex) != 0)
                     return false;
-                num += 1;
+                index += 1;
             }
             return true;
         }
@@ -1158,21 +1130,21 @@ namespace SmartTerminal.Terminals
         public decimal GetBoerseAboPlus(out bool error)
         {
             error = false;
-            string text = terminal.Read(0, 60, 4, Target.Hex);
-            if (text == "FFFFFFFF")
+            string boerse = terminal.Read(0, 60, 4, Target.Hex);
+            if (boerse == "FFFFFFFF")
             {
-                text = "00000000";
+                boerse = "00000000";
             }
             StringBuilder stringBuilder = new StringBuilder();
-            if (TestOnChar(text))
+            if (TestOnChar(boerse))
             {
-                int num = 0;
-                for (int i = 0; i < text.Length; i = i + 2)
+                int byteValue = 0;
+                for (int i = 0; i < boerse.Length; i = i + 2)
                 {
-                    string value = text.Substring(i, 2);
+                    string pair = boerse.Substring(i, 2);
                     for (int j = 0; j < 2; j++)
                     {
-                        switch (value[j].ToString().ToUpper())
+                        switch (pair[j].ToString().ToUpper())
                         {
                             case "0":
                             case "1":
@@ -1186,84 +1158,83 @@ namespace SmartTerminal.Terminals
                             case "9":
                                 if (j == 0)
                                 {
-                                    num = int.Parse(value[j].ToString()) * 16;
+                                    byteValue = int.Parse(pair[j].ToString()) * 16;
                                 }
                                 else
                                 {
-                                    num += int.Parse(value[j].ToString());
+                                    byteValue += int.Parse(pair[j].ToString());
                                 }
                                 break;
                             case "A":
                                 if (j == 0)
                                 {
-                                    num = 160;
+                                    byteValue = 160;
                                 }
                                 else
                                 {
-                                    num += 10;
+                                    byteValue += 10;
                                 }
                                 break;
                             case "B":
                                 if (j == 0)
                                 {
-                                    num = 176;
+                                    byteValue = 176;
                                 }
                                 else
                                 {
-                                    num += 11;
+                                    byteValue += 11;
                                 }
                                 break;
                             case "C":
                                 if (j == 0)
                                 {
-                                    num = 192;
+                                    byteValue = 192;
                                 }
                                 else
                                 {
-                                    num += 12;
+                                    byteValue += 12;
                                 }
                                 break;
                             case "D":
                                 if (j == 0)
                                 {
-                                    num = 208;
+                                    byteValue = 208;
                                 }
                                 else
                                 {
-                                    num += 13;
+                                    byteValue += 13;
                                 }
                                 break;
                             case "E":
                                 if (j == 0)
                                 {
-                                    num = 224;
+                                    byteValue = 224;
                                 }
                                 else
                                 {
-                                    num += 14;
+                                    byteValue += 14;
                                 }
                                 break;
                             case "F":
                                 if (j == 0)
                                 {
-                                    num = 240;
+                                    byteValue = 240;
                                 }
                                 else
                                 {
-                                    num += 15;
+                                    byteValue += 15;
                                 }
                                 break;
                             default:
-                                num = 0;
+                                byteValue = 0;
                                 break;
                         }
                     }
-                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                    stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
                 }
-                text = stringBuilder.ToString();
+                boerse = stringBuilder.ToString();
             }
-            decimal bruttoZahlen = decimal.Parse(text) / new decimal(10000, 0, 0, false, 2);
-            return bruttoZahlen;
+            return decimal.Parse(boerse) / 100.00M;
         }
         
     }
