@@ -38,9 +38,9 @@ namespace SmartTerminal.Terminals
         public CherryNeptunProxy()
         {
             this.terminal = new CherryNeptun();
-            uint num = this.terminal.Connect();
-            if (num != 0U)
-                throw new SystemException(this.GetEnumDescription((Enum)(SmartcardErrorCode)Enum.Parse(typeof(SmartcardErrorCode), num.ToString())));
+            uint result = this.terminal.Connect();
+            if (result != 0U)
+                throw new SystemException(this.GetEnumDescription((SmartcardErrorCode)Enum.Parse(typeof(SmartcardErrorCode), result.ToString())));
         }
 
         public string GetEnumDescription(Enum value)
@@ -69,7 +69,7 @@ namespace SmartTerminal.Terminals
                 File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
             StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
             int startIndex = 0;
-            int num = 0;
+            int chunks = 0;
             // Reads 256-byte chunks until the chunk start reaches the length from GetMaxPos, and
             // never past 32768. If GetMaxPos throws, the length is 0 and an empty dump file is
             // still created.
@@ -77,9 +77,9 @@ namespace SmartTerminal.Terminals
             {
                 if (startIndex < length)
                 {
-                    ++num;
-                    string str = this.terminal.Read(1, startIndex, 256, Target.Hex);
-                    streamWriter.Write(str);
+                    ++chunks;
+                    string chunk = this.terminal.Read(1, startIndex, 256, Target.Hex);
+                    streamWriter.Write(chunk);
                 }
                 else
                     break;
@@ -115,7 +115,7 @@ namespace SmartTerminal.Terminals
 
         private List<string> ProcessData()
         {
-            int num = 0;
+            int errors = 0;
             if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
             {
                 MessageBox.Show("Keine Daten!", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -138,7 +138,7 @@ namespace SmartTerminal.Terminals
             // INDEX is opened for appending, so error lines collect across runs.
             StreamWriter streamWriter = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\INDEX");
             int index = -1;
-            num = 0;
+            errors = 0;
             using (IEnumerator<Match> enumerator = matchCollection.Cast<Match>().GetEnumerator())
             {
                 while (enumerator.MoveNext())
@@ -156,16 +156,16 @@ namespace SmartTerminal.Terminals
                         }
                         catch (Exception ex)
                         {
-                            ++num;
+                            ++errors;
                         }
                     }
                     catch (Exception ex)
                     {
-                        MatchCollection matchCollection1 = new DataHeader().Matches(current.Value);
-                        if (matchCollection1.Count == 0)
+                        MatchCollection headerMatches = new DataHeader().Matches(current.Value);
+                        if (headerMatches.Count == 0)
                         {
-                            streamWriter.WriteLine("Error: " + (object)current.Index + "\t -- " + current.Value);
-                            ++num;
+                            streamWriter.WriteLine("Error: " + current.Index + "\t -- " + current.Value);
+                            ++errors;
                         }
                         --index;
                     }
@@ -191,7 +191,7 @@ namespace SmartTerminal.Terminals
         public decimal ReadBonus(out string cardNumber, out string kategorie, out bool error, out string falseNumber, out string gueltigkeit)
         {
             falseNumber = string.Empty;
-            gueltigkeit = string.Format("{0} {1} {2}", (object)31, (object)12, (object)99);
+            gueltigkeit = string.Format("{0} {1} {2}", 31, 12, 99);
             return this.ReadBonus(out cardNumber, out kategorie, out error, out gueltigkeit);
         }
 
@@ -204,7 +204,6 @@ namespace SmartTerminal.Terminals
 
         public string ReadBlock(int block)
         {
-            int num = block;
             if (block == 1)
             {
                 string kartenkennung = this.GetKartenkennung();
@@ -234,39 +233,39 @@ namespace SmartTerminal.Terminals
 
         public void WriteDatumKarte(DateTime date, string zeit)
         {
-            string mmzze = "00";
+            string day = "00";
             // The weekday codes run from Monday = 00 to Sunday = 06, so they do not follow the
             // DayOfWeek values, which start with Sunday = 0.
             switch (date.DayOfWeek)
             {
                 case DayOfWeek.Monday:
-                    mmzze = "00";
+                    day = "00";
                     break;
                 case DayOfWeek.Tuesday:
-                    mmzze = "01";
+                    day = "01";
                     break;
                 case DayOfWeek.Wednesday:
-                    mmzze = "02";
+                    day = "02";
                     break;
                 case DayOfWeek.Thursday:
-                    mmzze = "03";
+                    day = "03";
                     break;
                 case DayOfWeek.Friday:
-                    mmzze = "04";
+                    day = "04";
                     break;
                 case DayOfWeek.Saturday:
-                    mmzze = "05";
+                    day = "05";
                     break;
                 case DayOfWeek.Sunday:
-                    mmzze = "06";
+                    day = "06";
                     break;
             }
             // The timestamp is laid out as year minus 2000, month, day, weekday code, then hour
             // and minute from zeit. zeit must have the hour at characters 0 to 1 and the minute at
             // 3 to 4. For example, Tuesday 2024-03-05 with "14:30" gives "240305011430", which is
             // 6 bytes at 55.
-            string mm = string.Format("{0}{1:MM}{2:dd}{3}{4}{5}", date.Year - 2000, (object)date, (object)date, (object)mmzze, zeit.Substring(0, 2), zeit.Substring(3, 2));
-            this.WriteDatum(mm);
+            string datum = string.Format("{0}{1:MM}{2:dd}{3}{4}{5}", date.Year - 2000, date, date, day, zeit.Substring(0, 2), zeit.Substring(3, 2));
+            this.WriteDatum(datum);
         }
 
         public void WriteInitKarte(bool datenSpeicher, string leserNr, string dgvnr, string cc, string acc, string firstBetrag, string min, string secondBetrag, string thirdBetrag, string fourthBetrag, bool isTuerleser, string seconds)
@@ -293,10 +292,10 @@ namespace SmartTerminal.Terminals
 
         private string GetGueltigkeit()
         {
-            string str = this.terminal.Read(0, 48, 3, Target.Hex);
+            string date = this.terminal.Read(0, 48, 3, Target.Hex);
             // The three stored bytes are reversed into "dd MM yy" order. For example, "991231"
             // gives "31 12 99".
-            return str.Substring(4, 2) + " " + str.Substring(2, 2) + " " + str.Substring(0, 2);
+            return date.Substring(4, 2) + " " + date.Substring(2, 2) + " " + date.Substring(0, 2);
         }
 
         public void WriteDataBlock(int block, string blockbytes)
@@ -309,20 +308,20 @@ namespace SmartTerminal.Terminals
         {
             // The header at byte 51 depends only on whether lfd is at most 1.
             Write(0, 51, 4, 0, lfd <= 1 ? "4C31FF31" : "4C32FF31", Target.Hex);
-            int num = 0;
+            int index = 0;
             foreach (string line in take)
             {
                 // Each of the first eight digits d becomes the text of d + 30. For example, '7'
                 // gives "37". Eight digits make 16 hex characters, or 8 bytes. The "2A" ending
                 // brings each entry to 9 bytes. A line shorter than eight characters, or one with
                 // a non-digit in them, throws.
-                string str = (int.Parse(line.Substring(0, 1)) + 30).ToString() + ((int.Parse(line.Substring(1, 1)) + 30)).ToString() + ((int.Parse(line.Substring(2, 1)) + 30)).ToString() + ((int.Parse(line.Substring(3, 1)) + 30)).ToString() + ((int.Parse(line.Substring(4, 1)) + 30)).ToString() + ((int.Parse(line.Substring(5, 1)) + 30)).ToString() + ((int.Parse(line.Substring(6, 1)) + 30)).ToString() + ((int.Parse(line.Substring(7, 1)) + 30)).ToString();
+                string entry = (int.Parse(line.Substring(0, 1)) + 30).ToString() + ((int.Parse(line.Substring(1, 1)) + 30)).ToString() + ((int.Parse(line.Substring(2, 1)) + 30)).ToString() + ((int.Parse(line.Substring(3, 1)) + 30)).ToString() + ((int.Parse(line.Substring(4, 1)) + 30)).ToString() + ((int.Parse(line.Substring(5, 1)) + 30)).ToString() + ((int.Parse(line.Substring(6, 1)) + 30)).ToString() + ((int.Parse(line.Substring(7, 1)) + 30)).ToString();
                 // Entries sit back to back from byte 55 with a 9-byte stride: 55, 64, 73 and so
                 // on. The first failed write stops the loop and reports false, and the entries
                 // already written stay on the card.
-                if (Write(0, 55 + num * 9, 9, 0, str + "2A", Target.Hex) != 0)
+                if (Write(0, 55 + index * 9, 9, 0, entry + "2A", Target.Hex) != 0)
                     return false;
-                ++num;
+                ++index;
             }
             return true;
         }
@@ -348,15 +347,15 @@ namespace SmartTerminal.Terminals
 
         private string GetCustomerIdentification()
         {
-            string str = this.GetKartenkennung();
-            if (str == "9")
-                str = "KK";
+            string cardIdentifier = this.GetKartenkennung();
+            if (cardIdentifier == "9")
+                cardIdentifier = "KK";
             // "IP" in bytes 8 and 9 takes precedence over the marker byte.
             if (this.GetIPKennung() == "IP")
-                str = "IP";
+                cardIdentifier = "IP";
             // Result layout: 12 bytes from 27 as text, then the marker, then "00".
             // GetCustomerIdentification(string, string) relies on characters 0 to 3 and 4 to 11.
-            return this.terminal.Read(0, 27, 12, Target.ASCII) + str + "00";
+            return this.terminal.Read(0, 27, 12, Target.ASCII) + cardIdentifier + "00";
         }
 
         private string GetIPKennung()
@@ -386,13 +385,13 @@ namespace SmartTerminal.Terminals
             // they stand.
             if (TestOnChar(realData))
             {
-                int num = 0;
-                for (int index1 = 0; index1 < realData.Length; index1 = index1 + 2)
+                int byteValue = 0;
+                for (int i = 0; i < realData.Length; i = i + 2)
                 {
-                    string str = realData.Substring(index1, 2);
-                    for (int index2 = 0; index2 < 2; ++index2)
+                    string pair = realData.Substring(i, 2);
+                    for (int j = 0; j < 2; ++j)
                     {
-                        switch (str[index2].ToString().ToUpper())
+                        switch (pair[j].ToString().ToUpper())
                         {
                             case "0":
                             case "1":
@@ -408,38 +407,37 @@ namespace SmartTerminal.Terminals
                                 // times 16 plus the low digit. That value is appended in decimal.
                                 // For example, "1A" becomes 26 and gives "26". A byte above 99
                                 // appends three digits and lengthens the string.
-                                num = index2 != 0 ? num + int.Parse(str[index2].ToString()) : int.Parse(str[index2].ToString()) * 16;
+                                byteValue = j != 0 ? byteValue + int.Parse(pair[j].ToString()) : int.Parse(pair[j].ToString()) * 16;
                                 continue;
                             case "A":
-                                num = index2 != 0 ? num + 10 : 160;
+                                byteValue = j != 0 ? byteValue + 10 : 160;
                                 continue;
                             case "B":
-                                num = index2 != 0 ? num + 11 : 176;
+                                byteValue = j != 0 ? byteValue + 11 : 176;
                                 continue;
                             case "C":
-                                num = index2 != 0 ? num + 12 : 192;
+                                byteValue = j != 0 ? byteValue + 12 : 192;
                                 continue;
                             case "D":
-                                num = index2 != 0 ? num + 13 : 208;
+                                byteValue = j != 0 ? byteValue + 13 : 208;
                                 continue;
                             case "E":
-                                num = index2 != 0 ? num + 14 : 224;
+                                byteValue = j != 0 ? byteValue + 14 : 224;
                                 continue;
                             case "F":
-                                num = index2 != 0 ? num + 15 : 240;
+                                byteValue = j != 0 ? byteValue + 15 : 240;
                                 continue;
                             default:
-                                num = 0;
+                                byteValue = 0;
                                 continue;
                         }
                     }
-                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                    stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
                 }
                 realData = stringBuilder.ToString();
             }
-            // new decimal(10000, 0, 0, false, 2) is 100.00, so the stored number is read as
-            // hundredths. For example, "00012345" gives 123.45.
-            return decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2);
+            // The stored number is read as hundredths. For example, "00012345" gives 123.45.
+            return decimal.Parse(realData) / 100.00M;
         }
 
         private decimal GetBonusAboPlus(out bool error)
@@ -451,13 +449,13 @@ namespace SmartTerminal.Terminals
             StringBuilder stringBuilder = new StringBuilder();
             if (TestOnChar(realData))
             {
-                int num = 0;
-                for (int index1 = 0; index1 < realData.Length; index1 = index1 + 2)
+                int byteValue = 0;
+                for (int i = 0; i < realData.Length; i = i + 2)
                 {
-                    string str = realData.Substring(index1, 2);
-                    for (int index2 = 0; index2 < 2; ++index2)
+                    string pair = realData.Substring(i, 2);
+                    for (int j = 0; j < 2; ++j)
                     {
-                        switch (str[index2].ToString().ToUpper())
+                        switch (pair[j].ToString().ToUpper())
                         {
                             case "0":
                             case "1":
@@ -469,36 +467,36 @@ namespace SmartTerminal.Terminals
                             case "7":
                             case "8":
                             case "9":
-                                num = index2 != 0 ? num + int.Parse(str[index2].ToString()) : int.Parse(str[index2].ToString()) * 16;
+                                byteValue = j != 0 ? byteValue + int.Parse(pair[j].ToString()) : int.Parse(pair[j].ToString()) * 16;
                                 continue;
                             case "A":
-                                num = index2 != 0 ? num + 10 : 160;
+                                byteValue = j != 0 ? byteValue + 10 : 160;
                                 continue;
                             case "B":
-                                num = index2 != 0 ? num + 11 : 176;
+                                byteValue = j != 0 ? byteValue + 11 : 176;
                                 continue;
                             case "C":
-                                num = index2 != 0 ? num + 12 : 192;
+                                byteValue = j != 0 ? byteValue + 12 : 192;
                                 continue;
                             case "D":
-                                num = index2 != 0 ? num + 13 : 208;
+                                byteValue = j != 0 ? byteValue + 13 : 208;
                                 continue;
                             case "E":
-                                num = index2 != 0 ? num + 14 : 224;
+                                byteValue = j != 0 ? byteValue + 14 : 224;
                                 continue;
                             case "F":
-                                num = index2 != 0 ? num + 15 : 240;
+                                byteValue = j != 0 ? byteValue + 15 : 240;
                                 continue;
                             default:
-                                num = 0;
+                                byteValue = 0;
                                 continue;
                         }
                     }
-                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                    stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
                 }
                 realData = stringBuilder.ToString();
             }
-            return decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2);
+            return decimal.Parse(realData) / 100.00M;
         }
 
         private decimal GetBonus(out bool error)
@@ -517,26 +515,26 @@ namespace SmartTerminal.Terminals
                         // When the control check fails and both strings are numeric, the smaller
                         // of the two values is returned. For example, control 00012000 and balance
                         // 00012345 give 120.00.
-                        return decimal.Parse(this.ControlValue) >= decimal.Parse(realData) ? decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2) : decimal.Parse(this.ControlValue) / new decimal(10000, 0, 0, false, (byte)2);
+                        return decimal.Parse(this.ControlValue) >= decimal.Parse(realData) ? decimal.Parse(realData) / 100.00M : decimal.Parse(this.ControlValue) / 100.00M;
                     }
-                    return decimal.Parse(this.ControlValue) / new decimal(10000, 0, 0, false, (byte)2);
+                    return decimal.Parse(this.ControlValue) / 100.00M;
                 }
                 if (this.IsNumber(realData))
-                    return decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2);
-                // This is -1.00. It is returned when neither the balance nor the control value is
-                // made of digits only.
-                return new decimal(100, 0, 0, true, (byte)2);
+                    return decimal.Parse(realData) / 100.00M;
+                // -1.00 is returned when neither the balance nor the control value is made of
+                // digits only.
+                return -1.00M;
             }
             StringBuilder stringBuilder = new StringBuilder();
             if (TestOnChar(realData))
             {
-                int num = 0;
-                for (int index1 = 0; index1 < realData.Length; index1 = index1 + 2)
+                int byteValue = 0;
+                for (int i = 0; i < realData.Length; i = i + 2)
                 {
-                    string str = realData.Substring(index1, 2);
-                    for (int index2 = 0; index2 < 2; ++index2)
+                    string pair = realData.Substring(i, 2);
+                    for (int j = 0; j < 2; ++j)
                     {
-                        switch (str[index2].ToString().ToUpper())
+                        switch (pair[j].ToString().ToUpper())
                         {
                             case "0":
                             case "1":
@@ -548,37 +546,37 @@ namespace SmartTerminal.Terminals
                             case "7":
                             case "8":
                             case "9":
-                                num = index2 != 0 ? num + int.Parse(str[index2].ToString()) : int.Parse(str[index2].ToString()) * 16;
+                                byteValue = j != 0 ? byteValue + int.Parse(pair[j].ToString()) : int.Parse(pair[j].ToString()) * 16;
                                 continue;
                             case "A":
-                                num = index2 != 0 ? num + 10 : 160;
+                                byteValue = j != 0 ? byteValue + 10 : 160;
                                 continue;
                             case "B":
-                                num = index2 != 0 ? num + 11 : 176;
+                                byteValue = j != 0 ? byteValue + 11 : 176;
                                 continue;
                             case "C":
-                                num = index2 != 0 ? num + 12 : 192;
+                                byteValue = j != 0 ? byteValue + 12 : 192;
                                 continue;
                             case "D":
-                                num = index2 != 0 ? num + 13 : 208;
+                                byteValue = j != 0 ? byteValue + 13 : 208;
                                 continue;
                             case "E":
-                                num = index2 != 0 ? num + 14 : 224;
+                                byteValue = j != 0 ? byteValue + 14 : 224;
                                 continue;
                             case "F":
-                                num = index2 != 0 ? num + 15 : 240;
+                                byteValue = j != 0 ? byteValue + 15 : 240;
                                 continue;
                             default:
-                                num = 0;
+                                byteValue = 0;
                                 continue;
                         }
                     }
-                    stringBuilder.Append(num.ToString().PadLeft(2, '0'));
+                    stringBuilder.Append(byteValue.ToString().PadLeft(2, '0'));
                 }
                 realData = stringBuilder.ToString();
                 this.WriteBoerse(2, int.Parse(realData));
             }
-            return decimal.Parse(realData) / new decimal(10000, 0, 0, false, (byte)2);
+            return decimal.Parse(realData) / 100.00M;
         }
 
         /// <summary>
@@ -613,24 +611,24 @@ namespace SmartTerminal.Terminals
             this.ControlValue = string.Empty;
             if (this.terminal == null)
                 return false;
-            string str1 = this.terminal.Read(0, 78, 1, Target.Hex);
-            this.ControlValue = str1;
-            string str2 = this.terminal.Read(0, 56, 1, Target.Hex);
-            this.ControlValue += str2;
-            string str3 = this.terminal.Read(0, 112, 1, Target.Hex);
-            this.ControlValue += str3;
-            string str4 = this.terminal.Read(0, 55, 1, Target.Hex);
-            this.ControlValue += str4;
+            string controlBits1 = this.terminal.Read(0, 78, 1, Target.Hex);
+            this.ControlValue = controlBits1;
+            string controlBits2 = this.terminal.Read(0, 56, 1, Target.Hex);
+            this.ControlValue += controlBits2;
+            string controlBits3 = this.terminal.Read(0, 112, 1, Target.Hex);
+            this.ControlValue += controlBits3;
+            string controlBits4 = this.terminal.Read(0, 55, 1, Target.Hex);
+            this.ControlValue += controlBits4;
             // The four control bytes at 78, 56, 112 and 55 must equal the four balance bytes read
             // from 90 to 93, pair by pair and in this order. WriteValue case 2 writes the same
             // pairs to the same addresses, so the two must change together.
-            if (!(str1 == realwert.Substring(0, 2)))
+            if (!(controlBits1 == realwert.Substring(0, 2)))
                 return false;
-            if (!(str2 == realwert.Substring(2, 2)))
+            if (!(controlBits2 == realwert.Substring(2, 2)))
                 return false;
-            if (!(str3 == realwert.Substring(4, 2)))
+            if (!(controlBits3 == realwert.Substring(4, 2)))
                 return false;
-            return str4 == realwert.Substring(6, 2);
+            return controlBits4 == realwert.Substring(6, 2);
         }
 
         public int WriteX(int position, int laenge, string ergebnisT, Target ziel)
@@ -639,9 +637,9 @@ namespace SmartTerminal.Terminals
             return this.Write(0, position, laenge, 1, ergebnisT, Target.Hex);
         }
 
-        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target target)
+        private int Write(int card, int position, int laenge, int p_2, string ergebnisT, Target target)
         {
-            return this.terminal.Write(p, position, laenge, p_2, ergebnisT, target);
+            return this.terminal.Write(card, position, laenge, p_2, ergebnisT, target);
         }
 
         private bool WriteValue(int boerse, string ew)
@@ -651,36 +649,36 @@ namespace SmartTerminal.Terminals
                 // Each pair goes to a primary byte (60 to 63) and to a second copy at 110, 89, 76
                 // and 59 in turn.
                 case 1:
-                    string str1 = ew.Substring(0, 2);
-                    this.WriteX(60, 1, str1.PadLeft(2, '0'), Target.Hex);
-                    this.WriteX(110, 1, str1.PadLeft(2, '0'), Target.Hex);
-                    string str2 = ew.Substring(2, 2);
-                    this.WriteX(61, 1, str2.PadLeft(2, '0'), Target.Hex);
-                    this.WriteX(89, 1, str2.PadLeft(2, '0'), Target.Hex);
-                    string str3 = ew.Substring(4, 2);
-                    this.WriteX(62, 1, str3.PadLeft(2, '0'), Target.Hex);
-                    this.WriteX(76, 1, str3.PadLeft(2, '0'), Target.Hex);
-                    string str4 = ew.Substring(6, 2);
-                    this.WriteX(63, 1, str4.PadLeft(2, '0'), Target.Hex);
-                    this.WriteX(59, 1, str4.PadLeft(2, '0'), Target.Hex);
+                    string pair1 = ew.Substring(0, 2);
+                    this.WriteX(60, 1, pair1.PadLeft(2, '0'), Target.Hex);
+                    this.WriteX(110, 1, pair1.PadLeft(2, '0'), Target.Hex);
+                    string pair2 = ew.Substring(2, 2);
+                    this.WriteX(61, 1, pair2.PadLeft(2, '0'), Target.Hex);
+                    this.WriteX(89, 1, pair2.PadLeft(2, '0'), Target.Hex);
+                    string pair3 = ew.Substring(4, 2);
+                    this.WriteX(62, 1, pair3.PadLeft(2, '0'), Target.Hex);
+                    this.WriteX(76, 1, pair3.PadLeft(2, '0'), Target.Hex);
+                    string pair4 = ew.Substring(6, 2);
+                    this.WriteX(63, 1, pair4.PadLeft(2, '0'), Target.Hex);
+                    this.WriteX(59, 1, pair4.PadLeft(2, '0'), Target.Hex);
                     break;
                 // Each pair of the eight-digit value goes to a balance byte (90 to 93) and to its
                 // control byte (78, 56, 112, 55). TestControlBits reads the control bytes in
                 // exactly this order. For example, "00012345" puts "00" at 78/90, "01" at 56/91,
                 // "23" at 112/92 and "45" at 55/93.
                 case 2:
-                    string str5 = ew.PadLeft(8, '0').Substring(0, 2);
-                    this.WriteX(78, 1, str5, Target.Hex);
-                    this.WriteX(90, 1, str5, Target.Hex);
-                    string str6 = ew.PadLeft(8, '0').Substring(2, 2);
-                    this.WriteX(56, 1, str6, Target.Hex);
-                    this.WriteX(91, 1, str6, Target.Hex);
-                    string str7 = ew.PadLeft(8, '0').Substring(4, 2);
-                    this.WriteX(112, 1, str7, Target.Hex);
-                    this.WriteX(92, 1, str7, Target.Hex);
-                    string str8 = ew.PadLeft(8, '0').Substring(6, 2);
-                    this.WriteX(55, 1, str8, Target.Hex);
-                    this.WriteX(93, 1, str8, Target.Hex);
+                    string pair5 = ew.PadLeft(8, '0').Substring(0, 2);
+                    this.WriteX(78, 1, pair5, Target.Hex);
+                    this.WriteX(90, 1, pair5, Target.Hex);
+                    string pair6 = ew.PadLeft(8, '0').Substring(2, 2);
+                    this.WriteX(56, 1, pair6, Target.Hex);
+                    this.WriteX(91, 1, pair6, Target.Hex);
+                    string pair7 = ew.PadLeft(8, '0').Substring(4, 2);
+                    this.WriteX(112, 1, pair7, Target.Hex);
+                    this.WriteX(92, 1, pair7, Target.Hex);
+                    string pair8 = ew.PadLeft(8, '0').Substring(6, 2);
+                    this.WriteX(55, 1, pair8, Target.Hex);
+                    this.WriteX(93, 1, pair8, Target.Hex);
                     break;
                 case 3:
                     break;
@@ -693,7 +691,7 @@ namespace SmartTerminal.Terminals
         private bool WriteKartenBlock(int block, int kategorie, DateTime gueltigkeit)
         {
             if (block == 2)
-                this.WriteX(47, 4, string.Format("{0:yyyyMMdd}", (object)gueltigkeit), Target.Hex);
+                this.WriteX(47, 4, string.Format("{0:yyyyMMdd}", gueltigkeit), Target.Hex);
             // The category is padded to two digits. For example, 5 gives "05".
             return this.Write(0, 65, 1, 1, kategorie.ToString().PadLeft(2, '0'), Target.Hex) == 0;
         }
@@ -717,7 +715,7 @@ namespace SmartTerminal.Terminals
             this.Write(0, 134, 2, 1, "0000", Target.Hex);
             // Stores today's date as yyyyMMdd in 4 bytes. For example, 2099-12-31 would give
             // "20991231".
-            this.Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", (object)System.DateTime.Now.Date), Target.Hex);
+            this.Write(0, 136, 4, 1, string.Format("{0:yyyyMMdd}", System.DateTime.Now.Date), Target.Hex);
             this.Write(0, 192, 1, 1, "FF", Target.Hex);
             this.Write(0, 193, 15, 1, "FF".PadLeft(30, 'F'), Target.Hex);
             // The restore ends with WriteBoerse(2, 0), which writes "00000000" through WriteValue
@@ -741,10 +739,10 @@ namespace SmartTerminal.Terminals
             return (int)Convert.ToUInt32(this.Read(1, 6, 2, Target.Hex), 16);
         }
 
-        private string Read(int i, int i1, int i2, Target hex)
+        private string Read(int card, int position, int length, Target target)
         {
-            // Always reads file 1, whatever i is.
-            return this.terminal.Read(1, i1, i2, hex);
+            // Always reads file 1, whatever card is.
+            return this.terminal.Read(1, position, length, target);
         }
 
         private void WriteBlockData(string cc, string acceptance)
@@ -1009,19 +1007,19 @@ namespace SmartTerminal.Terminals
 
         public bool WriteLastEntry()
         {
-            string realData = this.terminal.Read(0, 54, 4, Target.Hex);
+            string entry = this.terminal.Read(0, 54, 4, Target.Hex);
             // Proceeds only when the first byte is "31" or "FF". It then writes "31" followed by
             // the current hour, minute and second as two digits each.
-            if (!(realData.Substring(0, 2) == "31") && !(realData.Substring(0, 2) == "FF"))
+            if (!(entry.Substring(0, 2) == "31") && !(entry.Substring(0, 2) == "FF"))
                 return false;
-            this.terminal.Write(0, 54, 4, 1, string.Format("{0}{1:00}{2:00}{3:00}", (object)"31", (object)DateTime.Now.Hour, (object)DateTime.Now.Minute, (object)DateTime.Now.Second), Target.Hex);
+            this.terminal.Write(0, 54, 4, 1, string.Format("{0}{1:00}{2:00}{3:00}", "31", DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second), Target.Hex);
             return true;
         }
 
         public void ResetLastEntry()
         {
             // Puts back "31" with the time bytes set to FF, which WriteLastEntry accepts again.
-            this.terminal.Write(0, 54, 4, 1, string.Format("{0}{1}{2}{3}", (object)"31", (object)"FF", (object)"FF", (object)"FF"), Target.Hex);
+            this.terminal.Write(0, 54, 4, 1, string.Format("{0}{1}{2}{3}", "31", "FF", "FF", "FF"), Target.Hex);
         }
 
         public bool HasAccess()
@@ -1066,12 +1064,12 @@ namespace SmartTerminal.Terminals
 
         public bool GetCustomerIdentification(string countryCode, string acceptance)
         {
-            string str = this.GetCustomerIdentification();
+            string customerNumber = this.GetCustomerIdentification();
             // The first four characters must equal countryCode and the next eight must equal
             // acceptance. Both comparisons are exact.
-            if (!(countryCode == str.Substring(0, 4)))
+            if (!(countryCode == customerNumber.Substring(0, 4)))
                 return false;
-            if (!(acceptance == str.Substring(4, 8)))
+            if (!(acceptance == customerNumber.Substring(4, 8)))
                 return false;
             return true;
         }
