@@ -70,8 +70,7 @@ namespace SmartTerminal.Terminals
 
         private string GetKartenkennung()
         {
-            string cardIdentifier = terminal.Read(0, 51, 1, Target.ASCII);
-            return cardIdentifier;
+            return terminal.Read(0, 51, 1, Target.ASCII);
         }
 
         /// <summary>
@@ -99,20 +98,17 @@ namespace SmartTerminal.Terminals
 
         private string GetIPKennung()
         {
-            string cardIdentifier = terminal.Read(0, 8, 2, Target.ASCII);
-            return cardIdentifier;
+            return terminal.Read(0, 8, 2, Target.ASCII);
         }
 
         private string GetCardNumber()
         {
-            string cardNumber = terminal.Read(0, 39, 8, Target.ASCII);
-            return cardNumber;
+            return terminal.Read(0, 39, 8, Target.ASCII);
         }
 
         private string GetCategory()
         {
-            string kategorie = terminal.Read(0, 65, 1, Target.Hex);
-            return kategorie;
+            return terminal.Read(0, 65, 1, Target.Hex);
         }
 
         /// <summary>
@@ -500,9 +496,9 @@ namespace SmartTerminal.Terminals
             return Write(0, position, laenge, 1, ergebnisT, Target.Hex);
         }
 
-        private int Write(int p, int position, int laenge, int p_2, string ergebnisT, Target target)
+        private int Write(int card, int position, int laenge, int p_2, string ergebnisT, Target target)
         {
-            return terminal.Write(p, position, laenge, p_2, ergebnisT, target);
+            return terminal.Write(card, position, laenge, p_2, ergebnisT, target);
         }
 
         /// <summary>
@@ -532,18 +528,18 @@ namespace SmartTerminal.Terminals
                 case 2:
                     // Padding to 8 lets shorter values through: "1250" becomes "00001250", so
                     // 90..93 receive 00, 00, 12 and 50.
-                    var tmp = ew.PadLeft(8, '0').Substring(0, 2);
-                    WriteX(78, 1, tmp, Target.Hex);
-                    WriteX(90, 1, tmp, Target.Hex);
-                    tmp = ew.PadLeft(8, '0').Substring(2, 2);
-                    WriteX(56, 1, tmp, Target.Hex);
-                    WriteX(91, 1, tmp, Target.Hex);
-                    tmp = ew.PadLeft(8, '0').Substring(4, 2);
-                    WriteX(112, 1, tmp, Target.Hex);
-                    WriteX(92, 1, tmp, Target.Hex);
-                    tmp = ew.PadLeft(8, '0').Substring(6, 2);
-                    WriteX(55, 1, tmp, Target.Hex);
-                    WriteX(93, 1, tmp, Target.Hex);
+                    var pair = ew.PadLeft(8, '0').Substring(0, 2);
+                    WriteX(78, 1, pair, Target.Hex);
+                    WriteX(90, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(2, 2);
+                    WriteX(56, 1, pair, Target.Hex);
+                    WriteX(91, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(4, 2);
+                    WriteX(112, 1, pair, Target.Hex);
+                    WriteX(92, 1, pair, Target.Hex);
+                    pair = ew.PadLeft(8, '0').Substring(6, 2);
+                    WriteX(55, 1, pair, Target.Hex);
+                    WriteX(93, 1, pair, Target.Hex);
                     break;
                 case 3:
                     break;
@@ -615,14 +611,12 @@ namespace SmartTerminal.Terminals
         /// </summary>
         private int GetMaxPos()
         {
-            var convertToUInt32 = Convert.ToUInt32(Read(1, 6, 2, Target.Hex), 16);
-            return (int) convertToUInt32;
+            return (int)Convert.ToUInt32(Read(1, 6, 2, Target.Hex), 16);
         }
 
-        private string Read(int i, int i1, int i2, Target hex)
+        private string Read(int card, int position, int length, Target target)
         {
-            var read1 = terminal.Read(1, i1, i2, hex);
-            return read1;
+            return terminal.Read(1, position, length, target);
         }
 
         /// <summary>
@@ -979,7 +973,7 @@ namespace SmartTerminal.Terminals
         public CherryXX7XProxy()
         {
             terminal = new CherryXX7X();
-            uint ret_ = terminal.Connect();
+            terminal.Connect();
         }
 
         /// <summary>
@@ -989,14 +983,14 @@ namespace SmartTerminal.Terminals
         /// </summary>
         public List<string> ReadDatenkarte()
         {
-            int tmp = 0;
+            int length = 0;
             try
             {
-                tmp = GetMaxPos();
+                length = GetMaxPos();
             }
             catch
             {
-                tmp = 0;
+                length = 0;
             }
 
             if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
@@ -1004,17 +998,17 @@ namespace SmartTerminal.Terminals
 
             var outputFile = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt");
 
-            int i = 0;
-            int c = 0;
-            while (i < 32768)
+            int startIndex = 0;
+            int chunks = 0;
+            while (startIndex < 32768)
             {
-                if (i >= tmp)
+                if (startIndex >= length)
                     break;
 
-                c++;
-                var t = terminal.Read(1, i, 256, Target.Hex);
-                outputFile.Write(t);
-                i += 256;
+                chunks++;
+                var chunk = terminal.Read(1, startIndex, 256, Target.Hex);
+                outputFile.Write(chunk);
+                startIndex += 256;
             }
             outputFile.Flush();
             outputFile.Close();
@@ -1052,7 +1046,7 @@ namespace SmartTerminal.Terminals
         /// </summary>
         private List<string> ProcessData()
         {
-            var isEmpty = 0;
+            var errors = 0;
 
             if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\OUTPUT.txt"))
             {
@@ -1069,7 +1063,7 @@ namespace SmartTerminal.Terminals
 
             DoEvents();
 
-            var maxPos = content.Length;
+            var length = content.Length;
             Regex dataRegex = new DataMatches();
 
             Match dataFirst = dataRegex.Match(content);
@@ -1083,7 +1077,7 @@ namespace SmartTerminal.Terminals
 
             var sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\INDEX");
             int i = -1;
-            isEmpty = 0;
+            errors = 0;
 
             foreach (Match dataMatch in dataMatches)
             {
@@ -1095,7 +1089,7 @@ namespace SmartTerminal.Terminals
                 }
                 catch (Exception)
                 {
-                    isEmpty++;
+                    errors++;
                 }
             }
 
