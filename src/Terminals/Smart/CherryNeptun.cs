@@ -26,9 +26,9 @@ namespace SmartTerminal.Terminals.Smart
         internal uint ReConnect()
         {
             /// Disconnect Reader
-            uint result = DisConnect();
+            DisConnect();
             // Released and cleared so that SCardEstablishContext writes a fresh context. The
-            // disconnect status in result is not used.
+            // disconnect status is not used.
             UnsafeNativeMethods.ReleaseContext(scardcontext);
             scardcontext = IntPtr.Zero;
 
@@ -76,8 +76,6 @@ namespace SmartTerminal.Terminals.Smart
             // length must be at least 1, because the native calls get ref buff[0] and that throws
             // IndexOutOfRangeException on an empty array.
             byte[] buff = new byte[length];
-            int tmpPos = pos;
-            int tmpLength = length;
 
             if (cardType == 0)
             {
@@ -93,7 +91,7 @@ namespace SmartTerminal.Terminals.Smart
             {
                 // The I2C read runs only if bus init succeeds. Otherwise result stays non-zero.
                 if (SCI2C_Init())
-                    result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
+                    result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, pos, length);
             }
 
             // A failed read gives an empty string, and so does an unknown target.
@@ -130,9 +128,7 @@ namespace SmartTerminal.Terminals.Smart
             if (Verify() == 0 || card == 1)
             {
                 long result;
-                int tmpPos = position;
                 byte[] buff = new byte[laenge];
-                int tmpLaenge = laenge;
                 int hd = 0;
 
                 // text is hex, two characters per byte. For example "0A1B" with laenge 3 gives
@@ -148,13 +144,13 @@ namespace SmartTerminal.Terminals.Smart
                     }
                 }
                 if (card == 0)
-                    result = CherryDualApi.SCard2WBPWriteData(cardHandle, tmpLaenge, ref buff[0], tmpPos);
+                    result = CherryDualApi.SCard2WBPWriteData(cardHandle, laenge, ref buff[0], position);
                 else
                 {
                     // The init status is ignored, so the write is attempted even if bus init
                     // failed.
                     SCI2C_Init();
-                    result = CherryDualApi.SCardI2CWriteData(cardHandle, ref buff[0], tmpLaenge, tmpPos, tmpLaenge);
+                    result = CherryDualApi.SCardI2CWriteData(cardHandle, ref buff[0], laenge, position, laenge);
                 }
                 if (result == 0)
                     return 0;

@@ -31,10 +31,8 @@ namespace SmartTerminal.Terminals.Smart
         /// <returns></returns>
         internal uint ReConnect()
         {
-            uint result;
-
             /// Disconnect Reader
-            result = DisConnect();
+            DisConnect();
             // Released and zeroed so that SCardEstablishContext writes a new context into it. The
             // disconnect result is not used.
             UnsafeNativeMethods.ReleaseContext(scardcontext);
@@ -99,8 +97,6 @@ namespace SmartTerminal.Terminals.Smart
             // length must be 1 or more, since ref buff[0] on an empty array throws
             // IndexOutOfRangeException.
             byte[] buff = new byte[length];
-            int tmpPos = pos;
-            int tmpLength = length;
 
             if (cardType == 0)
             {
@@ -117,7 +113,7 @@ namespace SmartTerminal.Terminals.Smart
             {
                 // The I2C read is skipped when bus init fails, leaving result non-zero.
                 if (SCI2C_Init())
-                    result = (uint)CherryClassicApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
+                    result = (uint)CherryClassicApi.SCardI2CReadData(cardHandle, ref buff[0], length, pos, length);
             }
 
             // A failed read returns an empty string, as do targets outside the three cases.
@@ -154,9 +150,7 @@ namespace SmartTerminal.Terminals.Smart
             if (Verify() == 0 || card == 1)
             {
                 long result;
-                int tmpPos = position;
                 byte[] buff = new byte[laenge];
-                int tmpLaenge = laenge;
                 int hd = 0;
 
                 // Two hex characters make one byte, e.g. "FF01" with laenge 4 gives {0xFF, 0x01,
@@ -172,12 +166,12 @@ namespace SmartTerminal.Terminals.Smart
                     }
                 }
                 if (card == 0)
-                    result = CherryClassicApi.SCard2WBPWriteData(cardHandle, tmpLaenge, ref buff[0], tmpPos);
+                    result = CherryClassicApi.SCard2WBPWriteData(cardHandle, laenge, ref buff[0], position);
                 else
                 {
                     // The init result is discarded and the write is tried anyway.
                     SCI2C_Init();
-                    result = CherryClassicApi.SCardI2CWriteData(cardHandle, ref buff[0], tmpLaenge, tmpPos, tmpLaenge);
+                    result = CherryClassicApi.SCardI2CWriteData(cardHandle, ref buff[0], laenge, position, laenge);
                 }
                 if (result == 0)
                     return 0;

@@ -30,10 +30,8 @@ namespace SmartTerminal.Terminals.Smart
         /// <returns></returns>
         internal uint ReConnect()
         {
-            uint result;
-
             /// Disconnect Reader
-            result = DisConnect();
+            DisConnect();
             // Released and reset so that SCardEstablishContext stores a new context. The
             // disconnect status is dropped.
             UnsafeNativeMethods.ReleaseContext(scardcontext);
@@ -83,8 +81,6 @@ namespace SmartTerminal.Terminals.Smart
             // A length of 0 makes ref buff[0] throw IndexOutOfRangeException, so at least 1 is
             // required.
             byte[] buff = new byte[length];
-            int tmpPos = pos;
-            int tmpLength = length;
 
             if (cardType == 0)
             {
@@ -101,7 +97,7 @@ namespace SmartTerminal.Terminals.Smart
             {
                 // If bus init fails the I2C read does not run, and result stays non-zero.
                 if (SCI2C_Init())
-                    result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, tmpPos, tmpLength);
+                    result = (uint)CherryDualApi.SCardI2CReadData(cardHandle, ref buff[0], length, pos, length);
             }
 
             // A failed read returns an empty string, and so does any other target.
@@ -138,9 +134,7 @@ namespace SmartTerminal.Terminals.Smart
             if (Verify() == 0 || card == 1)
             {
                 long result;
-                int tmpPos = position;
                 byte[] buff = new byte[laenge];
-                int tmpLaenge = laenge;
                 int hd = 0;
 
                 // Each pair of hex characters becomes one byte. For example "0102" with laenge 2
@@ -156,12 +150,12 @@ namespace SmartTerminal.Terminals.Smart
                     }
                 }
                 if (card == 0)
-                    result = CherryDualApi.SCard2WBPWriteData(cardHandle, tmpLaenge, ref buff[0], tmpPos);
+                    result = CherryDualApi.SCard2WBPWriteData(cardHandle, laenge, ref buff[0], position);
                 else
                 {
                     // The write is attempted even when bus init reports failure.
                     SCI2C_Init();
-                    result = CherryDualApi.SCardI2CWriteData(cardHandle, ref buff[0], tmpLaenge, tmpPos, tmpLaenge);
+                    result = CherryDualApi.SCardI2CWriteData(cardHandle, ref buff[0], laenge, position, laenge);
                 }
                 if (result == 0)
                     return 0;
