@@ -217,7 +217,6 @@ namespace SmartTerminal
 						 if (false == this.HasContext)
 							 return;
 
-					 status = SmartcardErrorCode.None;
 					 status = (SmartcardErrorCode)UnsafeNativeMethods.GetStatusChange(this.context, 1000, this.states, this.states.Length);
 
 					
@@ -362,8 +361,7 @@ namespace SmartTerminal
 			
 			if (lastErrorCode == SmartcardErrorCode.None)
 			{
-				bool kontaktlos = false;
-				kontaktlos = this.IsKontaktlos();
+				bool kontaktlos = this.IsKontaktlos();
 				string readerName = string.Empty;
 				for (int i = 0; i <= readerString.Length - 1; i++)
 				{
@@ -413,8 +411,7 @@ namespace SmartTerminal
 		
 		public object GetCurrentUserRegistryKey(string key, string defaultValue)
 		{
-			object result = Registry.GetValue("HKEY_CURRENT_USER\\Software\\SC-Cash\\Setup" , @key, defaultValue);
-			return result;
+			return Registry.GetValue("HKEY_CURRENT_USER\\Software\\SC-Cash\\Setup" , key, defaultValue);
 		}
 
 		
@@ -427,8 +424,7 @@ namespace SmartTerminal
 				if(key == "80470010" || key =="80470011" || key == "80470012" || key == "80470009" || key == "22538229" || key == "22539651")
 				return true;
 
-				object value = null;
-				value = this.GetCurrentUserRegistryKey("Kartenlesertyp","kontaktierte Karten");
+				object value = this.GetCurrentUserRegistryKey("Kartenlesertyp","kontaktierte Karten");
 				if(value != null){
 				if (value.ToString() == "kontaktlose Karten")
 					return true;
