@@ -190,7 +190,7 @@ namespace SmartTerminal.Terminals
                     temp = rt.DataOutStr.Replace(" ", "").Substring(24, 8);
 
                     string bor = temp.Substring(6, 2) + temp.Substring(4, 2) + temp.Substring(2, 2) + temp.Substring(0, 2);
-                    borse = decimal.Parse(bor) / (decimal)100.0;
+                    borse = decimal.Parse(bor) / 100m;
 
                 }
             }
@@ -336,7 +336,7 @@ namespace SmartTerminal.Terminals
                     temp = rt.DataOutStr.Replace(" ", "").Substring(24, 8);
 
                     string bor = temp.Substring(6, 2) + temp.Substring(4, 2) + temp.Substring(2, 2) + temp.Substring(0, 2);
-                    borse = decimal.Parse(bor) / (decimal)100.0;
+                    borse = decimal.Parse(bor) / 100m;
 
                 }
             }

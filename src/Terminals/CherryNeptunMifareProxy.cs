@@ -185,7 +185,7 @@ namespace SmartTerminal.Terminals
             rspBlock = Transmit(send);
             send = new APDUCmd("FF B0 00 05 10");
             rspBlock = Transmit(send);
-            decimal value = new Decimal(00, 00, 00, false, 2);
+            decimal value = 0.00M;
             readoutBlock = string.Empty;
 
             if (rspBlock.APDUArray.Length > 2 && rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
@@ -194,7 +194,7 @@ namespace SmartTerminal.Terminals
                 
                 readoutBlock = rspBlock.DataOutStr.Replace(" ", "").Substring(24, 8);
                 string tempstring = readoutBlock.Substring(6, 2) + readoutBlock.Substring(4, 2) + readoutBlock.Substring(2, 2) + readoutBlock.Substring(0, 2);
-                value = Decimal.Parse(tempstring) / new Decimal(10000, 00, 00, false, 2);
+                value = Decimal.Parse(tempstring) / 100.00M;
             }
 
             return value;
@@ -317,7 +317,7 @@ namespace SmartTerminal.Terminals
             rspBlock = Transmit(send);
             send = new APDUCmd("FF B0 00 05 10");
             rspBlock = Transmit(send);
-            decimal value = new Decimal(00, 00, 00, false, 2);
+            decimal value = 0.00M;
             readoutBlock = string.Empty;
 
             if (rspBlock.APDUArray.Length > 2 && rspBlock.SW1 == 0x90 && rspBlock.SW2 == 0x00)
@@ -326,7 +326,7 @@ namespace SmartTerminal.Terminals
                
                 readoutBlock = rspBlock.DataOutStr.Replace(" ", "").Substring(24, 8);
                 string tempstring = readoutBlock.Substring(6, 2) + readoutBlock.Substring(4, 2) + readoutBlock.Substring(2, 2) + readoutBlock.Substring(0, 2);
-                value = Decimal.Parse(tempstring) / new Decimal(10000, 00, 00, false, 2);
+                value = Decimal.Parse(tempstring) / 100.00M;
             }
 
             return value;
