@@ -2230,7 +2230,7 @@ namespace SmartTerminal.Terminals
             cardNumber = "00000000";
             kategorie = "39";
             error = true;
-            return new decimal(00, 00, 00, false, 2);
+            return 0.00M;
         }
 
         public bool WriteBoerseAboPlus(int newVal)
