@@ -747,8 +747,8 @@ namespace SmartTerminal.Terminals
 
         private void WriteBlockData(string cc, string acceptance)
         {
-            StringBuilder stringBuilder1 = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder tmpCc = new StringBuilder();
+            StringBuilder tmpAcc = new StringBuilder();
             // Each digit becomes its two-character hex code "30" to "39", and other characters are
             // dropped. For example, "49" gives "3439". Four bytes at 27 need exactly four digits.
             foreach (char ch in cc)
@@ -756,85 +756,85 @@ namespace SmartTerminal.Terminals
                 switch (ch)
                 {
                     case '0':
-                        stringBuilder1.Append("30");
+                        tmpCc.Append("30");
                         continue;
                     case '1':
-                        stringBuilder1.Append("31");
+                        tmpCc.Append("31");
                         continue;
                     case '2':
-                        stringBuilder1.Append("32");
+                        tmpCc.Append("32");
                         continue;
                     case '3':
-                        stringBuilder1.Append("33");
+                        tmpCc.Append("33");
                         continue;
                     case '4':
-                        stringBuilder1.Append("34");
+                        tmpCc.Append("34");
                         continue;
                     case '5':
-                        stringBuilder1.Append("35");
+                        tmpCc.Append("35");
                         continue;
                     case '6':
-                        stringBuilder1.Append("36");
+                        tmpCc.Append("36");
                         continue;
                     case '7':
-                        stringBuilder1.Append("37");
+                        tmpCc.Append("37");
                         continue;
                     case '8':
-                        stringBuilder1.Append("38");
+                        tmpCc.Append("38");
                         continue;
                     case '9':
                         break;
                     default:
                         continue;
                 }
-                stringBuilder1.Append("39");
+                tmpCc.Append("39");
             }
             foreach (char ch in acceptance)
             {
                 switch (ch)
                 {
                     case '0':
-                        stringBuilder2.Append("30");
+                        tmpAcc.Append("30");
                         continue;
                     case '1':
-                        stringBuilder2.Append("31");
+                        tmpAcc.Append("31");
                         continue;
                     case '2':
-                        stringBuilder2.Append("32");
+                        tmpAcc.Append("32");
                         continue;
                     case '3':
-                        stringBuilder2.Append("33");
+                        tmpAcc.Append("33");
                         continue;
                     case '4':
-                        stringBuilder2.Append("34");
+                        tmpAcc.Append("34");
                         continue;
                     case '5':
-                        stringBuilder2.Append("35");
+                        tmpAcc.Append("35");
                         continue;
                     case '6':
-                        stringBuilder2.Append("36");
+                        tmpAcc.Append("36");
                         continue;
                     case '7':
-                        stringBuilder2.Append("37");
+                        tmpAcc.Append("37");
                         continue;
                     case '8':
-                        stringBuilder2.Append("38");
+                        tmpAcc.Append("38");
                         continue;
                     case '9':
                         break;
                     default:
                         continue;
                 }
-                stringBuilder2.Append("39");
+                tmpAcc.Append("39");
             }
             // The header bytes and the length "0030" at 6 and 7 are written before the rest is
             // filled, so GetMaxPos later reads 48.
             this.Write(1, 0, 4, 1, "64617461", Target.Hex);
             this.Write(1, 6, 2, 1, "0030", Target.Hex);
             this.Write(1, 8, 1, 1, "00", Target.Hex);
-            this.Write(1, 27, 4, 1, stringBuilder1.ToString(), Target.Hex);
+            this.Write(1, 27, 4, 1, tmpCc.ToString(), Target.Hex);
             // Eight bytes at 31 need an eight-digit acceptance.
-            this.Write(1, 31, 8, 1, stringBuilder2.ToString(), Target.Hex);
+            this.Write(1, 31, 8, 1, tmpAcc.ToString(), Target.Hex);
             // The rest of file 1 is filled with FF in 100-byte writes from 47.
             this.Write(1, 47, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
             this.Write(1, 147, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
@@ -882,87 +882,87 @@ namespace SmartTerminal.Terminals
                 this.Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Hex);
                 this.Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Hex);
             }
-            StringBuilder stringBuilder1 = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder tmpCc = new StringBuilder();
+            StringBuilder tmpAcc = new StringBuilder();
             foreach (char ch in cc)
             {
                 switch (ch)
                 {
                     case '0':
-                        stringBuilder1.Append("30");
+                        tmpCc.Append("30");
                         continue;
                     case '1':
-                        stringBuilder1.Append("31");
+                        tmpCc.Append("31");
                         continue;
                     case '2':
-                        stringBuilder1.Append("32");
+                        tmpCc.Append("32");
                         continue;
                     case '3':
-                        stringBuilder1.Append("33");
+                        tmpCc.Append("33");
                         continue;
                     case '4':
-                        stringBuilder1.Append("34");
+                        tmpCc.Append("34");
                         continue;
                     case '5':
-                        stringBuilder1.Append("35");
+                        tmpCc.Append("35");
                         continue;
                     case '6':
-                        stringBuilder1.Append("36");
+                        tmpCc.Append("36");
                         continue;
                     case '7':
-                        stringBuilder1.Append("37");
+                        tmpCc.Append("37");
                         continue;
                     case '8':
-                        stringBuilder1.Append("38");
+                        tmpCc.Append("38");
                         continue;
                     case '9':
                         break;
                     default:
                         continue;
                 }
-                stringBuilder1.Append("39");
+                tmpCc.Append("39");
             }
             foreach (char ch in acc)
             {
                 switch (ch)
                 {
                     case '0':
-                        stringBuilder2.Append("30");
+                        tmpAcc.Append("30");
                         continue;
                     case '1':
-                        stringBuilder2.Append("31");
+                        tmpAcc.Append("31");
                         continue;
                     case '2':
-                        stringBuilder2.Append("32");
+                        tmpAcc.Append("32");
                         continue;
                     case '3':
-                        stringBuilder2.Append("33");
+                        tmpAcc.Append("33");
                         continue;
                     case '4':
-                        stringBuilder2.Append("34");
+                        tmpAcc.Append("34");
                         continue;
                     case '5':
-                        stringBuilder2.Append("35");
+                        tmpAcc.Append("35");
                         continue;
                     case '6':
-                        stringBuilder2.Append("36");
+                        tmpAcc.Append("36");
                         continue;
                     case '7':
-                        stringBuilder2.Append("37");
+                        tmpAcc.Append("37");
                         continue;
                     case '8':
-                        stringBuilder2.Append("38");
+                        tmpAcc.Append("38");
                         continue;
                     case '9':
                         break;
                     default:
                         continue;
                 }
-                stringBuilder2.Append("39");
+                tmpAcc.Append("39");
             }
             // Four bytes at 80 need four digits in cc. Eight bytes at 84 need eight digits in acc.
-            this.Write(0, 80, 4, 1, stringBuilder1.ToString().Replace(" ", ""), Target.Hex);
-            this.Write(0, 84, 8, 1, stringBuilder2.ToString().Replace(" ", ""), Target.Hex);
+            this.Write(0, 80, 4, 1, tmpCc.ToString().Replace(" ", ""), Target.Hex);
+            this.Write(0, 84, 8, 1, tmpAcc.ToString().Replace(" ", ""), Target.Hex);
             this.Write(0, 100, 2, 1, "0000", Target.Hex);
             this.Write(0, 102, 2, 1, "0368", Target.Hex);
             // The amounts are padded to four hex characters, which is 2 bytes each. For example,

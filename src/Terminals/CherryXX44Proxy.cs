@@ -826,8 +826,8 @@ namespace SmartTerminal.Terminals
 
         private void WriteBlockData(string cc, string acceptance)
         {
-            StringBuilder stringBuilder = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder tmpCc = new StringBuilder();
+            StringBuilder tmpAcc = new StringBuilder();
             // Each digit is stored as its hex character code ("0" becomes "30"). Non-digit
             // characters are dropped, which shortens the result.
             foreach (char c in cc)
@@ -835,34 +835,34 @@ namespace SmartTerminal.Terminals
                 switch (c)
                 {
                 case '0':
-                    stringBuilder.Append("30");
+                    tmpCc.Append("30");
                     break;
                 case '1':
-                    stringBuilder.Append("31");
+                    tmpCc.Append("31");
                     break;
                 case '2':
-                    stringBuilder.Append("32");
+                    tmpCc.Append("32");
                     break;
                 case '3':
-                    stringBuilder.Append("33");
+                    tmpCc.Append("33");
                     break;
                 case '4':
-                    stringBuilder.Append("34");
+                    tmpCc.Append("34");
                     break;
                 case '5':
-                    stringBuilder.Append("35");
+                    tmpCc.Append("35");
                     break;
                 case '6':
-                    stringBuilder.Append("36");
+                    tmpCc.Append("36");
                     break;
                 case '7':
-                    stringBuilder.Append("37");
+                    tmpCc.Append("37");
                     break;
                 case '8':
-                    stringBuilder.Append("38");
+                    tmpCc.Append("38");
                     break;
                 case '9':
-                    stringBuilder.Append("39");
+                    tmpCc.Append("39");
                     break;
                 }
             }
@@ -871,42 +871,42 @@ namespace SmartTerminal.Terminals
                 switch (c2)
                 {
                 case '0':
-                    stringBuilder2.Append("30");
+                    tmpAcc.Append("30");
                     break;
                 case '1':
-                    stringBuilder2.Append("31");
+                    tmpAcc.Append("31");
                     break;
                 case '2':
-                    stringBuilder2.Append("32");
+                    tmpAcc.Append("32");
                     break;
                 case '3':
-                    stringBuilder2.Append("33");
+                    tmpAcc.Append("33");
                     break;
                 case '4':
-                    stringBuilder2.Append("34");
+                    tmpAcc.Append("34");
                     break;
                 case '5':
-                    stringBuilder2.Append("35");
+                    tmpAcc.Append("35");
                     break;
                 case '6':
-                    stringBuilder2.Append("36");
+                    tmpAcc.Append("36");
                     break;
                 case '7':
-                    stringBuilder2.Append("37");
+                    tmpAcc.Append("37");
                     break;
                 case '8':
-                    stringBuilder2.Append("38");
+                    tmpAcc.Append("38");
                     break;
                 case '9':
-                    stringBuilder2.Append("39");
+                    tmpAcc.Append("39");
                     break;
                 }
             }
             Write(1, 0, 4, 1, "64617461", Target.Hex);
 			Write(1, 6, 2, 1, "0030", Target.Hex);
 			Write(1, 8, 1, 1, "00", Target.Hex);
-			Write(1, 27, 4, 1, stringBuilder.ToString(), Target.Hex);
-			Write(1, 31, 8, 1, stringBuilder2.ToString(), Target.Hex);
+			Write(1, 27, 4, 1, tmpCc.ToString(), Target.Hex);
+			Write(1, 31, 8, 1, tmpAcc.ToString(), Target.Hex);
 			Write(1, 47, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
 			Write(1, 147, 100, 1, "F".PadLeft(200, 'F'), Target.Hex);
 			// The remaining space up to 32704 is filled with FF in 100-byte steps. Failed chunks
@@ -947,41 +947,41 @@ namespace SmartTerminal.Terminals
 				Write(0, 78, 1, 1, seconds.Substring(2, 2), Target.Hex);
 				Write(0, 79, 1, 1, seconds.Substring(4, 2), Target.Hex);
 			}
-            StringBuilder stringBuilder = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder tmpCc = new StringBuilder();
+            StringBuilder tmpAcc = new StringBuilder();
             foreach (char c in cc)
             {
                 switch (c)
                 {
                 case '0':
-                    stringBuilder.Append("30");
+                    tmpCc.Append("30");
                     break;
                 case '1':
-                    stringBuilder.Append("31");
+                    tmpCc.Append("31");
                     break;
                 case '2':
-                    stringBuilder.Append("32");
+                    tmpCc.Append("32");
                     break;
                 case '3':
-                    stringBuilder.Append("33");
+                    tmpCc.Append("33");
                     break;
                 case '4':
-                    stringBuilder.Append("34");
+                    tmpCc.Append("34");
                     break;
                 case '5':
-                    stringBuilder.Append("35");
+                    tmpCc.Append("35");
                     break;
                 case '6':
-                    stringBuilder.Append("36");
+                    tmpCc.Append("36");
                     break;
                 case '7':
-                    stringBuilder.Append("37");
+                    tmpCc.Append("37");
                     break;
                 case '8':
-                    stringBuilder.Append("38");
+                    tmpCc.Append("38");
                     break;
                 case '9':
-                    stringBuilder.Append("39");
+                    tmpCc.Append("39");
                     break;
                 }
             }
@@ -990,41 +990,41 @@ namespace SmartTerminal.Terminals
                 switch (c2)
                 {
                 case '0':
-                    stringBuilder2.Append("30");
+                    tmpAcc.Append("30");
                     break;
                 case '1':
-                    stringBuilder2.Append("31");
+                    tmpAcc.Append("31");
                     break;
                 case '2':
-                    stringBuilder2.Append("32");
+                    tmpAcc.Append("32");
                     break;
                 case '3':
-                    stringBuilder2.Append("33");
+                    tmpAcc.Append("33");
                     break;
                 case '4':
-                    stringBuilder2.Append("34");
+                    tmpAcc.Append("34");
                     break;
                 case '5':
-                    stringBuilder2.Append("35");
+                    tmpAcc.Append("35");
                     break;
                 case '6':
-                    stringBuilder2.Append("36");
+                    tmpAcc.Append("36");
                     break;
                 case '7':
-                    stringBuilder2.Append("37");
+                    tmpAcc.Append("37");
                     break;
                 case '8':
-                    stringBuilder2.Append("38");
+                    tmpAcc.Append("38");
                     break;
                 case '9':
-                    stringBuilder2.Append("39");
+                    tmpAcc.Append("39");
                     break;
                 }
             }
             // cc and acc are encoded the same way as in WriteBlockData, so any non-digit
             // characters are dropped.
-            Write(0, 80, 4, 1, stringBuilder.ToString().Replace(" ", ""), Target.Hex);
-			Write(0, 84, 8, 1, stringBuilder2.ToString().Replace(" ", ""), Target.Hex);
+            Write(0, 80, 4, 1, tmpCc.ToString().Replace(" ", ""), Target.Hex);
+			Write(0, 84, 8, 1, tmpAcc.ToString().Replace(" ", ""), Target.Hex);
 			Write(0, 100, 2, 1, "0000", Target.Hex);
 			Write(0, 102, 2, 1, "0368", Target.Hex);
 			Write(0, 105, 2, 1, firstBetrag.Replace(" ", "").PadLeft(4, '0'), Target.Hex);
