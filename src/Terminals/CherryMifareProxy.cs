@@ -2251,13 +2251,13 @@ namespace SmartTerminal.Terminals
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "04";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[0] + " " + dataArray[1])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[0] + " " + dataArray[1])), "2A 63 5A 3C 21 72");
 
                 block = "05";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[2] + " " + dataArray[3])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[2] + " " + dataArray[3])), "2A 63 5A 3C 21 72");
 
                 block = "06";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[4] + " " + dataArray[5])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[4] + " " + dataArray[5])), "2A 63 5A 3C 21 72");
 
 
 
@@ -2265,195 +2265,195 @@ namespace SmartTerminal.Terminals
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "08";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[6] + " " + dataArray[7])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[6] + " " + dataArray[7])), "2A 63 5A 3C 21 72");
 
                 block = "09";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[8] + " " + dataArray[9])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[8] + " " + dataArray[9])), "2A 63 5A 3C 21 72");
 
                 block = "0A";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[10] + " " + dataArray[11])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[10] + " " + dataArray[11])), "2A 63 5A 3C 21 72");
 
                 block = "0F";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "0C";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[12] + " " + dataArray[13])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[12] + " " + dataArray[13])), "2A 63 5A 3C 21 72");
 
                 block = "0D";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[14] + " " + dataArray[15])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[14] + " " + dataArray[15])), "2A 63 5A 3C 21 72");
 
                 block = "0E";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[16] + " " + dataArray[17])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[16] + " " + dataArray[17])), "2A 63 5A 3C 21 72");
 
 
                 block = "13";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "10";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[18] + " " + dataArray[19])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[18] + " " + dataArray[19])), "2A 63 5A 3C 21 72");
 
                 block = "11";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[20] + " " + dataArray[21])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[20] + " " + dataArray[21])), "2A 63 5A 3C 21 72");
 
                 block = "12";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[22] + " " + dataArray[23])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[22] + " " + dataArray[23])), "2A 63 5A 3C 21 72");
 
                 block = "17";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "14";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[24] + " " + dataArray[25])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[24] + " " + dataArray[25])), "2A 63 5A 3C 21 72");
 
                 block = "15";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[26] + " " + dataArray[27])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[26] + " " + dataArray[27])), "2A 63 5A 3C 21 72");
 
                 block = "16";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[28] + " " + dataArray[29])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[28] + " " + dataArray[29])), "2A 63 5A 3C 21 72");
 
 
                 block = "1B";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "18";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[30] + " " + dataArray[31])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[30] + " " + dataArray[31])), "2A 63 5A 3C 21 72");
 
 
                 block = "19";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[32] + " " + dataArray[33])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[32] + " " + dataArray[33])), "2A 63 5A 3C 21 72");
 
 
                 block = "1A";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[34] + " " + dataArray[35])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[34] + " " + dataArray[35])), "2A 63 5A 3C 21 72");
 
 
                 block = "1F";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "1C";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[36] + " " + dataArray[37])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[36] + " " + dataArray[37])), "2A 63 5A 3C 21 72");
 
 
                 block = "1D";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[38] + " " + dataArray[39])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[38] + " " + dataArray[39])), "2A 63 5A 3C 21 72");
 
 
                 block = "1E";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[40] + " " + dataArray[41])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[40] + " " + dataArray[41])), "2A 63 5A 3C 21 72");
 
 
                 block = "23";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "20";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[42] + " " + dataArray[43])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[42] + " " + dataArray[43])), "2A 63 5A 3C 21 72");
 
 
                 block = "21";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[44] + " " + dataArray[45])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[44] + " " + dataArray[45])), "2A 63 5A 3C 21 72");
 
 
                 block = "22";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[46] + " " + dataArray[47])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[46] + " " + dataArray[47])), "2A 63 5A 3C 21 72");
 
 
                 block = "27";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "24";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[48] + " " + dataArray[49])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[48] + " " + dataArray[49])), "2A 63 5A 3C 21 72");
 
 
                 block = "25";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[50] + " " + dataArray[51])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[50] + " " + dataArray[51])), "2A 63 5A 3C 21 72");
 
 
                 block = "26";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[52] + " " + dataArray[53])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[52] + " " + dataArray[53])), "2A 63 5A 3C 21 72");
 
                 block = "2B";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "28";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[54] + " " + dataArray[55])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[54] + " " + dataArray[55])), "2A 63 5A 3C 21 72");
 
 
                 block = "29";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[56] + " " + dataArray[57])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[56] + " " + dataArray[57])), "2A 63 5A 3C 21 72");
 
 
                 block = "2A";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[58] + " " + dataArray[59])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[58] + " " + dataArray[59])), "2A 63 5A 3C 21 72");
 
 
                 block = "2F";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "2C";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[60] + " " + dataArray[61])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[60] + " " + dataArray[61])), "2A 63 5A 3C 21 72");
 
 
                 block = "2D";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[62] + " " + dataArray[63])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[62] + " " + dataArray[63])), "2A 63 5A 3C 21 72");
 
 
                 block = "2E";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[64] + " " + dataArray[65])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[64] + " " + dataArray[65])), "2A 63 5A 3C 21 72");
 
                 block = "33";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "30";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[66] + " " + dataArray[67])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[66] + " " + dataArray[67])), "2A 63 5A 3C 21 72");
 
 
                 block = "31";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[68] + " " + dataArray[69])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[68] + " " + dataArray[69])), "2A 63 5A 3C 21 72");
 
 
                 block = "32";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[70] + " " + dataArray[71])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[70] + " " + dataArray[71])), "2A 63 5A 3C 21 72");
 
                 block = "37";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "34";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[72] + " " + dataArray[73])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[72] + " " + dataArray[73])), "2A 63 5A 3C 21 72");
 
 
                 block = "35";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[74] + " " + dataArray[75])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[74] + " " + dataArray[75])), "2A 63 5A 3C 21 72");
 
 
                 block = "36";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[76] + " " + dataArray[77])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[76] + " " + dataArray[77])), "2A 63 5A 3C 21 72");
 
                 block = "3B";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "38";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[78] + " " + dataArray[79])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[78] + " " + dataArray[79])), "2A 63 5A 3C 21 72");
 
 
                 block = "39";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[80] + " " + dataArray[81])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[80] + " " + dataArray[81])), "2A 63 5A 3C 21 72");
 
 
                 block = "3A";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[82] + " " + dataArray[83])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[82] + " " + dataArray[83])), "2A 63 5A 3C 21 72");
 
                 block = "3F";
                 this.WriteBlockKey(block, string.Format("FF D6 00 {0} 10 {1}", block, "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
 
                 block = "3C";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[84] + " " + dataArray[85])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[84] + " " + dataArray[85])), "2A 63 5A 3C 21 72");
 
 
                 block = "3D";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[86] + " " + dataArray[87])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[86] + " " + dataArray[87])), "2A 63 5A 3C 21 72");
 
 
                 block = "3E";
-                this.WriteBlockn(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[88] + " " + dataArray[89])), "2A 63 5A 3C 21 72");
+                this.WriteBlockWithKeyB(block, string.Format("FF D6 00 {0} 10 {1}", block, (dataArray[88] + " " + dataArray[89])), "2A 63 5A 3C 21 72");
             }
             return true;
         }
@@ -2468,7 +2468,7 @@ namespace SmartTerminal.Terminals
             return true;
         }
 
-        private bool WriteBlockn(string block, string blockbytes, string keyB)
+        private bool WriteBlockWithKeyB(string block, string blockbytes, string keyB)
         {
             APDUCmd ApduIn = new APDUCmd(string.Format("FF 82 00 10 06 {0}", keyB));
             int ReturnCode;

@@ -2344,195 +2344,195 @@ namespace SmartTerminal.Terminals
                 WriteBlockKey("07", String.Format("FF D6 00 {0} 10 {1}", "07",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 4
-                WriteBlockn("04", string.Format("FF D6 00 {0} 10 {1}", "04",
+                WriteBlockWithKeyB("04", string.Format("FF D6 00 {0} 10 {1}", "04",
                     takestring[0] + " " + takestring[1]), "2A 63 5A 3C 21 72");
                 //block 5
-                WriteBlockn("05", string.Format("FF D6 00 {0} 10 {1}", "05",
+                WriteBlockWithKeyB("05", string.Format("FF D6 00 {0} 10 {1}", "05",
                     takestring[2] + " " + takestring[3]), "2A 63 5A 3C 21 72");
                 //block 6
-                WriteBlockn("06", string.Format("FF D6 00 {0} 10 {1}", "06",
+                WriteBlockWithKeyB("06", string.Format("FF D6 00 {0} 10 {1}", "06",
                     takestring[4] + " " + takestring[5]), "2A 63 5A 3C 21 72");
 
                 //use key 0B for writing blocks 08-09-0A
                 WriteBlockKey("0B", String.Format("FF D6 00 {0} 10 {1}", "0B",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 8
-                WriteBlockn("08", string.Format("FF D6 00 {0} 10 {1}", "08",
+                WriteBlockWithKeyB("08", string.Format("FF D6 00 {0} 10 {1}", "08",
                     takestring[6] + " " + takestring[7]), "2A 63 5A 3C 21 72");
                 //block 9
-                WriteBlockn("09", string.Format("FF D6 00 {0} 10 {1}", "09",
+                WriteBlockWithKeyB("09", string.Format("FF D6 00 {0} 10 {1}", "09",
                     takestring[8] + " " + takestring[9]), "2A 63 5A 3C 21 72");
                 //block 10
-                WriteBlockn("0A", string.Format("FF D6 00 {0} 10 {1}", "0A",
+                WriteBlockWithKeyB("0A", string.Format("FF D6 00 {0} 10 {1}", "0A",
                     takestring[10] + " " + takestring[11]), "2A 63 5A 3C 21 72");
 
                 //authentication 0F
                 WriteBlockKey("0F", String.Format("FF D6 00 {0} 10 {1}", "0F",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 12
-                WriteBlockn("0C", string.Format("FF D6 00 {0} 10 {1}", "0C",
+                WriteBlockWithKeyB("0C", string.Format("FF D6 00 {0} 10 {1}", "0C",
                     takestring[12] + " " + takestring[13]), "2A 63 5A 3C 21 72");
                 //block 13
-                WriteBlockn("0D", string.Format("FF D6 00 {0} 10 {1}", "0D",
+                WriteBlockWithKeyB("0D", string.Format("FF D6 00 {0} 10 {1}", "0D",
                     takestring[14] + " " + takestring[15]), "2A 63 5A 3C 21 72");
                 //block 14
-                WriteBlockn("0E", string.Format("FF D6 00 {0} 10 {1}", "0E",
+                WriteBlockWithKeyB("0E", string.Format("FF D6 00 {0} 10 {1}", "0E",
                     takestring[16] + " " + takestring[17]), "2A 63 5A 3C 21 72");
 
                 //authentication 13
                 WriteBlockKey("13", String.Format("FF D6 00 {0} 10 {1}", "13",
                    "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 16
-                WriteBlockn("10", string.Format("FF D6 00 {0} 10 {1}", "10",
+                WriteBlockWithKeyB("10", string.Format("FF D6 00 {0} 10 {1}", "10",
                     takestring[18] + " " + takestring[19]), "2A 63 5A 3C 21 72");
                 //block 17
-                WriteBlockn("11", string.Format("FF D6 00 {0} 10 {1}", "11",
+                WriteBlockWithKeyB("11", string.Format("FF D6 00 {0} 10 {1}", "11",
                     takestring[20] + " " + takestring[21]), "2A 63 5A 3C 21 72");
                 //block 18
-                WriteBlockn("12", string.Format("FF D6 00 {0} 10 {1}", "12",
+                WriteBlockWithKeyB("12", string.Format("FF D6 00 {0} 10 {1}", "12",
                     takestring[22] + " " + takestring[23]), "2A 63 5A 3C 21 72");
 
                 //authentication 17
                 WriteBlockKey("17", String.Format("FF D6 00 {0} 10 {1}", "17",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 20
-                WriteBlockn("14", string.Format("FF D6 00 {0} 10 {1}", "14",
+                WriteBlockWithKeyB("14", string.Format("FF D6 00 {0} 10 {1}", "14",
                     takestring[24] + " " + takestring[25]), "2A 63 5A 3C 21 72");
                 //block 21
-                WriteBlockn("15", string.Format("FF D6 00 {0} 10 {1}", "15",
+                WriteBlockWithKeyB("15", string.Format("FF D6 00 {0} 10 {1}", "15",
                     takestring[26] + " " + takestring[27]), "2A 63 5A 3C 21 72");
                 //block 22
-                WriteBlockn("16", string.Format("FF D6 00 {0} 10 {1}", "16",
+                WriteBlockWithKeyB("16", string.Format("FF D6 00 {0} 10 {1}", "16",
                     takestring[28] + " " + takestring[29]), "2A 63 5A 3C 21 72");
 
                 //authentication 1B
                 WriteBlockKey("1B", String.Format("FF D6 00 {0} 10 {1}", "1B",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 24
-                WriteBlockn("18", string.Format("FF D6 00 {0} 10 {1}", "18",
+                WriteBlockWithKeyB("18", string.Format("FF D6 00 {0} 10 {1}", "18",
                     takestring[30] + " " + takestring[31]), "2A 63 5A 3C 21 72");
                 //block 25
-                WriteBlockn("19", string.Format("FF D6 00 {0} 10 {1}", "19",
+                WriteBlockWithKeyB("19", string.Format("FF D6 00 {0} 10 {1}", "19",
                     takestring[32] + " " + takestring[33]), "2A 63 5A 3C 21 72");
                 //block 26
-                WriteBlockn("1A", string.Format("FF D6 00 {0} 10 {1}", "1A",
+                WriteBlockWithKeyB("1A", string.Format("FF D6 00 {0} 10 {1}", "1A",
                     takestring[34] + " " + takestring[35]), "2A 63 5A 3C 21 72");
 
                 //authentication 1F
                 WriteBlockKey("1F", String.Format("FF D6 00 {0} 10 {1}", "1F",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 28
-                WriteBlockn("1C", string.Format("FF D6 00 {0} 10 {1}", "1C",
+                WriteBlockWithKeyB("1C", string.Format("FF D6 00 {0} 10 {1}", "1C",
                     takestring[36] + " " + takestring[37]), "2A 63 5A 3C 21 72");
                 //block 29
-                WriteBlockn("1D", string.Format("FF D6 00 {0} 10 {1}", "1D",
+                WriteBlockWithKeyB("1D", string.Format("FF D6 00 {0} 10 {1}", "1D",
                     takestring[38] + " " + takestring[39]), "2A 63 5A 3C 21 72");
                 //block 30
-                WriteBlockn("1E", string.Format("FF D6 00 {0} 10 {1}", "1E",
+                WriteBlockWithKeyB("1E", string.Format("FF D6 00 {0} 10 {1}", "1E",
                     takestring[40] + " " + takestring[41]), "2A 63 5A 3C 21 72");
 
                 //authentication 23
                 WriteBlockKey("23", String.Format("FF D6 00 {0} 10 {1}", "23",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 32
-                WriteBlockn("20", string.Format("FF D6 00 {0} 10 {1}", "20",
+                WriteBlockWithKeyB("20", string.Format("FF D6 00 {0} 10 {1}", "20",
                     takestring[42] + " " + takestring[43]), "2A 63 5A 3C 21 72");
                 //block 33
-                WriteBlockn("21", string.Format("FF D6 00 {0} 10 {1}", "21",
+                WriteBlockWithKeyB("21", string.Format("FF D6 00 {0} 10 {1}", "21",
                     takestring[44] + " " + takestring[45]), "2A 63 5A 3C 21 72");
                 //block 34
-                WriteBlockn("22", string.Format("FF D6 00 {0} 10 {1}", "22",
+                WriteBlockWithKeyB("22", string.Format("FF D6 00 {0} 10 {1}", "22",
                     takestring[46] + " " + takestring[47]), "2A 63 5A 3C 21 72");
 
                 //authentication 27
                 WriteBlockKey("27", String.Format("FF D6 00 {0} 10 {1}", "27",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 36
-                WriteBlockn("24", string.Format("FF D6 00 {0} 10 {1}", "24",
+                WriteBlockWithKeyB("24", string.Format("FF D6 00 {0} 10 {1}", "24",
                     takestring[48] + " " + takestring[49]), "2A 63 5A 3C 21 72");
                 //block 37
-                WriteBlockn("25", string.Format("FF D6 00 {0} 10 {1}", "25",
+                WriteBlockWithKeyB("25", string.Format("FF D6 00 {0} 10 {1}", "25",
                     takestring[50] + " " + takestring[51]), "2A 63 5A 3C 21 72");
                 //block 38
-                WriteBlockn("26", string.Format("FF D6 00 {0} 10 {1}", "26",
+                WriteBlockWithKeyB("26", string.Format("FF D6 00 {0} 10 {1}", "26",
                     takestring[52] + " " + takestring[53]), "2A 63 5A 3C 21 72");
 
                 //authentication 2B
                 WriteBlockKey("2B", String.Format("FF D6 00 {0} 10 {1}", "2B",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 40 
-                WriteBlockn("28", string.Format("FF D6 00 {0} 10 {1}", "28",
+                WriteBlockWithKeyB("28", string.Format("FF D6 00 {0} 10 {1}", "28",
                     takestring[54] + " " + takestring[55]), "2A 63 5A 3C 21 72");
                 //block 41
-                WriteBlockn("29", string.Format("FF D6 00 {0} 10 {1}", "29",
+                WriteBlockWithKeyB("29", string.Format("FF D6 00 {0} 10 {1}", "29",
                     takestring[56] + " " + takestring[57]), "2A 63 5A 3C 21 72");
                 //block 42
-                WriteBlockn("2A", string.Format("FF D6 00 {0} 10 {1}", "2A",
+                WriteBlockWithKeyB("2A", string.Format("FF D6 00 {0} 10 {1}", "2A",
                     takestring[58] + " " + takestring[59]), "2A 63 5A 3C 21 72");
 
                 //authentication 2F
                 WriteBlockKey("2F", String.Format("FF D6 00 {0} 10 {1}", "2F",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 44
-                WriteBlockn("2C", string.Format("FF D6 00 {0} 10 {1}", "2C",
+                WriteBlockWithKeyB("2C", string.Format("FF D6 00 {0} 10 {1}", "2C",
                     takestring[60] + " " + takestring[61]), "2A 63 5A 3C 21 72");
                 //block 45
-                WriteBlockn("2D", string.Format("FF D6 00 {0} 10 {1}", "2D",
+                WriteBlockWithKeyB("2D", string.Format("FF D6 00 {0} 10 {1}", "2D",
                     takestring[62] + " " + takestring[63]), "2A 63 5A 3C 21 72");
                 //block 46
-                WriteBlockn("2E", string.Format("FF D6 00 {0} 10 {1}", "2E",
+                WriteBlockWithKeyB("2E", string.Format("FF D6 00 {0} 10 {1}", "2E",
                     takestring[64] + " " + takestring[65]), "2A 63 5A 3C 21 72");
 
                 //authentication 33
                 WriteBlockKey("33", String.Format("FF D6 00 {0} 10 {1}", "33",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 48
-                WriteBlockn("30", string.Format("FF D6 00 {0} 10 {1}", "30",
+                WriteBlockWithKeyB("30", string.Format("FF D6 00 {0} 10 {1}", "30",
                     takestring[66] + " " + takestring[67]), "2A 63 5A 3C 21 72");
                 //block 49
-                WriteBlockn("31", string.Format("FF D6 00 {0} 10 {1}", "31",
+                WriteBlockWithKeyB("31", string.Format("FF D6 00 {0} 10 {1}", "31",
                     takestring[68] + " " + takestring[69]), "2A 63 5A 3C 21 72");
                 //block 50
-                WriteBlockn("32", string.Format("FF D6 00 {0} 10 {1}", "32",
+                WriteBlockWithKeyB("32", string.Format("FF D6 00 {0} 10 {1}", "32",
                     takestring[70] + " " + takestring[71]), "2A 63 5A 3C 21 72");
 
                 //authentication 37
                 WriteBlockKey("37", String.Format("FF D6 00 {0} 10 {1}", "37",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 52
-                WriteBlockn("34", string.Format("FF D6 00 {0} 10 {1}", "34",
+                WriteBlockWithKeyB("34", string.Format("FF D6 00 {0} 10 {1}", "34",
                     takestring[72] + " " + takestring[73]), "2A 63 5A 3C 21 72");
                 //block 53
-                WriteBlockn("35", string.Format("FF D6 00 {0} 10 {1}", "35",
+                WriteBlockWithKeyB("35", string.Format("FF D6 00 {0} 10 {1}", "35",
                     takestring[74] + " " + takestring[75]), "2A 63 5A 3C 21 72");
                 //block 54
-                WriteBlockn("36", string.Format("FF D6 00 {0} 10 {1}", "36",
+                WriteBlockWithKeyB("36", string.Format("FF D6 00 {0} 10 {1}", "36",
                     takestring[76] + " " + takestring[77]), "2A 63 5A 3C 21 72");
 
                 //authentication 3B
                 WriteBlockKey("3B", String.Format("FF D6 00 {0} 10 {1}", "3B",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 56
-                WriteBlockn("38", string.Format("FF D6 00 {0} 10 {1}", "38",
+                WriteBlockWithKeyB("38", string.Format("FF D6 00 {0} 10 {1}", "38",
                     takestring[78] + " " + takestring[79]), "2A 63 5A 3C 21 72");
                 //block 57
-                WriteBlockn("39", string.Format("FF D6 00 {0} 10 {1}", "39",
+                WriteBlockWithKeyB("39", string.Format("FF D6 00 {0} 10 {1}", "39",
                     takestring[80] + " " + takestring[81]), "2A 63 5A 3C 21 72");
                 //block 58
-                WriteBlockn("3A", string.Format("FF D6 00 {0} 10 {1}", "3A",
+                WriteBlockWithKeyB("3A", string.Format("FF D6 00 {0} 10 {1}", "3A",
                     takestring[82] + " " + takestring[83]), "2A 63 5A 3C 21 72");
 
                 //authentication 3F
                 WriteBlockKey("3F", String.Format("FF D6 00 {0} 10 {1}", "3F",
                     "61 24 30 61 24 30 FF 07 80 69 2A 63 5A 3C 21 72"));
                 //block 60
-                WriteBlockn("3C", string.Format("FF D6 00 {0} 10 {1}", "3C",
+                WriteBlockWithKeyB("3C", string.Format("FF D6 00 {0} 10 {1}", "3C",
                     takestring[84] + " " + takestring[85]), "2A 63 5A 3C 21 72");
                 //block 61
-                WriteBlockn("3D", string.Format("FF D6 00 {0} 10 {1}", "3D",
+                WriteBlockWithKeyB("3D", string.Format("FF D6 00 {0} 10 {1}", "3D",
                     takestring[86] + " " + takestring[87]), "2A 63 5A 3C 21 72");
                 //block 62
-                WriteBlockn("3E", string.Format("FF D6 00 {0} 10 {1}", "3E",
+                WriteBlockWithKeyB("3E", string.Format("FF D6 00 {0} 10 {1}", "3E",
                     takestring[88] + " " + takestring[89]), "2A 63 5A 3C 21 72");
             }
             #endregion
@@ -2566,7 +2566,7 @@ namespace SmartTerminal.Terminals
         /// <param name="blockbytes"></param>
         /// <param name="keyB"></param>
         /// <returns></returns>
-        private bool WriteBlockn(string block, string blockbytes, string keyB)
+        private bool WriteBlockWithKeyB(string block, string blockbytes, string keyB)
         {
             //try to connect with keyB
             APDUCmd send = new APDUCmd(String.Format("FF 82 20 10 06 {0}", keyB));
