@@ -156,7 +156,7 @@ namespace SmartTerminal.Terminals
 			falseNumber = string.Empty;
             // This default is overwritten by the inner ReadBonus call, which always assigns
             // gueltigkeit from the card.
-            gueltigkeit = 31 + " " + 12 + " " + 99;
+            gueltigkeit = string.Format("{0} {1} {2}", 31, 12, 99);
             return ReadBonus(out cardNumber, out kategorie, out error, out gueltigkeit);
         }
         
